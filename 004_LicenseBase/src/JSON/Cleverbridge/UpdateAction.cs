@@ -1,0 +1,9 @@
+using LicenseBase.Db.Action;
+
+namespace LicenseBase.JSON.Cleverbridge {
+    public enum UpdateAction : int {
+        upgrade = 1,
+        downgrade = 2,
+        update = 0
+    }
+}

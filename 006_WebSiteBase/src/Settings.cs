@@ -1,0 +1,9 @@
+namespace WebSiteBase
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class Settings
+    {
+    }
+}

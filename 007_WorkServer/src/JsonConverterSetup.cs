@@ -1,0 +1,26 @@
+using OnlineBase.Converter;
+using OnlineBase.JSON;
+using OnlineBase.Model;
+using StorageBase.Db.Model;
+using StorageBase.Storage.Storage;
+using StorageBase.Storage.Storage.Admin;
+using StorageBase.Storage.Storage.Exception;
+using WorkServer.JSON.Converter;
+
+
+namespace WorkServer
+{
+	public static class JsonConverterSetup
+	{
+		/// <summary>
+		/// Registers the document and part converters so the factory can turn both stored types
+		/// into exchange objects; DocumentConverter converts parts through the factory, so both
+		/// must be registered.
+		/// </summary>
+		public static void RegisterConverters(JsonConverterFactory factory)
+		{
+			factory.RegisterConverter(new DocumentConverter());
+			factory.RegisterConverter(new DocumentPartConverter());
+		}
+	}
+}

@@ -1,0 +1,36 @@
+using System.Web;
+using System.Web.Routing;
+using DapperExtensions;
+using DapperExtensions.Mapper;
+using DapperExtensions.Sql;
+using Dapper;
+using OnlineBase.Db;
+using OnlineBase.Dal;
+using OnlineBase.Converter;
+using OnlineBase.Model;
+using OnlineBase.Util;
+using StorageBase.Db.Model;
+using StorageBase.Storage.CronJobs;
+using StorageBase.Storage.Storage;
+using StorageBase.Storage.Storage.Admin;
+using StorageBase.Storage.Storage.Exception;
+using WorkServer.Dal;
+using WorkServer.Db.Action;
+using WorkServer.Notify;
+using WorkServer.WorkServerInterface;
+
+namespace WorkServer
+{
+	public static class WebApiConfig
+	{
+		public static void Register(RouteCollection routes)
+		{
+			// Sets the DapperExtensions mapper for every later query, so it must run before any
+			// database access.
+			DapperExtensions.DapperExtensions.DefaultMapper = typeof (PluralizedAutoClassMapper<>);
+			// Installs this project's implementation behind the shared storage interface, so
+			// storage code reaches these document actions.
+			StorageBase.WorkServerInterface.WorkServerInstance.WorkServer = new WorkServer.WorkServerInterface.WorkServer();
+		}
+	}
+}

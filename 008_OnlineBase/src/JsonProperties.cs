@@ -1,0 +1,9 @@
+namespace OnlineBase
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class JsonProperties
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using LicenseBase.Services;
+
+namespace SharedWorkspace.Controllers
+{
+    public class BaseController : LicenseBase.Controllers.LicenseBaseController
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace SharedWorkspace.Models
+{
+    public class MaintenanceModel
+    {
+        public string Message { get; set; }
+    }
+}

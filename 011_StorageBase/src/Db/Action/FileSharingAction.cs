@@ -1,0 +1,144 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web;
+using System.Xml.Serialization;
+using System.Transactions;
+using ICSharpCode.SharpZipLib.Zip;
+using DapperExtensions;
+using LicenseBase.Db;
+using LicenseBase.Db.Action;
+using StorageBase.Db.LazyLoad;
+using StorageBase.Db.Model;
+using StorageBase.JSON;
+using OnlineBase.Security;
+using OnlineBase.Security.DBAccess;
+using StorageBase.WorkServerInterface;
+
+namespace StorageBase.Db.Action
+{
+	public class FileSharingAction : ItemSharingAction<File, File>
+	{
+		/// <summary>
+		/// Loads the file row lazily on first access.
+		/// </summary>
+		protected override File Item {
+			get {
+				if (_item == null)
+					_item = _item = DapperExtensions.DapperExtensions.Get<Db.Model.File>(StorageContext.Current.Connection, ItemId);
+				return _item;
+			}
+		}
+
+		public FileSharingAction(Guid id)
+			: base(id)
+		{
+		}
+
+		public FileSharingAction(File file)
+			: base(file)
+		{
+			
+		}
+		/// <summary>
+		/// For each item shared with the user, the shared flag is cleared; a workspace also has its
+		/// whole folder tree cleared, and then the user's access descriptors are deleted.
+		/// </summary>
+		public static void DeleteAllSharingByUser(Guid userid)
+		{
+			foreach (var access in StorageContext.Current.GetSharedWithUser(userid)) {
+				if (access.File_Id.HasValue) {
+					StorageContext.Current.FileUpdateShared(access.File_Id.Value, null);
+				} else if (access.Workspace_Id.HasValue) {
+					ClearSharingOnFolder(new FolderLazyLoaded(FolderAction.Get(access.Workspace_Id.Value)));
+					StorageContext.Current.FileUpdateShared(access.Workspace_Id.Value, null);
+				}
+			}
+			StorageContext.Current.DeleteAccessDescriptorsForUser(userid);
+		}
+		/// <summary>
+		/// Recurses depth-first through subfolders, clearing the shared flag on every folder and
+		/// file below.
+		/// </summary>
+		private static void ClearSharingOnFolder(FolderLazyLoaded folder)
+		{
+			StorageContext.Current.FolderUpdateShared(folder.Id, null);
+			foreach (var subfolder in folder.ChildFolders) {
+                ClearSharingOnFolder(new FolderLazyLoaded(subfolder));
+            }
+			foreach (var file in folder.ChildFiles) {
+				StorageContext.Current.FileUpdateShared(file.Id, null);
+			}
+		}
+
+		#region Implementation of ISharingAction
+		public override IEnumerable<Accessdescriptor> GetAccessDescriptors()
+		{
+			return StorageContext.Current.GetAccessDescriptorsForFile(ItemId);
+		}
+
+		public List<JSONAccessDescriptor> GetUserAccess()
+		{
+			// Files in a workspace take their user access from the workspace folder.
+			if ( !Item.Workspace_Id.HasValue ) {
+				return base.GetUserAccess();
+			} else {
+				return new FolderSharingAction(Item.Workspace_Id.Value).GetUserAccess();
+			}
+		}
+
+		protected override void SetWorkspace(Guid? workspaceid)
+		{
+
+		}
+
+		public bool IsShared()
+		{
+			// A file inside a workspace always counts as shared, whatever its own descriptors.
+			if (Item.Workspace_Id.HasValue) {
+				return true;
+			}
+			return StorageContext.Current.GetAccessDescriptorsForFile(ItemId).Any();
+		}
+
+		public override void RemoveUserAccess(Guid userId)
+		{
+			base.RemoveUserAccess(userId);
+			// Clearing document users lets open sessions pick up the reduced access.
+			WorkServerInstance.WorkServer.ClearDocumentUsers(Item.Id);
+			StorageContext.Current.FileUpdateShared(Item.Id, IsShared());
+		}
+
+		public override void RemoveGroupAccess(Guid groupid)
+		{
+			base.RemoveGroupAccess(groupid);
+			WorkServerInstance.WorkServer.ClearDocumentUsers(Item.Id);
+			StorageContext.Current.FileUpdateShared(Item.Id, IsShared());
+		}
+
+		public override void SetSharing(List<JSONAccessDescriptor> accesses, bool mvo = false, string language = "")
+		{
+			// Only the file's owner may change sharing.
+			if(Item == null || UserLogin.CurrentUser == null || UserLogin.CurrentUser.Id != Item.User_Id) {
+				throw new ShareNotAllowed((ISecurityEnabled)Item);
+			}
+            using (StorageTransactionScope trans = new StorageTransactionScope())
+			{
+				// Existing descriptors are replaced, not merged; an empty list unshares the file.
+				StorageContext.Current.DeleteAccessDescriptorsForFile(ItemId);
+				base.SetSharing(accesses, mvo, language);
+				StorageContext.Current.FileUpdateShared(Item.Id, accesses.Count > 0);
+				trans.Complete();
+			}
+			WorkServerInstance.WorkServer.ClearDocumentUsers(Item.Id);
+		}
+		#endregion
+
+		public static void RemoveSharingFromUser(Guid sharingUserId)
+		{
+			var userId = UserLogin.CurrentUser.Id;
+			StorageContext.Current.DeleteAccessDescriptorsByUserForUser(userId, sharingUserId);
+		}
+
+	}
+}

@@ -1,0 +1,10 @@
+namespace Pelvilin.AltaLin
+{
+    public enum PropertyType
+    {
+        Internal = 0,
+        External = 1,
+        Both = 2,
+        None = 3
+    }
+}

@@ -1,0 +1,44 @@
+namespace Pelvilin.AltaLin
+{
+  using System;
+
+  /// <summary>
+  /// Defines methods for creating and authorizing single use links
+  /// </summary>
+  public abstract class SingleUseTokens
+  {
+    /// <summary>
+    /// Creates a single use token. This should be different thafrom the one send back from the DLL
+    /// </summary>
+    /// <param name="userId">
+    /// The user ID.
+    /// </param>
+    /// <param name="expireDate">
+    /// The expire time.
+    /// </param>
+    /// <param name="appId">
+    /// The app Id. Can be null or not used
+    /// </param>
+    /// <returns>
+    /// The single use token without specific settings.
+    /// </returns>
+    public abstract string CreateSingleUseToken(string userId, DateTime expireDate, string appId = null);
+
+    /// <summary>
+    /// Check if this is a usable token or not. When authenticated the token needs to be invalidated \also.
+    /// </summary>
+    /// <param name="token">
+    /// The token.
+    /// </param>
+    /// <param name="userId">
+    /// The out userId.
+    /// </param>
+    /// <param name="appId">
+    /// The app id that should be used.
+    /// </param>
+    /// <returns>
+    /// If the SU token is authenticated
+    /// </returns>
+    public abstract bool AuthorizeSingleUseToken(string token, out string userId, out string appId);
+  }
+}

@@ -127,7 +127,7 @@ namespace PelviLin.AzureUtils
                     destblob.Metadata.Add("created", DateTime.UtcNow.ToString(DateFmt));
                 }
                 activecopy = true;
-                destblob.StartCopyFromBlob(new Uri(sourceblob.Uri + sas));
+                destblob.StartCopy(new Uri(sourceblob.Uri + sas));
             }
             if (activecopy)
             {
@@ -171,7 +171,7 @@ namespace PelviLin.AzureUtils
                     if (block.CopyState.Status == CopyStatus.Failed || block.CopyState.Status == CopyStatus.Aborted)
                     {
                         monitoring = true;
-                        block.StartCopyFromBlob(block.CopyState.Source);
+                        block.StartCopy(block.CopyState.Source);
                     }
                     else if (block.CopyState.Status == CopyStatus.Pending)
                     {

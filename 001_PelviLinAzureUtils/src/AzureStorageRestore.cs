@@ -91,7 +91,7 @@ namespace PelviLin.AzureUtils
                 destcontainer.CreateIfNotExists();
 
                 var destblob = destcontainer.GetBlockBlobReference(blob.Name);
-                destblob.StartCopyFromBlob(new Uri(blob.Uri + token));
+                destblob.StartCopy(new Uri(blob.Uri + token));
             }, time);
             var containers = destclient.ListContainers();
             foreach (var container in containers)

@@ -1,0 +1,88 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml.Linq;
+using CleverbridgeXMLHandler.Models.Purchase;
+using CleverbridgeXMLHandler.XmlParser;
+using PelviLin.LicenseLib;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    public class LicenseLibTests
+    {
+        static string Sha1(string s) =>
+            string.Concat(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(s)).Select(b => b.ToString("x2")));
+
+        // The private key here belongs to the test only: it signs a key the test makes itself.
+        static string MakeKey(string expires, string count, string privatekey, string checksum = null) =>
+            "name=Tester&serial=S1&expirationDate=" + expires + "&licensecount=" + count + "&localinstallation=1&checksum=" +
+            (checksum ?? Sha1("TesterS1" + expires + count + "1" + privatekey));
+
+        [Fact]
+        public void ReadsFieldsAndChecksTheChecksum()
+        {
+            var license = new License(MakeKey("1-1-2099", "5", "test-secret"), "test-secret");
+            Assert.True(license.IsValid());
+            Assert.Equal("Tester", license.GetLicenseOwner());
+            Assert.Equal(5, license.GetLicenseCount());
+            Assert.True(license.GetLocalInstallation());
+            Assert.Equal(new DateTime(2099, 1, 1), license.GetExpirationDate());
+
+            Assert.False(new License(MakeKey("1-1-2099", "5", "test-secret"), "another-secret").IsValid());
+            Assert.False(new License(MakeKey("1-1-2099", "5", "test-secret", new string('0', 40)), "test-secret").IsValid());
+        }
+
+        [Fact]
+        public void RefusesExpiredAndEmptyKeys()
+        {
+            Assert.False(new License(MakeKey("1-1-2001", "5", "k"), "k").IsValid());
+            Assert.False(new License(MakeKey("1-1-2099", "0", "k"), "k").IsValid());
+            Assert.False(new License("", "k").IsValid());
+        }
+    }
+
+    public class CleverbridgeXmlTests
+    {
+        const string Ns = "http://www.cleverbridge.com/protocols/ordernotification/v1";
+        const string Cbt = "http://www.cleverbridge.com/protocols/types/v1";
+
+        static XDocument Notification(string kind) => XDocument.Parse(
+            "<" + kind + " xmlns='" + Ns + "'><Purchase xmlns:cbt='" + Cbt + "'>" +
+            "<cbt:BillingContact><cbt:Firstname>Ann</cbt:Firstname><cbt:Email>ann@example.com</cbt:Email></cbt:BillingContact>" +
+            "<cbt:DeliveryContact><cbt:Email>ann@example.com</cbt:Email></cbt:DeliveryContact>" +
+            "<cbt:LicenseeContact><cbt:Lastname>Lee</cbt:Lastname></cbt:LicenseeContact>" +
+            "<cbt:CreationTime>2024-03-01T10:00:00</cbt:CreationTime><cbt:StatusId>PAY</cbt:StatusId>" +
+            "<cbt:Items><cbt:Item><cbt:ClientId>1</cbt:ClientId><cbt:ProductId>42</cbt:ProductId><cbt:ProductName>Seat</cbt:ProductName>" +
+            "<cbt:Quantity>3</cbt:Quantity><cbt:RecurringBilling cbt:SubscriptionId='SUB9'><cbt:NextBillingDate>2025-03-01T10:00:00</cbt:NextBillingDate>" +
+            "<cbt:ChangePaymentSubscriptionUrl>u</cbt:ChangePaymentSubscriptionUrl><cbt:CancellationUrl>c</cbt:CancellationUrl></cbt:RecurringBilling>" +
+            "</cbt:Item></cbt:Items><cbt:RemoteAddress>198.51.100.7</cbt:RemoteAddress></Purchase></" + kind + ">");
+
+        [Fact]
+        public void ParsesAPaidOrderAndAnonymizesIt()
+        {
+            var doc = Notification("PaidOrderNotification");
+            var purchase = XMLParser.ParsePaidOrderNotification(doc);
+            Assert.Equal("ann@example.com", purchase.BillingContact.Email);
+            Assert.Equal(StatusIdTypes.PAY, purchase.StatusId);
+            var item = purchase.Items.Single();
+            Assert.Equal(3, item.Quantity);
+            Assert.Equal("SUB9", item.RecurringBilling.SubscriptionId);
+            Assert.Null(XMLParser.ParseRefundNotification(doc));
+
+            PaymentAnonymizer.Anonymize(doc);
+            var text = doc.ToString();
+            Assert.DoesNotContain("ann@example.com", text);
+            Assert.DoesNotContain("198.51.100.7", text);
+            Assert.Contains("<cbt:Lastname>" + string.Concat(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("Lee")).Select(b => b.ToString("x2"))), text);
+        }
+
+        [Fact]
+        public void IgnoredKindsAreRecognised()
+        {
+            Assert.True(XMLParser.IsIgnoredType(Notification("OnlinePaymentDeclined")));
+            Assert.False(XMLParser.IsIgnoredType(Notification("PaidOrderNotification")));
+        }
+    }
+}

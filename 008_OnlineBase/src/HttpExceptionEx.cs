@@ -13,11 +13,15 @@ namespace OnlineBase
 		{
 			NONE = 0,
 			FILENAME_ALREADY_EXISTS = 1,
+			FileAlreadyExist = FILENAME_ALREADY_EXISTS,
 			INVALID_FILENAME =11,
             STORAGE_QUOTAEXCEEDED = 25,
+            QuotaExceded = STORAGE_QUOTAEXCEEDED, Err091StorageQuotaExceeded = STORAGE_QUOTAEXCEEDED,
             DOCUMENT_NOT_FOUND = 26,
             PART_NOT_FOUND = 27,
-            DOCUMENT_RELOADED = 28
+            DOCUMENT_RELOADED = 28,
+            // The client must reload the document it just opened.
+            DocumentJustOpenend = DOCUMENT_RELOADED
 		}
         public ExceptionIdEnum ExceptionId { get; private set; }
     	

@@ -10,6 +10,7 @@ namespace OnlineBase.JSON
         /// </summary>
         Name = 1,
         NameDesc,
+        NameASC = Name, NameDESC = NameDesc,
         Shared,
         SharedDesc,
         StartDate,
@@ -26,8 +27,10 @@ namespace OnlineBase.JSON
         LastEditDesc,
         Email,
         EmailDesc,
+        EmailASC = Email, EmailDESC = EmailDesc,
         Rights,
         RightsDesc,
+        AdminASC = Rights, AdminDESC = RightsDesc,
         Size,
         SizeDesc,
         Completion,
@@ -42,13 +45,18 @@ namespace OnlineBase.JSON
         ActiveDesc,
         PrefDatacenter,
         PrefDatacenterDesc,
+        DataCenterASC = PrefDatacenter, DataCenterDESC = PrefDatacenterDesc,
         Lastlogin,
         LastloginDesc,
+        LastLoginASC = Lastlogin, LastLoginDESC = LastloginDesc,
         Controller,
         ControllerDesc,
+        MachineNameASC = Controller, MachineNameDESC = ControllerDesc,
         Date,
         DateDesc,
+        TimeASC = Date, TimeDESC = DateDesc,
         UserId,
-        UserIdDesc
+        UserIdDesc,
+        LoggedInAsASC = UserId, LoggedInAsDESC = UserIdDesc
     }
 }

@@ -10,5 +10,6 @@ namespace OnlineBase.Models
         educational = 2,
         government = 3,
         belberel = 4,
+        BelbeRel = belberel,
     }
 }

@@ -1,0 +1,194 @@
+// SQL Server stand-in for this project (TDS over SQLite), written for it: one session's database, its
+// T-SQL functions, statements, result sets and transactions.
+using Microsoft.Data.Sqlite;
+
+namespace SqlServerStandIn;
+
+sealed class Engine : IDisposable
+{
+    readonly SqliteConnection db;
+    int tranCount; long desc; bool nocount, started; // started: the SQLite transaction has begun (at the first write)
+    byte[] Desc => BitConverter.GetBytes(desc);
+
+    public Engine(string file)
+    {
+        db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, DefaultTimeout = 15, Pooling = false }.ToString());
+        db.Open();
+        Sql("PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON; PRAGMA busy_timeout=15000;");
+        db.CreateCollation("NOCASE", (x, y) => string.Compare(x, y, StringComparison.OrdinalIgnoreCase)); // case-insensitive beyond ASCII, as SQL Server's *_CI_* collations
+        db.CreateFunction("GETDATE", () => Col.DateText(DateTime.Now));
+        db.CreateFunction("SYSDATETIME", () => Col.DateText(DateTime.Now));
+        db.CreateFunction("GETUTCDATE", () => Col.DateText(DateTime.UtcNow));
+        db.CreateFunction("SYSUTCDATETIME", () => Col.DateText(DateTime.UtcNow));
+        db.CreateFunction("NEWID", () => Guid.NewGuid().ToString("D").ToUpperInvariant());
+        db.CreateFunction("LEN", (object v) => Null(v) ? null : (object)(long)Col.Str(v).TrimEnd(' ').Length, true);
+        db.CreateFunction("_CONVERT", (string type, object v) => (Col.Of(type) ?? new Col { Kind = K.Str }).Store(v), true);
+        db.CreateFunction("DATEADD", (string unit, object n, object d) => Null(n) || Null(d) ? null : DateAdd(Unit(unit), Col.Dbl(n), Col.Date(d)), true);
+        db.CreateFunction("DATEDIFF", (string unit, object a, object b) => Null(a) || Null(b) ? null : (object)DateDiff(Unit(unit), Col.Date(a), Col.Date(b)), true);
+    }
+
+    public void Dispose() => db.Dispose();
+    static bool Null(object v) => v is null or DBNull;
+
+    static string Unit(string u) => u.ToLowerInvariant() switch
+    {
+        "year" or "yy" or "yyyy" => "year", "quarter" or "qq" or "q" => "quarter", "month" or "mm" or "m" => "month",
+        "day" or "dd" or "d" or "dayofyear" or "dy" or "y" or "weekday" or "dw" or "w" => "day", "week" or "wk" or "ww" => "week",
+        "hour" or "hh" => "hour", "minute" or "mi" or "n" => "minute", "second" or "ss" or "s" => "second", "millisecond" or "ms" => "ms",
+        _ => throw new SqlError(155, $"'{u}' is not a recognized datepart option.", 15)
+    };
+
+    static object DateAdd(string u, double n, DateTime d)
+    {
+        int i = (int)n;
+        return Col.DateText(u switch
+        {
+            "year" => d.AddYears(i), "quarter" => d.AddMonths(3 * i), "month" => d.AddMonths(i), "week" => d.AddDays(7 * i),
+            "day" => d.AddDays(n), "hour" => d.AddHours(i), "minute" => d.AddMinutes(i), "second" => d.AddSeconds(i), _ => d.AddMilliseconds(i)
+        });
+    }
+
+    // Counts the boundaries crossed, as SQL Server does.
+    static long DateDiff(string u, DateTime a, DateTime b)
+    {
+        static long Per(DateTime d, long unit) => d.Ticks / unit;
+        return u switch
+        {
+            "year" => b.Year - a.Year, "quarter" => b.Year * 4 + (b.Month - 1) / 3 - a.Year * 4 - (a.Month - 1) / 3,
+            "month" => b.Year * 12 + b.Month - a.Year * 12 - a.Month, "day" => Per(b, TimeSpan.TicksPerDay) - Per(a, TimeSpan.TicksPerDay),
+            "week" => (Per(b, TimeSpan.TicksPerDay) - (int)b.DayOfWeek - Per(a, TimeSpan.TicksPerDay) + (int)a.DayOfWeek) / 7,
+            "hour" => Per(b, TimeSpan.TicksPerHour) - Per(a, TimeSpan.TicksPerHour), "minute" => Per(b, TimeSpan.TicksPerMinute) - Per(a, TimeSpan.TicksPerMinute),
+            "second" => Per(b, TimeSpan.TicksPerSecond) - Per(a, TimeSpan.TicksPerSecond), _ => Per(b, TimeSpan.TicksPerMillisecond) - Per(a, TimeSpan.TicksPerMillisecond)
+        };
+    }
+
+    void Sql(string sql) { using var c = db.CreateCommand(); c.CommandText = sql; c.ExecuteNonQuery(); }
+
+    SqliteCommand Command(string sql, Dictionary<string, object> p)
+    {
+        var c = db.CreateCommand(); c.CommandText = sql;
+        foreach (var (k, v) in p) c.Parameters.AddWithValue(k, v ?? DBNull.Value);
+        return c;
+    }
+
+    // Transactions: BEGIN/COMMIT/ROLLBACK TRAN and the TDS transaction-manager requests. As READ COMMITTED, reads
+    // before the first write see the last committed data; the first write (or UPDLOCK read) takes SQLite's write
+    // lock (BEGIN IMMEDIATE, waiting out other writers) until the end of the transaction.
+    public void Begin(TdsOut o) { if (tranCount++ == 0) { desc++; o.Env(8, Desc, []); } }
+    void End(string sql) { if (started) Sql(sql); started = false; }
+    public void Commit(TdsOut o, bool all = false)
+    {
+        if (tranCount == 0) throw new SqlError(3902, "The COMMIT TRANSACTION request has no corresponding BEGIN TRANSACTION.");
+        if (all) tranCount = 1;
+        if (--tranCount == 0) { End("COMMIT"); o.Env(9, [], Desc); }
+    }
+    public void Rollback(TdsOut o)
+    {
+        if (tranCount == 0) throw new SqlError(3903, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
+        tranCount = 0; End("ROLLBACK"); o.Env(10, [], Desc);
+    }
+    // After an error: SQLite may have ended the transaction itself.
+    public void CheckLost(TdsOut o)
+    {
+        if (started && SQLitePCL.raw.sqlite3_get_autocommit(db.Handle) != 0) { tranCount = 0; started = false; o.Env(10, [], Desc); }
+    }
+    // sp_reset_connection on a pooled connection.
+    public void Reset(bool rollback)
+    {
+        nocount = false;
+        if (rollback && tranCount > 0) { tranCount = 0; End("ROLLBACK"); }
+    }
+
+    public void Run(string sql, Dictionary<string, object> p, TdsOut o, bool proc)
+    {
+        foreach (var s in Parser.Parse(Parser.Tokenize(sql))) Exec(s, p, o, proc);
+    }
+
+    void Exec(Stmt s, Dictionary<string, object> p, TdsOut o, bool proc)
+    {
+        switch (s.Kind)
+        {
+            case "IF":
+                using (var c = Command("SELECT CASE WHEN " + new Rewriter().Emit(s.T, 0, s.T.Count) + " THEN 1 ELSE 0 END", p))
+                    if ((long)c.ExecuteScalar() == 1) Exec(s.Body[0], p, o, proc);
+                    else if (s.Else != null) Exec(s.Else, p, o, proc);
+                break;
+            case "BLOCK": foreach (var x in s.Body) Exec(x, p, o, proc); break;
+            case "BEGINTRAN": Begin(o); break;
+            case "COMMIT": Commit(o); break;
+            case "ROLLBACK": Rollback(o); break;
+            case "SQL": Statement(s.T, p, o, proc); break;
+        }
+    }
+
+    void Statement(List<Tok> t, Dictionary<string, object> p, TdsOut o, bool proc)
+    {
+        var v = t[0].U;
+        if (v == "SET")
+        {
+            if (t.Count > 1 && t[1].K == T.Var) throw new SqlError(137, "Variables are not supported by this SQL Server stand-in.");
+            if (t.Count > 2 && t[1].Is("NOCOUNT")) nocount = t[2].Is("ON");
+            return;
+        }
+        if (v is "PRINT" or "USE") return;
+        if (v is "DECLARE" or "EXEC" or "EXECUTE" or "WHILE" or "RAISERROR" or "THROW" or "MERGE" or "RETURN")
+            throw new SqlError(102, $"'{t[0].S}' is not supported by this SQL Server stand-in.", 15);
+        var rw = new Rewriter(); var sql = rw.Statement(t);
+        if (sql == null) return;
+        if (tranCount > 0 && !started && (v != "SELECT" || t.Any(x => x.Is("UPDLOCK") || x.Is("HOLDLOCK") || x.Is("XLOCK")))) { Sql("BEGIN IMMEDIATE"); started = true; }
+        int cur = v switch { "SELECT" or "WITH" => 0xC1, "INSERT" => 0xC3, "DELETE" => 0xC4, "UPDATE" => 0xC5, _ => 0 };
+        long count;
+        using var c = Command(sql, p);
+        try
+        {
+            using var r = c.ExecuteReader();
+            if (r.FieldCount > 0) count = Result(r, rw.Casts, o);
+            else { while (r.NextResult()) { } count = r.RecordsAffected; }
+        }
+        catch (SqliteException e) when (e.SqliteErrorCode == 1) { throw new SqlError(Map(e).Number, $"{e.Message} (as SQLite: {sql})"); }
+        bool counted = cur != 0 && !nocount;
+        o.Done(proc ? 0xFF : 0xFD, 0x01 | (counted ? 0x10 : 0), cur, counted ? Math.Max(count, 0) : 0);
+    }
+
+    // One result set: the CAST type, else the column's declared type, else a type inferred from the values.
+    static long Result(SqliteDataReader r, Dictionary<int, string> casts, TdsOut o)
+    {
+        int n = r.FieldCount; var decl = new string[n]; var rows = new List<object[]>();
+        for (int i = 0; i < n; i++) decl[i] = r.GetDataTypeName(i);
+        while (r.Read()) { var a = new object[n]; r.GetValues(a); rows.Add(a); }
+        var cols = new Col[n];
+        for (int i = 0; i < n; i++)
+        {
+            var c = casts.TryGetValue(i, out var ct) ? Col.Of(ct) : null;
+            if (c == null && decl[i] is not ("INTEGER" or "REAL" or "TEXT" or "BLOB")) c = Col.Of(decl[i]);
+            if (c == null)
+            {
+                var vals = rows.Select(x => x[i]).Where(x => !Null(x)).ToList();
+                K k = vals.Any(x => x is string) ? K.Str : vals.Any(x => x is double) ? K.F8
+                    : vals.Any(x => x is long) ? (vals.OfType<long>().All(x => x is >= int.MinValue and <= int.MaxValue) ? K.I4 : K.I8)
+                    : vals.Any(x => x is byte[]) ? K.Bin : K.Str;
+                c = new Col { Kind = k };
+            }
+            if (c.Kind == K.Dec && c.Prec == 0) // decimal without (p,s) in its declared type: a scale that keeps every value
+                (c.Prec, c.Scale) = ((byte)38, (byte)Math.Min(10, rows.Select(x => Null(x[i]) ? 0 : (int)((decimal)Col.Dbl(x[i])).Scale).DefaultIfEmpty().Max()));
+            var name = r.GetName(i); c.Name = name.Length > 128 ? name[..128] : name; cols[i] = c;
+        }
+        var t = new TdsOut(); t.ColMetadata(cols);
+        foreach (var row in rows) t.Row(cols, row);
+        o.Bytes(t.ToArray());
+        while (r.NextResult()) { }
+        return rows.Count;
+    }
+
+    public static SqlError Map(SqliteException e)
+    {
+        var m = e.Message;
+        int n = e.SqliteExtendedErrorCode switch
+        {
+            1555 => 2627, 2067 => 2601, 1299 => 515, 787 or 275 => 547,
+            _ => e.SqliteErrorCode is 5 or 6 ? 1222 : m.Contains("no such table") ? 208 : m.Contains("no such column") ? 207
+                : m.Contains("syntax error") ? 102 : m.Contains("already exists") ? 2714 : 50000
+        };
+        return new SqlError(n, m);
+    }
+}

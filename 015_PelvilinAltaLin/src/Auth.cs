@@ -45,7 +45,7 @@ namespace Pelvilin.AltaLin
             return AuthHolder.Instance.UserAuth.AuthorizeUser(username, password, appId, out id, authtype);
         }
 
-        public static bool SignIn(string username, string password, bool rememberMe, string appId = null, IAuthType authtype = null)
+        public static bool SignIn(string username, string password, bool rememberMe = false, string appId = null, IAuthType authtype = null)
         {
             return AuthHolder.Instance.UserAuth.SignIn(username, password, rememberMe, appId, authtype);
         }

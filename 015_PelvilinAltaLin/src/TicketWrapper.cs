@@ -75,7 +75,7 @@ namespace Pelvilin.AltaLin
     /// <param name="type">
     /// The property type.
     /// </param>
-    public void SetProperty(string name, string value, PropertyType type)
+    public void SetProperty(string name, string value, PropertyType type = PropertyType.Internal)
     {
       if (type == PropertyType.Internal || type == PropertyType.Both)
       {

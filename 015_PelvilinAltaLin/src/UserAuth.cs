@@ -98,7 +98,7 @@ namespace Pelvilin.AltaLin
     /// <returns>
     /// The <see cref="bool"/>.
     /// </returns>
-    public bool SignIn(string userId, bool rememberMe, string appId)
+    public bool SignIn(string userId, bool rememberMe, string appId = null)
     {
       Application app = null;
       // Application checks apply only when an application list is configured; with no list, any
@@ -173,7 +173,7 @@ namespace Pelvilin.AltaLin
     /// <returns>
     /// The <see cref="ClaimsPrincipal"/>.
     /// </returns>
-    public ClaimsPrincipal CreatePrincipal(string userId, string appId)
+    public ClaimsPrincipal CreatePrincipal(string userId, string appId = null)
     {
       // This builds the same claims as SignIn but issues no refresh token or cookie and does not
       // set HttpContext.Current.User.

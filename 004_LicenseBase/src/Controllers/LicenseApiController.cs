@@ -360,7 +360,7 @@ namespace LicenseBase.Controllers
             {
                 
                 string link = returnurl + "account/Activate";
-                DbLicense license = LicenseAction.CreateDemo(Email.Trim(), Password.Trim(), Name.Trim(), link, Applications.MVODemo, true, purpose, language);
+                LicenseBase.JSON.JSONUserExtended license = LicenseAction.CreateDemo(Email.Trim(), Password.Trim(), Name.Trim(), link, Applications.MVODemo, true, purpose, language);
                 new LicenseBase.Db.Action.UserAction(license.UserId).AcceptMVOEULA();
             }
             catch (Exception ex)

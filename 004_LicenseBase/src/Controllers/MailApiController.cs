@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Web.Http;
-using LicenseBase.Attributes;
 using LicenseBase.Db.Action;
 using LicenseBase.Db.Model;
 using LicenseBase.Models;

@@ -1154,7 +1154,7 @@ namespace LicenseBase.Db
 
         public SignupUser GetSignupUser(Guid userid)
         {
-            const string sqlstatement = @"SELECT * FROM [SignupUser] WHERE [Id]=@userid";
+            const string sqlstatement = @"SELECT * FROM [SignupUsers] WHERE [Id]=@userid";
             return Connection.Query<SignupUser>(sqlstatement, new { userid = userid }).FirstOrDefault();
         }
 

@@ -341,7 +341,7 @@ namespace LicenseBase.Security
             }
 
             int count = 0;
-            var cusers = LicenseContext.Current.GetAllUsers();
+            var cusers = LicenseContext.Current.GetAllUsers(OnlineBase.JSON.SortParam.NameASC);
             foreach (var cuser in cusers)
             {
                 // Any database user whose email is not among the enabled directory users loses the

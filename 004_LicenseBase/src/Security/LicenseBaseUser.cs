@@ -21,6 +21,15 @@ namespace LicenseBase.Security
 
         public LicenseBaseUser(DbUser user)
         {
+            // A user given directly (UserLogin.Scope) carries the claims its own row gives.
+            _user = user;
+            var identity = new ClaimsIdentity(new[] {
+                new Claim(ClaimTypes.NameIdentifier, user.Id.ToString()),
+                new Claim(ClaimTypes.Name, user.Name ?? ""),
+                new Claim("Admin", user.Admin ? "1" : "0") }, "LicenseBase");
+            if (user.Email != null)
+                identity.AddClaim(new Claim(ClaimTypes.Email, user.Email));
+            Principal = new ClaimsPrincipal(identity);
         }
 
         public Guid Id

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Xml.Linq;
 using LicenseBase.Db.Action;
+using LicenseBase.Attributes;
 using SharedWorkspace.Attributes;
 using System.Web.Mvc;
 

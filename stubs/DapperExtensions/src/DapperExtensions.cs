@@ -48,7 +48,8 @@ namespace DapperExtensions
 			Type[] types;
 			try { types = assembly.GetTypes(); }
 			catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-			return types.FirstOrDefault(t => !t.IsAbstract && !t.ContainsGenericParameters && mapperBase.IsAssignableFrom(t));
+			// A type whose base or interfaces fail to load (an assembly missing under Mono) is no mapper.
+			return types.FirstOrDefault(t => { try { return !t.IsAbstract && !t.ContainsGenericParameters && mapperBase.IsAssignableFrom(t); } catch (TypeLoadException) { return false; } });
 		}
 
 		public static T Get<T>(this IDbConnection connection, object id, IDbTransaction transaction = null, int? commandTimeout = null) where T : class

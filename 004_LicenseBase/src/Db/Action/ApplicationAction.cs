@@ -2,7 +2,6 @@ using DapperExtensions;
 
 namespace LicenseBase.Db.Action
 {
-    using LicenseBase.Db.Data;
     using LicenseBase.Db.Model;
     using LicenseBase.JSON;
     using OnlineBase.Models;

@@ -11,11 +11,8 @@ using LicenseBase.Db.Model;
 using LicenseBase.JSON.Cleverbridge;
 using OnlineBase.JSON;
 using System.Globalization;
-using PelviLin.MWAuth;
 using ALTALIXBase;
-using PelviLin.MWAuth.UserManager;
 using OnlineBase.Resources.Language;
-using LicenseBase.Settings;
 namespace LicenseBase.Db.Action
 {
     public class CustomerAction
@@ -43,7 +40,7 @@ namespace LicenseBase.Db.Action
             {
                 if (customer == null)
                 {
-                    customer = new LazyLoad.CustomerLazyLoaded(Get(Id));
+                    customer = Get(Id) is Customer c ? new LazyLoad.CustomerLazyLoaded(c) : null;
                 }
 
                 return customer;
@@ -69,6 +66,7 @@ namespace LicenseBase.Db.Action
         public CustomerAction(Customer customer)
         {
             this.customer = new LazyLoad.CustomerLazyLoaded(customer);
+            this.Id = customer.Id;
         }
 
         public CustomerAction(Guid id)
@@ -299,7 +297,7 @@ namespace LicenseBase.Db.Action
 
             // Seat count and length in days come from the demo application's properties. The
             // expiry is counted from now on the local clock.
-            return LicenseAction.CreateLicense(ErrorMessages.DemoLicense, Applications.DemoMatchMakingSystem, appAction.GetPropertyInt(MultiPropertyType.UserCount), DateTime.Now.AddDays(appAction.GetPropertyInt(MultiPropertyType.Duration)), Id);
+            return LicenseAction.CreateLicense(ErrorMessages.DemoLicense, (int)Applications.DemoMatchMakingSystem, appAction.GetPropertyInt(MultiPropertyType.UserCount), DateTime.Now.AddDays(appAction.GetPropertyInt(MultiPropertyType.Duration)), Id);
         }
 
         public LicenseBase.JSON.JSONLicense AddMVODemoLicense()
@@ -314,7 +312,7 @@ namespace LicenseBase.Db.Action
             }
             ApplicationAction appAction = new ApplicationAction(Applications.DemoMatchBoardViewer);
 
-            return LicenseAction.CreateLicense(ErrorMessages.DemoLicense, Applications.DemoMatchBoardViewer, appAction.GetPropertyInt(MultiPropertyType.UserCount), DateTime.Now.AddDays(appAction.GetPropertyInt(MultiPropertyType.Duration)), Id);
+            return LicenseAction.CreateLicense(ErrorMessages.DemoLicense, (int)Applications.DemoMatchBoardViewer, appAction.GetPropertyInt(MultiPropertyType.UserCount), DateTime.Now.AddDays(appAction.GetPropertyInt(MultiPropertyType.Duration)), Id);
         }
 
         public List<JSONUser> GetUsersJSON()
@@ -672,7 +670,7 @@ namespace LicenseBase.Db.Action
                 var licenses = new CustomerAction(c).GetLicenses();
                 foreach (var license in licenses)
                 {
-                    if (license.ApplicationId != Applications.Free)
+                    if (license.ApplicationId != (int)Applications.Free)
                     {
                         LicenseAction licenseAction = new LicenseAction(license);
                         int? mailsSent = licenseAction.GetProperty<int?>(MultiPropertyType.MailsSent);
@@ -759,7 +757,7 @@ namespace LicenseBase.Db.Action
                 bool removeCustomer = true;
                 foreach (License license in licenses)
                 {
-                    if (license.ApplicationId == Applications.Free)
+                    if (license.ApplicationId == (int)Applications.Free)
                         continue;
                     if (license.OfficePurchase || license.ExpireDate == null || license.ExpireDate.Value > DateTime.Now.AddDays(to))
                     {

@@ -1,6 +1,5 @@
 using LicenseBase.Db;
 using LicenseBase.Db.Model;
-using LicenseLib.BusinessLayer;
 using LicenseBase.Models;
 using OnlineBase;
 using OnlineBase.Models;
@@ -12,6 +11,10 @@ namespace LicenseBase.Db.Action {
     {
         None = 0,
         FilesDisabled = 4,
-        FilesHidden = 5
+        FilesHidden = 5,
+        DisabledFiles = FilesDisabled,
+        Disabled = FilesDisabled,
+        DeletedFiles = FilesHidden,
+        Deleted = FilesHidden
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using DapperExtensions;
-using LicenseBase.Db.Data;
 using LicenseBase.Db.Model;
 using LicenseBase.JSON;
 using Microsoft.AspNet.Identity.Owin;

@@ -1,4 +1,3 @@
-using LicenseBase.Db.Data;
 using LicenseBase.GAR;
 using OnlineBase;
 using ALTALIXBase;

@@ -2,14 +2,12 @@ using System;
 using Dapper;
 using LicenseBase.Db.Model;
 using OnlineBase;
-using OnlineBase.Config;
-using OnlineBase.Db.Model;
-using OnlineBase.Helpers;
 using OnlineBase.Models;
 using Elmah;
 using Postal;
 using System.Web.Mvc;
 using OnlineBase.Resources;
+using Language = OnlineBase.Resources.Language;
 namespace LicenseBase.Db.Action
 {
     public partial class MailAction

@@ -1,6 +1,5 @@
 using Elmah;
 using Postal;
-using LicenseLib;
 using System;
 using System.Dynamic;
 using System.Web;

@@ -6,7 +6,6 @@ using OnlineBase;
 using Postal;
 using Dapper;
 using OnlineBase.Resources.Language;
-using OnlineBase.Resources.DropDowns;
 
 namespace LicenseBase.Db.Action
 {

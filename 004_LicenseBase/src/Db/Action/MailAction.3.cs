@@ -4,14 +4,10 @@ using OnlineBase;
 using OnlineBase.Models;
 using OnlineBase.Resources.Language;
 using Postal;
-using LicenseBase.Db.Dapper;
 using Dapper;
 using DapperExtensions;
-using LicenseBase.Db.Action.UtilModel;
 using System.Transactions;
-using OnlineBase.ActiveDirectory;
 using Elmah;
-using UserResource = OnlineBase.Resources.Language.User;
 
 namespace LicenseBase.Db.Action
 {

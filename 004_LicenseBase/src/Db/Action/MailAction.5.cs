@@ -1,10 +1,7 @@
 using System;
 using Postal;
 using LicenseBase.Db.Model;
-using LicenseBase.Properties;
-using MWAuth;
 using OnlineBase;
-using OnlineBase.Filters;
 using OnlineBase.Models;
 using OnlineBase.Resources.Language;
 

@@ -1,18 +1,13 @@
 using OnlineBase.Resources.Language;
-using MWAuth.XmlValidation.Xsd;
 using Postal;
 using System;
 using System.Web;
 using System.Xml.Serialization;
-using OnlineBase.Mvc.Controllers;
-using OnlineBase.Ext;
 using LicenseBase.Db.Action;
 using LicenseBase.Db.Model;
 using Elmah;
-using LicenseBase.Ext;
 using OnlineBase;
 using OnlineBase.Models;
-using OnlineBase.Api.Models;
 
 namespace LicenseBase.Db.Action
 {

@@ -4,6 +4,7 @@ using OnlineBase.Models;
 using System;
 using LicenseBase.Db.Model; 
 using OnlineBase.Resources;
+using Language = OnlineBase.Resources.Language;
 
 namespace LicenseBase.Db.Action
 {

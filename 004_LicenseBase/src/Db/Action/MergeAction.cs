@@ -1,7 +1,7 @@
-using LicenseBase.Db.Data;
 using LicenseBase.Db.Model;
 using LicenseBase.JSON;
 using LicenseBase.JSON.Cleverbridge;
+using ALTALIXBase;
 using OnlineBase;
 using OnlineBase.Models;
 using System;

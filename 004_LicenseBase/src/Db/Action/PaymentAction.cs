@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using LicenseBase.Db.Data;
 using LicenseBase.Db.Model;
 using LicenseBase.JSON;
 

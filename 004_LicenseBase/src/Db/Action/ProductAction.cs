@@ -1,5 +1,4 @@
 using System;
-using LicenseBase.Db.Data;
 using LicenseBase.Db.Model;
 using LicenseBase.JSON;
 using LicenseBase.JSON.Cleverbridge;

@@ -5,16 +5,9 @@ using System.Text;
 using DapperExtensions;
 using LicenseBase.Db.Model;
 using LicenseBase.JSON;
-using LicenseBase.Util;
-using LicenseBase.Util.Logging;
-using LicenseLib.Util;
 using OnlineBase;
-using OnlineBase.Configuration;
 using OnlineBase.Converter;
-using OnlineBase.Db.Action;
-using OnlineBase.JSON.Action;
 using OnlineBase.Model;
-using OnlineBase.Util.Logging;
 
 namespace LicenseBase.Db.Action
 {

@@ -1,4 +1,3 @@
-using CleverbridgeXMLHandler.CleverbridgeService;
 using LicenseBase.Db.Action;
 using LicenseBase.Db.Model;
 using LicenseBase.JSON;
@@ -14,7 +13,7 @@ using System.Net.Http;
 
 namespace LicenseBase.Db.Action
 {
-    public class SchedulerAction : CronJob
+    public class SchedulerAction : PelviLin.CronJob.CronJob
     {
         /// <summary>
         /// Runs once a day; the DateTime sets the time of day of each run.

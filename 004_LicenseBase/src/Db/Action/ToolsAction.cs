@@ -3,7 +3,6 @@ using LicenseBase.Db;
 using LicenseBase.Db.Model;
 using LicenseBase.JSON;
 using LicenseBase.Models;
-using MWAuth;
 using OnlineBase;
 using OnlineBase.Models;
 using ALTALIXBase;
@@ -327,7 +326,7 @@ namespace LicenseBase.Db.Action
 
         public static List<ToolsCustomerMigrationModel> GetUpdatedBelbeRel(Guid latestscustomerid)
         {
-            var licenses = LicenseAction.GetIxteRaNewLicenses(latestscustomerid);
+            var licenses = LicenseAction.GetMVONordicNewLicenses(latestscustomerid);
 
             return GetToolsMigrationModel(licenses);
         }

@@ -7,6 +7,9 @@ namespace LicenseBase.Db.Action
         Email = 2,
         Password_updated = 3,
         Externallogin_added = 4,
-        Externallogin_removed = 5
+        Externallogin_removed = 5,
+        Added_External_Login = Externallogin_added,
+        Removed_External_Login = Externallogin_removed,
+        Password = Password_updated
     }
 }

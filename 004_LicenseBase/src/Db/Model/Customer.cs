@@ -1,15 +1,41 @@
 using DapperExtensions.Mapper;
-using LicenseBase.Utilities;
-using OnlineBase.DB;
 using OnlineBase.Model;
 using OnlineBase.Models;
-using OnlineBase.Settings;
 using System;
 using System.ComponentModel.DataAnnotations;
-using LicenseBase.Properties;
 
 namespace LicenseBase.Db.Model
 {
+    /// <summary>
+    /// A row of the Customers table (CustomerMapper). Notified records how far the expiry notices
+    /// and file steps have gone.
+    /// </summary>
+    public class Customer : IModelBase
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public bool Active { get; set; }
+        public DateTime CreateDate { get; set; }
+        public string Purpose { get; set; }
+        public LicenseBase.Db.Action.CustomerNotifiedState Notified { get; set; }
+
+        public Customer()
+        {
+            Id = Guid.NewGuid();
+            CreateDate = DateTime.Now;
+        }
+
+        public Customer(Customer copy)
+        {
+            Id = copy.Id;
+            Name = copy.Name;
+            Active = copy.Active;
+            CreateDate = copy.CreateDate;
+            Purpose = copy.Purpose;
+            Notified = copy.Notified;
+        }
+    }
+
     /// <summary>
     /// Joined row of a customer and one of its licenses, filled by a query rather than mapped to a
     /// table.
@@ -18,7 +44,7 @@ namespace LicenseBase.Db.Model
     {
         public Guid Customer_Id { get; set; }
         public string Name { get; set; }
-        public int Notified { get; set; }
+        public LicenseBase.Db.Action.CustomerNotifiedState Notified { get; set; }
         public Guid License_Id { get; set; }
         /// <summary>
         /// Null means the query returned no expiry for this license.

@@ -1,4 +1,3 @@
-using OnlineBase.DB;
 using System;
 
 namespace LicenseBase.Db.Model

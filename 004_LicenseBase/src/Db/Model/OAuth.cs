@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel.DataAnnotations;
-using LicenseBase.Properties;
 using OnlineBase.Model;
 
 namespace LicenseBase.Db.Model

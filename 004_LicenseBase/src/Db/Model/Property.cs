@@ -1,15 +1,36 @@
 using LicenseBase.Db.Model;
-using LicenseBase.Properties;
 using OnlineBase.Model;
 using System;
+using System.Linq;
 using System.ComponentModel.DataAnnotations;
-using OnlineBase.DB;
-using OnlineBase.Service;
 using OnlineBase.Models;
-using OnlineBase.DB.BaseContext;
 
 namespace LicenseBase.Db.Model
 {
+    /// <summary>
+    /// A typed setting row: Type names the setting, Value holds it as text.
+    /// </summary>
+    public class Property<T> : IModelBase
+    {
+        public Guid Id { get; set; }
+        public T Type { get; set; }
+        public string Value { get; set; }
+    }
+
+    public class ApplicationProperty : Property<MultiPropertyType>
+    {
+        public int ApplicationId { get; set; }
+
+        /// <summary>
+        /// The application's value for the type, read from the hourly ApplicationProperties cache;
+        /// null when the application has none.
+        /// </summary>
+        public static Property<MultiPropertyType> GetProperty(int applicationId, MultiPropertyType type)
+        {
+            return ApplicationProperties.Current.GetProperties(applicationId).FirstOrDefault(p => p.Type == type);
+        }
+    }
+
     public class UserSetting : Property<SettingsType>
     {
         public Guid UserId { get; set; }

@@ -1,5 +1,4 @@
 using System;
-using LicenseBase.Properties;
 
 namespace LicenseBase.Db.Model
 {

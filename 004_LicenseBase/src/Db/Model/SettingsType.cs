@@ -1,6 +1,5 @@
 using OnlineBase.Model;
 using OnlineBase.Models;
-using OnlineBase.Utilities;
 using System;
 using System.ComponentModel.DataAnnotations.Schema;
 

@@ -87,8 +87,6 @@ namespace LicenseBase.GAR.Model
 
         public static string GetAsJSON(Subscription subscription)
         {
-            // Constructed only for its side effect; the instance itself is discarded.
-            new Deprecated<Subscription>(subscription);
             return JsonConvert.SerializeObject(
                 subscription,
                 Newtonsoft.Json.Formatting.Indented,

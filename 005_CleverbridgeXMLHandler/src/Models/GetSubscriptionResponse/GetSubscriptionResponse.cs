@@ -22,6 +22,8 @@ namespace CleverbridgeXMLHandler.Models.GetSubscriptionResponse
     {
         Active = 1,
         AwaitingReinstate = 2,
-        Deactivated = 3
+        Deactivated = 3,
+        Canceled = Deactivated,
+        DEACTIVATED = Deactivated
     }
 }

@@ -4,7 +4,7 @@ using System.Text;
 using System.Web;
 using System.Web.Mvc;
 
-namespace SharedWorkspace.Attributes
+namespace LicenseBase.Attributes
 {
     /// <summary>
     /// Guards actions with HTTP Basic credentials read from the Cleverbridge incoming settings when

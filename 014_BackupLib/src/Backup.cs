@@ -114,7 +114,7 @@ namespace BackupLib
 
         protected string GetProcessDir()
         {
-            string exedir = System.Diagnostics.Process.GetCurrentProcess().Modules[0].FileName;
+            string exedir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/') + "\\"; // under Mono, Modules[0] is mono itself
             // Returns the folder of the running executable, on which the sqlpackage and sql
             // subfolders are located.
             return exedir.Substring(0, exedir.LastIndexOf('\\'));

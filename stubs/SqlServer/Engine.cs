@@ -9,6 +9,7 @@ sealed class Engine : IDisposable
     readonly SqliteConnection db;
     int tranCount; long desc; bool nocount, started; // started: the SQLite transaction has begun (at the first write)
     byte[] Desc => BitConverter.GetBytes(desc);
+    Dictionary<string, object> vars; // the running statement's parameters and DECLAREd variables (_VAR, _SETVAR)
 
     public Engine(string file)
     {
@@ -24,10 +25,25 @@ sealed class Engine : IDisposable
         db.CreateFunction("LEN", (object v) => Null(v) ? null : (object)(long)Col.Str(v).TrimEnd(' ').Length, true);
         db.CreateFunction("_CONVERT", (string type, object v) => (Col.Of(type) ?? new Col { Kind = K.Str }).Store(v), true);
         db.CreateFunction("DATEADD", (string unit, object n, object d) => Null(n) || Null(d) ? null : DateAdd(Unit(unit), Col.Dbl(n), Col.Date(d)), true);
+        db.CreateFunction("DB_NAME", () => Path.GetFileNameWithoutExtension(file));
+        db.CreateFunction("_TYPE", (string decl, long part) => TypePart(decl, part));
+        db.CreateFunction("_VAR", (string name) => vars.GetValueOrDefault(name));
+        db.CreateFunction("_SETVAR", (string name, object v) => vars[name] = v);
         db.CreateFunction("DATEDIFF", (string unit, object a, object b) => Null(a) || Null(b) ? null : (object)DateDiff(Unit(unit), Col.Date(a), Col.Date(b)), true);
     }
 
     public void Dispose() => db.Dispose();
+
+    // A declared column type ("nvarchar(50)", "decimal(18,2)", "INTEGER" for an IDENTITY) as INFORMATION_SCHEMA.COLUMNS gives it:
+    // 0 DATA_TYPE, 1 CHARACTER_MAXIMUM_LENGTH (-1 for max), 2 NUMERIC_PRECISION, 3 NUMERIC_SCALE.
+    static object TypePart(string decl, long part)
+    {
+        var a = decl.ToLowerInvariant().Split('(', ',', ')'); var type = a[0].Trim() == "integer" ? "int" : a[0].Trim();
+        object Arg(int i) => a.Length > i && long.TryParse(a[i], out var n) ? n : null;
+        if (part == 0) return type;
+        if (part == 1) return type.EndsWith("char") || type.EndsWith("binary") ? Arg(1) ?? -1L : null;
+        return type is "decimal" or "numeric" ? Arg((int)part - 1) : null;
+    }
     static bool Null(object v) => v is null or DBNull;
 
     static string Unit(string u) => u.ToLowerInvariant() switch
@@ -131,23 +147,64 @@ sealed class Engine : IDisposable
             return;
         }
         if (v is "PRINT" or "USE") return;
+        if (v == "DECLARE") { Declare(t, p); return; }
+        if (v is "EXEC" or "EXECUTE" && t.Count > 1 && (t[1].IsOp("(") || t[1].IsName("sp_executesql")))
+        {
+            var arg = t[2]; // EXEC (@sql), EXEC sp_executesql @sql (or a string)
+            if (t.Count != (t[1].IsOp("(") ? 4 : 3) || arg.K is not (T.Var or T.Str)) throw new SqlError(102, "Only EXEC (@sql) and EXEC sp_executesql @sql are supported by this SQL Server stand-in.", 15);
+            Run(arg.K == T.Str ? arg.S : Col.Str(p.GetValueOrDefault(arg.S.ToLowerInvariant())) ?? "", [], o, true);
+            return;
+        }
         if (v is "DECLARE" or "EXEC" or "EXECUTE" or "WHILE" or "RAISERROR" or "THROW" or "MERGE" or "RETURN")
             throw new SqlError(102, $"'{t[0].S}' is not supported by this SQL Server stand-in.", 15);
+        bool assign = v == "SELECT" && t.Count > 2 && t[1].K == T.Var && t[2].IsOp("=");
+        if (assign) t = Assign(t);
         var rw = new Rewriter(); var sql = rw.Statement(t);
         if (sql == null) return;
         if (tranCount > 0 && !started && (v != "SELECT" || t.Any(x => x.Is("UPDLOCK") || x.Is("HOLDLOCK") || x.Is("XLOCK")))) { Sql("BEGIN IMMEDIATE"); started = true; }
         int cur = v switch { "SELECT" or "WITH" => 0xC1, "INSERT" => 0xC3, "DELETE" => 0xC4, "UPDATE" => 0xC5, _ => 0 };
-        long count;
+        long count; vars = p;
         using var c = Command(sql, p);
         try
         {
             using var r = c.ExecuteReader();
-            if (r.FieldCount > 0) count = Result(r, rw.Casts, o);
+            if (assign) for (count = 0; r.Read(); ) count++;
+            else if (r.FieldCount > 0) count = Result(r, rw.Casts, o);
             else { while (r.NextResult()) { } count = r.RecordsAffected; }
         }
         catch (SqliteException e) when (e.SqliteErrorCode == 1) { throw new SqlError(Map(e).Number, $"{e.Message} (as SQLite: {sql})"); }
         bool counted = cur != 0 && !nocount;
         o.Done(proc ? 0xFF : 0xFD, 0x01 | (counted ? 0x10 : 0), cur, counted ? Math.Max(count, 0) : 0);
+    }
+
+    // DECLARE @v type [= expr], ...: the variables are bound as parameters of the batch's later statements.
+    void Declare(List<Tok> t, Dictionary<string, object> p)
+    {
+        foreach (var (a, b) in Rewriter.Split(t, 1, t.Count))
+        {
+            int eq = t.FindIndex(a, b - a, x => x.IsOp("=")); object v = null;
+            if (eq > 0) using (var c = Command("SELECT " + new Rewriter().Emit(t, eq + 1, b), p)) v = c.ExecuteScalar();
+            var type = string.Concat(t[(a + 1)..(eq > 0 ? eq : b)].Where(x => !x.Is("AS")).Select(x => x.S));
+            p[t[a].S.ToLowerInvariant()] = (Col.Of(type) ?? new Col { Kind = K.Str }).Store(v);
+        }
+    }
+
+    // SELECT @v = expr, ... [FROM ...] -> SELECT _SETVAR('@v', expr), ...: set row by row, so @v = @v + x accumulates.
+    static List<Tok> Assign(List<Tok> t)
+    {
+        int end = 1; for (int d = 0; end < t.Count && !(d == 0 && (t[end].Is("FROM") || t[end].Is("WHERE") || t[end].Is("ORDER"))); end++) d += t[end].IsOp("(") ? 1 : t[end].IsOp(")") ? -1 : 0;
+        var items = Rewriter.Split(t, 1, end); var names = items.Select(r => t[r.a].S.ToLowerInvariant()).ToHashSet();
+        IEnumerable<Tok> Read(int a, int b) => t[a..b].SelectMany(x => x.K == T.Var && names.Contains(x.S.ToLowerInvariant())
+            ? [new(T.Word, "_VAR"), new(T.Op, "("), new(T.Str, x.S.ToLowerInvariant()), new(T.Op, ")")] : new[] { x });
+        var r = new List<Tok> { t[0] };
+        foreach (var (a, b) in items)
+        {
+            if (r.Count > 1) r.Add(new(T.Op, ","));
+            if (t[a].K != T.Var || !t[a + 1].IsOp("=")) throw new SqlError(141, "A SELECT statement that assigns a value to a variable must not be combined with data-retrieval operations.", 15);
+            r.AddRange([new(T.Word, "_SETVAR"), new(T.Op, "("), new(T.Str, t[a].S.ToLowerInvariant()), new(T.Op, ",")]); r.AddRange(Read(a + 2, b)); r.Add(new(T.Op, ")"));
+        }
+        r.AddRange(Read(end, t.Count));
+        return r;
     }
 
     // One result set: the CAST type, else the column's declared type, else a type inferred from the values.

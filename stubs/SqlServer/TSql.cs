@@ -151,8 +151,18 @@ sealed class Rewriter
 
     static readonly Dictionary<string, string> Views = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["COLUMNS"] = "(SELECT m.name COLLATE NOCASE AS TABLE_NAME, p.name COLLATE NOCASE AS COLUMN_NAME, p.type AS DATA_TYPE, p.cid + 1 AS ORDINAL_POSITION, 'dbo' AS TABLE_SCHEMA FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND m.name NOT LIKE 'sqlite%') ",
-        ["TABLES"] = "(SELECT name COLLATE NOCASE AS TABLE_NAME, 'dbo' AS TABLE_SCHEMA, 'BASE TABLE' AS TABLE_TYPE FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%') ",
+        // Built from SQLite's catalog: the column's declared type is the SQL Server one (see Column), _TYPE splits it (Engine).
+        ["COLUMNS"] = "(SELECT DB_NAME() AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name COLLATE NOCASE AS TABLE_NAME, p.name COLLATE NOCASE AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION, " +
+            "'(' || p.dflt_value || ')' AS COLUMN_DEFAULT, CASE WHEN p.\"notnull\" OR p.pk THEN 'NO' ELSE 'YES' END AS IS_NULLABLE, _TYPE(p.type, 0) AS DATA_TYPE, " +
+            "_TYPE(p.type, 1) AS CHARACTER_MAXIMUM_LENGTH, _TYPE(p.type, 2) AS NUMERIC_PRECISION, _TYPE(p.type, 3) AS NUMERIC_SCALE " +
+            "FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND m.name NOT LIKE 'sqlite%') ",
+        ["TABLES"] = "(SELECT DB_NAME() AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name COLLATE NOCASE AS TABLE_NAME, CASE type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE " +
+            "FROM sqlite_master WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite%') ",
+        // Primary keys only (the schema scripts declare no foreign keys); SQLite keeps no constraint name, so it is PK_<table>.
+        ["TABLE_CONSTRAINTS"] = "(SELECT DISTINCT DB_NAME() AS CONSTRAINT_CATALOG, 'dbo' AS CONSTRAINT_SCHEMA, 'PK_' || m.name COLLATE NOCASE AS CONSTRAINT_NAME, DB_NAME() AS TABLE_CATALOG, " +
+            "'dbo' AS TABLE_SCHEMA, m.name COLLATE NOCASE AS TABLE_NAME, 'PRIMARY KEY' AS CONSTRAINT_TYPE FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND p.pk > 0) ",
+        ["KEY_COLUMN_USAGE"] = "(SELECT DB_NAME() AS CONSTRAINT_CATALOG, 'dbo' AS CONSTRAINT_SCHEMA, 'PK_' || m.name COLLATE NOCASE AS CONSTRAINT_NAME, DB_NAME() AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, " +
+            "m.name COLLATE NOCASE AS TABLE_NAME, p.name COLLATE NOCASE AS COLUMN_NAME, p.pk AS ORDINAL_POSITION FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND p.pk > 0) ",
     };
 
     public string Statement(List<Tok> t)
@@ -273,7 +283,7 @@ sealed class Rewriter
         throw new SqlError(102, "Incorrect syntax: missing ')'.", 15);
     }
 
-    static List<(int a, int b)> Split(List<Tok> t, int a, int b)
+    public static List<(int a, int b)> Split(List<Tok> t, int a, int b)
     {
         var r = new List<(int, int)>(); int s = a;
         for (int i = a; i < b; i++) { if (t[i].IsOp("(")) i = Match(t, i); else if (t[i].IsOp(",")) { r.Add((s, i)); s = i + 1; } }
@@ -356,6 +366,10 @@ sealed class Rewriter
             case "DATEADD" or "DATEDIFF":
                 sb.Append($"{u}('{t[args[0].a].S}', {string.Join(", ", args.Skip(1).Select(r => Emit(t, r.a, r.b)))}) "); break;
             case "SCOPE_IDENTITY": sb.Append("last_insert_rowid() "); break;
+            case "OBJECT_ID": sb.Append($"(SELECT rowid FROM sqlite_master WHERE {A(0)} COLLATE NOCASE IN (name, 'dbo.' || name) AND type IN ('table', 'view')) "); break;
+            case "COLUMNPROPERTY": // IsIdentity: the column an IDENTITY became, INTEGER PRIMARY KEY AUTOINCREMENT (Column)
+                sb.Append($"(SELECT CASE WHEN {A(2)} = 'IsIdentity' COLLATE NOCASE THEN p.pk = 1 AND p.type = 'INTEGER' AND m.sql LIKE '%AUTOINCREMENT%' END " +
+                          $"FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.rowid = {A(0)} AND p.name = {A(1)} COLLATE NOCASE) "); break;
             case "GETDATE" or "GETUTCDATE" or "SYSDATETIME" or "SYSUTCDATETIME":
                 // datetime + n adds days
                 if (j + 2 < b && (t[j + 1].IsOp("+") || t[j + 1].IsOp("-")))

@@ -2,9 +2,6 @@ using OnlineBase.Converter;
 using OnlineBase.JSON;
 using OnlineBase.Model;
 using StorageBase.Db.Model;
-using StorageBase.Storage.Storage;
-using StorageBase.Storage.Storage.Admin;
-using StorageBase.Storage.Storage.Exception;
 using WorkServer.JSON.Converter;
 
 

@@ -14,7 +14,7 @@ namespace PelviLin.CronJob
     /// </summary>
     public class CronJobManagerBase
     {
-        public enum ExceptionContext { Timer, JobRun, Internal };
+        public enum ExceptionContext { Timer, JobRun, Internal, cjexc_ServerTask };
         public class HangingJob : Exception { public HangingJob(string name) :base(name) { } }
 
         private static CronJobManagerBase TheOneAndOnly;

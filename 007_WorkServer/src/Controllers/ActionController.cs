@@ -1,6 +1,5 @@
 using DapperExtensions;
 using OnlineBase;
-using OnlineBase.Auth;
 using OnlineBase.Db;
 using OnlineBase.Model;
 using OnlineBase.Security;
@@ -11,7 +10,6 @@ using System;
 using System.Linq;
 using System.Web.Mvc;
 using System.Web;
-using WorkServer.Extentions;
 using WorkServer.Db.Action;
 using WorkServer.Db.Model;
 using WorkServer.JSON;

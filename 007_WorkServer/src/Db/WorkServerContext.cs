@@ -44,7 +44,7 @@ namespace WorkServer.Db
         {
             ResetConnection("_WorkServerContext", ref _current);
             // As long as the license database shares the same db we need this:
-            OnlineBase.Db.WorkServerLockContext.ResetConnection();
+            WorkServerLockContext.ResetConnection();
         }
 
 		public WorkServerContext() : this("name=WorkServerConnection") { }

@@ -10,7 +10,6 @@ using Microsoft.Owin.Security;
 using OnlineBase;
 using OnlineBase.Db;
 using StorageBase.Db;
-using StorageBase.Providers;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -178,7 +177,7 @@ namespace WorkServer.Hubs
             {
                 Groups.Remove(Context.ConnectionId, docid.ToString()).Wait();
 
-                var presence = DocumentPresenceAction.Open(docid, logaction: true);
+                var presence = DocumentPresenceAction.Open(docid, true);
                 if (presence != null)
                 {
                     presence.Disconnect(UserLogin.CurrentUser.Id);
@@ -204,7 +203,7 @@ namespace WorkServer.Hubs
 
             using (new UserLogin.Scope(user))
             {
-                var presence = DocumentPresenceAction.Open(docid, logaction: true);
+                var presence = DocumentPresenceAction.Open(docid, true);
                 if (presence == null)
                 {
                     return null;

@@ -1,6 +1,5 @@
 using System;
 using StorageBase.Db.Model;
-using StorageBase.Storage.Storage.Admin;
 using WorkServer.Db.Action;
 
 namespace WorkServer.WorkServerInterface

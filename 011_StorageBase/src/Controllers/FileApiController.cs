@@ -19,12 +19,10 @@ using System.Web.Http;
 using System.Web.Http.Description;
 using StorageBase.Db.Model;
 using System.Data.SqlClient;
-using OnlineBase.Security.DBAccess;
+using static OnlineBase.Security.DBAccess;
 using Pelvilin.AltaLin;
 using ICSharpCode.SharpZipLib.Zip;
 using System.IO;
-using OnlineBase.Mail;
-using OnlineBase.JSON.MWWeb;
 using System.Threading;
 
 namespace StorageBase.Controllers
@@ -164,7 +162,7 @@ namespace StorageBase.Controllers
         {
             if (name == null)
                 name = "";
-            if (!Pelvilin.AltaLin.Auth.SignIn(email, password))
+            if (!Pelvilin.AltaLin.Auth.SignIn(email, password, false))
                 throw new HttpException(402, "Access denied");
 
             PublishMapModel model = new PublishMapModel();
@@ -189,7 +187,7 @@ namespace StorageBase.Controllers
             JSONFile tempfile;
             using (var ta = new StorageTransactionScope())
             {
-                tempfile = FileAction.CreateNewFile(model.Pub_Map_File_Name, null, inuserfolder, user, deleteExistingFile: true);
+                tempfile = FileAction.CreateNewFile(model.Pub_Map_File_Name, null, inuserfolder, user);
 
 
                 var fioa = new FileIOAction(tempfile.Id);
@@ -211,7 +209,7 @@ namespace StorageBase.Controllers
         {
             if (name == null)
                 name = "";
-            if (!Pelvilin.AltaLin.Auth.SignIn(email, password))
+            if (!Pelvilin.AltaLin.Auth.SignIn(email, password, false))
                 throw new HttpException(402, "Access denied");
 
             PublishMapModel model = new PublishMapModel();
@@ -236,7 +234,7 @@ namespace StorageBase.Controllers
             JSONFile tempfile;
             using (var ta = new StorageTransactionScope())
             {
-                tempfile = FileAction.CreateNewFile(model.Pub_Map_File_Name, null, inuserfolder, user, deleteExistingFile: true);
+                tempfile = FileAction.CreateNewFile(model.Pub_Map_File_Name, null, inuserfolder, user);
 
 
                 var fioa = new FileIOAction(tempfile.Id);
@@ -285,7 +283,7 @@ namespace StorageBase.Controllers
             JSONFile tempfile;
             using (var ta = new StorageTransactionScope())
             {
-                tempfile = FileAction.CreateNewFile(model.Pub_Map_File_Name, null, inuserfolder, user, deleteExistingFile: true);
+                tempfile = FileAction.CreateNewFile(model.Pub_Map_File_Name, null, inuserfolder, user);
 
 
                 var fioa = new FileIOAction(tempfile.Id);
@@ -474,7 +472,7 @@ namespace StorageBase.Controllers
             }
             else
             {
-                loginok = Pelvilin.AltaLin.Auth.SignIn(email, password);
+                loginok = Pelvilin.AltaLin.Auth.SignIn(email, password, false);
             }
             if(!loginok)
             {
@@ -739,7 +737,7 @@ namespace StorageBase.Controllers
                 {
                     await Request.Content.ReadAsMultipartAsync(provider);
                     var file = provider.FileData[0];
-                    FileStream stream = File.OpenRead(file.LocalFileName);
+                    FileStream stream = System.IO.File.OpenRead(file.LocalFileName);
                     {
                         using (stream)
                         {

@@ -24,9 +24,9 @@ namespace StorageBase.Core {
     /// <param name="name">The name of the storage account.</param>
     /// <param name="accesskey">The storage accesskey.</param>
     public BlobStorageIO(string name, string accesskey) {
-      var credentials = new StorageCredentials(name, accesskey);
-      // The second argument makes the account use HTTPS endpoints.
-      account = new CloudStorageAccount(credentials, true);
+      // A name holding a whole connection string (e.g. Azurite's) is parsed as one; otherwise the
+      // second argument makes the account use HTTPS endpoints.
+      account = name.Contains("=") ? CloudStorageAccount.Parse(name) : new CloudStorageAccount(new StorageCredentials(name, accesskey), true);
       client = account.CreateCloudBlobClient();
       // Failed requests are retried up to 10 times with exponential backoff starting near one
       // second.

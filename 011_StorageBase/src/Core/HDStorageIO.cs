@@ -7,17 +7,19 @@ using System.Collections.Generic;
 namespace StorageBase.Core {
 	public class HDStorageIO : IStorageIO {
 		protected string RootPath;
+		// The platform's separator, so containers are folders under the root on any system.
+		static readonly string Sep = Path.DirectorySeparatorChar.ToString();
 		public HDStorageIO(string path) {
 			RootPath = path;
 			// Combine appends names directly, so the root keeps a trailing separator.
-			if (!RootPath.EndsWith("\\"))
-				RootPath += "\\";
+			if (!RootPath.EndsWith(Sep))
+				RootPath += Sep;
 		}
 
 		string Combine (string basePath, string name) {
 			// Root gets a trailing backslash so a sibling such as "data2" cannot pass a prefix
 			// check against "data".
-			string root = Path.GetFullPath (basePath.EndsWith ("\\") ? basePath : basePath + "\\");
+			string root = Path.GetFullPath (basePath.EndsWith (Sep) ? basePath : basePath + Sep);
 			string full = Path.GetFullPath (root + name);
 			// The resolved path must stay under root and be strictly longer, so "..\x", an
 			// absolute name or an empty name that resolves to root itself is refused.
@@ -66,7 +68,7 @@ namespace StorageBase.Core {
 
 		public IEnumerable<string> GetContainers() {
 			// DirectoryInfo is given the root without its trailing separator.
-			DirectoryInfo di = new DirectoryInfo(RootPath.TrimEnd('\\'));
+			DirectoryInfo di = new DirectoryInfo(RootPath.TrimEnd(Path.DirectorySeparatorChar));
 			return di.GetDirectories().Select (x => x.Name);
 		}
 

@@ -1,7 +1,6 @@
 using Dapper;
 using DapperExtensions;
 using OnlineBase.Db;
-using OnlineBase.Exceptions;
 using StorageBase.Db.Model;
 using StorageBase.JSON;
 using System;

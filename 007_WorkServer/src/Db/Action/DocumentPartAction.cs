@@ -13,12 +13,10 @@ using System.Web;
 using System.Web.UI;
 using System.Xml;
 using System.Xml.Linq;
-using WorkServer.Db.Event;
 using WorkServer.Db.LazyLoad;
 using WorkServer.Db.Model;
 using WorkServer.Db.Transactions;
 using WorkServer.JSON;
-using WorkServer.Work;
 using DocumentPart = WorkServer.Db.Model.DocumentPart;
 using Document = WorkServer.Db.Model.Document;
 

@@ -11,7 +11,6 @@ using WorkServer.JSON;
 using LicenseBase.Db.Model;
 using LicenseBase.Db.Action;
 using StorageBase.JSON;
-using OnlineBase.Lib;
 using LicenseBase.Security;
 using StorageBase.Db;
 using StorageBase.Db.LazyLoad;

@@ -14,6 +14,7 @@ namespace WorkServer.Db.Model
         {
             notloaded,
             loaded,
+            Unaffected, lazy = notloaded, // Unaffected: a stored part of a file not open; lazy: not yet copied to work storage
             deleted = 3,
             newpart,
             changed

@@ -21,7 +21,7 @@ using OnlineBase.Db;
 using OnlineBase.JSON;
 using OnlineBase.Model;
 using OnlineBase.Security;
-using OnlineBase.Security.DBAccess;
+using static OnlineBase.Security.DBAccess;
 using StorageBase.Core;
 using StorageBase.Db.LazyLoad;
 using StorageBase.Db.Model;

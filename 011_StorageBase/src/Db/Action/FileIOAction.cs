@@ -71,7 +71,7 @@ namespace StorageBase.Db.Action
 					using (var zipstream = new ZipOutputStream(stream)) {
 						// Code page 65001 is UTF-8, so non-ASCII part names are written as UTF-8
 						// in the zip headers.
-						ZipConstants.DefaultCodePage=65001;
+						ZipStrings.CodePage = 65001;
 						zipstream.UseZip64 = UseZip64.Off;
 						XslCompiledTransform trans = null;
 						if (savemode == MindViewSaveMode.SaveMode_Beautified || savemode == MindViewSaveMode.SaveMode_BeautifiedForExport) {
@@ -148,7 +148,7 @@ namespace StorageBase.Db.Action
 			var userid = UserLogin.CurrentUser.Id;
 			using (var l = new StorageDbObjectLock(ItemId, userid)) {
 				// Raw streams are only handed out while no work session holds the file open.
-				if(GetOpenState() != WorkSessionManager.OpenState.Closed) throw new FileOpenException();
+				if(GetOpenState() != OpenDocument.OpenState.CLOSED) throw new FileOpenException();
 				var parts = Item.Parts.ToList();
 				if(parts.Count()==0) {
 					return null;
@@ -165,7 +165,7 @@ namespace StorageBase.Db.Action
 			CheckSecurity(AccessType.Write);
 			var userid = UserLogin.CurrentUser.Id;
 			using (var l = new StorageDbObjectLock(ItemId, userid)) {
-				if(GetOpenState() != WorkSessionManager.OpenState.Closed) throw new FileOpenException();
+				if(GetOpenState() != OpenDocument.OpenState.CLOSED) throw new FileOpenException();
 				if(Item.Parts.Count()==0) {					
 					return null;
 				} else {
@@ -216,7 +216,7 @@ namespace StorageBase.Db.Action
 			using (var l = new StorageDbObjectLock(ItemId, userid, TimeSpan.FromMinutes(30))) {
 				using (StorageTransactionScope trans = new StorageTransactionScope()) {
 				using (ZipInputStream zipstream = new ZipInputStream(inputStream)) {
-					ZipConstants.DefaultCodePage = 65001;
+					ZipStrings.CodePage = 65001;
 					ZipEntry entry;
 					while((entry=zipstream.GetNextEntry())!=null) {
 						if (entry.IsDirectory) {

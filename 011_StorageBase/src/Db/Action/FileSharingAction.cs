@@ -12,7 +12,7 @@ using StorageBase.Db.LazyLoad;
 using StorageBase.Db.Model;
 using StorageBase.JSON;
 using OnlineBase.Security;
-using OnlineBase.Security.DBAccess;
+using static OnlineBase.Security.DBAccess;
 using StorageBase.WorkServerInterface;
 
 namespace StorageBase.Db.Action

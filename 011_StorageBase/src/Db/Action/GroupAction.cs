@@ -10,7 +10,7 @@ using System.Transactions;
 using StorageBase.Db.Model;
 using Dapper;
 using DapperExtensions;
-using OnlineBase.Security.DBAccess;
+using static OnlineBase.Security.DBAccess;
 using StorageBase.JSON;
 using LicenseBase.Security;
 using OnlineBase.Resources.Language;

@@ -1,5 +1,5 @@
 using LicenseBase.Db.Action;
-using OnlineBase.Security.DBAccess;
+using static OnlineBase.Security.DBAccess;
 using StorageBase.Db.Model;
 using DapperExtensions;
 using OnlineBase;

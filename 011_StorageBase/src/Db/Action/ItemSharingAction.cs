@@ -1,7 +1,7 @@
 using StorageBase.Db.LazyLoad;
 using LicenseBase.Db.Action;
 using LicenseBase.Db.Model;
-using OnlineBase.Security.DBAccess;
+using static OnlineBase.Security.DBAccess;
 using StorageBase.Db.Model;
 using DapperExtensions;
 using System;

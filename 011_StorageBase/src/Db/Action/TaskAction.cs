@@ -60,7 +60,7 @@ namespace StorageBase.Db.Action {
       return jsontasks;
     }
 
-    public static IList<JSONTask> GetActiveTasks() {
+    public static List<JSONTask> GetActiveTasks() {
       string email = UserLogin.CurrentUser.Email;
       List<JSONTask> jsontasks = new List<JSONTask>();
 

@@ -224,9 +224,9 @@ namespace PelviLin.AzureUtils
             for (; i < blobstack.Count; i++)
             {
                 var modified = ((CloudBlockBlob)blobstack[i]).Properties.LastModified.Value.UtcDateTime;
-                // Takes the newest version modified strictly before the requested time; if none
-                // exists, the blob is skipped.
-                if (modified < time)
+                // Takes the newest version modified at or before the requested time (a restore
+                // point is such a modification time); if none exists, the blob is skipped.
+                if (modified <= time)
                 {
                     break;
                 }

@@ -1,7 +1,6 @@
 using Dapper;
 using LicenseBase;
 using LicenseBase.Db;
-using MWAuth.Authentications;
 using OnlineBase.Model;
 using System;
 using System.Collections.Generic;
@@ -26,7 +25,7 @@ namespace SharedWorkspace
             foreach (Assembly assem in referenceAssemblies)
             {
                 //1. get all SelfTestDBModel subclasses
-                IEnumerable<Type> classesInheritedFromSelfTestDBModel = assem.GetTypes().Where(type => typeof(SelfTestDBModel).IsAssignableFrom(type));
+                IEnumerable<Type> classesInheritedFromSelfTestDBModel = LoadableTypes(assem).Where(type => typeof(SelfTestDBModel).IsAssignableFrom(type));
                 // Copy so leaf-only filtering can remove entries while the original sequence is
                 // still enumerated.
                 List<Type> result = classesInheritedFromSelfTestDBModel.ToList();
@@ -50,7 +49,7 @@ namespace SharedWorkspace
                 {
                     //2a. Find the related mapper for each of these classes
                     bool foundMapper = false;
-                    foreach (Type mapClass in assem.GetTypes())
+                    foreach (Type mapClass in LoadableTypes(assem))
                     {
                         // Only a direct or indirect subclass of ClassMapper closed over this exact
                         // model counts; a mapper for a base model does not match.
@@ -94,6 +93,14 @@ namespace SharedWorkspace
             // Reached only when every leaf model in all three assemblies has a mapper and all its
             // columns.
             return "OK";
+        }
+
+        // Types whose fields name an assembly Mono lacks (System.DirectoryServices.AccountManagement) cannot load; the rest are checked.
+        static List<Type> LoadableTypes(Assembly assem)
+        {
+            Type[] types;
+            try { types = assem.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types; }
+            return types.Where(type => { try { typeof(SelfTestDBModel).IsAssignableFrom(type); return type != null; } catch (Exception) { return false; } }).ToList();
         }
     }
 }

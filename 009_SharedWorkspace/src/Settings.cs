@@ -13,12 +13,12 @@ namespace SharedWorkspace
         /// "ElmahConnectionString" setting.
         /// </summary>
         public AzureSqlErrorLog(System.Collections.IDictionary config)
-            : base(SharedWorkspaceConfiguration.GetConnectionString("ElmahConnectionString"))
+            : base(Settings.GetConnectionString("ElmahConnectionString"))
         {
         }
     }
     
-    public class Settings
+    public class Settings : OnlineBase.Settings
     {
         private static Settings m_Settings;
         public static Settings Instance

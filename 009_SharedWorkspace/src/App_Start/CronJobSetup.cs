@@ -5,7 +5,6 @@ using SharedWorkspace.Auth;
 using SharedWorkspace.CronJobs;
 using SharedWorkspace.Db;
 using StorageBase.App_Start;
-using WorkServer.Admin;
 
 namespace SharedWorkspace.App_Start
 {

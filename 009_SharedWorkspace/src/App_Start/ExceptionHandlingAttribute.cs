@@ -4,7 +4,7 @@ using System.Net.Http;
 using System.Web;
 using System.Web.Http.Filters;
 using Elmah;
-using OnlineBase.Security.DBAccess;
+using static OnlineBase.Security.DBAccess;
 
 namespace SharedWorkspace.App_Start
 {

@@ -47,7 +47,7 @@ namespace SharedWorkspace.Auth
                 Active = true,
                 Id = "",
                 Name = "",
-                ApplicationType = ApplicationType.JavaScript,
+                ApplicationType = ApplicationType.Javascript,
                 AllowedOrigin = "*",
                 RefreshTokenLifeTimeMinutes = 60 * 24 * 30 * 6
             };

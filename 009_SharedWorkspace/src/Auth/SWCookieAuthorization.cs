@@ -1,8 +1,6 @@
 using Pelvilin.AltaLin.Model;
 using Microsoft.Owin.Security.Cookies;
 using Pelvilin.AltaLin;
-using OnlineBase.Db.Action;
-using OnlineBase.Db.Model;
 using Owin;
 using System;
 using System.Collections.Generic;
@@ -55,16 +53,16 @@ namespace SharedWorkspace.Auth
 
         protected override Task OnSigninException(Microsoft.Owin.IOwinContext context, Exception e)
         {
-            AuthException authException = e as AuthException;
+            OnlineBase.AuthException authException = e as OnlineBase.AuthException;
             if (authException != null)
             {
                 switch (authException.AuthExceptionType)
                 {
-                    case AuthExceptionType.WaitNextLogin:
+                    case OnlineBase.AuthExceptionType.WaitNextLogin:
                         System.Web.HttpContext.Current.Response.SuppressFormsAuthenticationRedirect = true;
                         context.Response.StatusCode = 401;
                         return context.Response.WriteAsync("WaitNextLogin " + authException.AdditionalInfo);
-                    case AuthExceptionType.NotActive:
+                    case OnlineBase.AuthExceptionType.NotActive:
                         System.Web.HttpContext.Current.Response.SuppressFormsAuthenticationRedirect = true;
                         context.Response.StatusCode = 401;
                         return context.Response.WriteAsync("NotActive");

@@ -2,7 +2,6 @@ using System.Web;
 using DapperExtensions;
 using Pelvilin.AltaLin;
 using Pelvilin.AltaLin.Model;
-using OnlineBase.Db.Action;
 using LicenseBase.Db;
 
 namespace SharedWorkspace.Auth

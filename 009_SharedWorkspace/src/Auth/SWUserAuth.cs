@@ -23,9 +23,9 @@ namespace SharedWorkspace.Auth
             if (timeTilNext > 0)
             {
                 UserLogin.UserFailedLogin(username);
-                throw new AuthException
+                throw new OnlineBase.AuthException
                 {
-                    AuthExceptionType = AuthExceptionType.TimeoutDelay,
+                    AuthExceptionType = OnlineBase.AuthExceptionType.WaitNextLogin,
                     AdditionalInfo = timeTilNext.ToString()
                 };
             }
@@ -43,7 +43,7 @@ namespace SharedWorkspace.Auth
             // The inactive check runs after password validation, so only a correct password learns
             // the account is inactive.
             if (!user.Active)
-                throw new AuthException { AuthExceptionType = AuthExceptionType.Inactive };
+                throw new OnlineBase.AuthException { AuthExceptionType = OnlineBase.AuthExceptionType.NotActive };
 
             UserLogin.UserSuccessLogin(username, user);
 

@@ -6,19 +6,18 @@ using System.IO;
 using SharedWorkspace.Models;
 using OnlineBase;
 using OnlineBase.Models;
-using PelviLin.WebSite;
 using Pelvilin.AltaLin.AppOverrides;
 using SharedWorkspace.Attributes;
 using LicenseBase.JSON;
 using System.Collections.Generic;
 using LicenseBase.Db.Action;
-using OnlineBase.Db.Model;
 using Pelvilin.AltaLin;
 using LicenseBase.Db.Model;
-using LicenseBase.Security.CB;
+using Applications = OnlineBase.Models.Applications;
 
 namespace SharedWorkspace.Controllers
 {
+    using Auth = Pelvilin.AltaLin.Auth;
     [Authorize]
     [SkipLogging]
     public class AccountController : BaseController
@@ -423,7 +422,7 @@ namespace SharedWorkspace.Controllers
             string useridStr = null;
             try
             {
-                bool loggedIn = Auth.AuthorizeUser(model.UserName, model.Password, model.AppId, ref useridStr);
+                bool loggedIn = Auth.AuthorizeUser(model.UserName, model.Password, model.AppId, out useridStr);
                 if (loggedIn)
                 {
                     DbUser user = LicenseBase.Db.Action.UserAction.Get(new Guid(useridStr));

@@ -1,4 +1,3 @@
-using LicenseBase.Services;
 
 namespace SharedWorkspace.Controllers
 {

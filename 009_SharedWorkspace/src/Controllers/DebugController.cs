@@ -3,13 +3,10 @@ using System;
 using System.Collections.Generic;
 using System.Web;
 using System.Web.Mvc;
-using STToken = StorageBase.Db.ShareToken;
 using StorageBase.Db.Action;
 using StorageBase.Db.Model;
 using StorageBase.Db.LazyLoad;
-using SApp = StorageBase.Db.Action.ApplicationActions;
 using Acc = WorkServer.Db.Action;
-using Container = StorageBase.Db.Container;
 
 namespace SharedWorkspace.Controllers
 {

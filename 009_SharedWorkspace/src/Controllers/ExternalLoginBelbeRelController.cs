@@ -11,6 +11,7 @@ using LicenseBase.Db.Model;
 using LicenseBase.Db.Action;
 using Pelvilin.AltaLin;
 using Newtonsoft.Json;
+using Applications = OnlineBase.Models.Applications;
 
 namespace SharedWorkspace.Controllers
 {

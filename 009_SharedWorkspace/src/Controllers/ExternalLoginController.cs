@@ -7,13 +7,13 @@ using LicenseBase.Db.Action;
 using LicenseBase.Db.Model;
 using Microsoft.AspNet.Identity.Owin;
 using Microsoft.IdentityModel.Tokens;
-using Microsoft.Owin.Logging;
 using Microsoft.Owin.Security;
 using Microsoft.Owin.Security.Cookies;
 using Pelvilin.AltaLin;
 using Microsoft.Owin.Security.OpenIdConnect;
 using Owin;
 using OnlineBase.Models;
+using Applications = OnlineBase.Models.Applications;
 
 namespace SharedWorkspace.Controllers
 {

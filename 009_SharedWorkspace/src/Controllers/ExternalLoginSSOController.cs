@@ -9,6 +9,7 @@ using LicenseBase.Db.Action;
 using OnlineBase.Models;
 using Pelvilin.AltaLin;
 using Newtonsoft.Json;
+using Applications = OnlineBase.Models.Applications;
 
 namespace SharedWorkspace.Controllers
 {

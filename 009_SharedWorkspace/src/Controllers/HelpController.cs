@@ -1,5 +1,4 @@
 using LicenseBase.Db.Action;
-using Server.BaseCode;
 using System;
 using System.Web;
 using System.Web.Mvc;

@@ -9,7 +9,6 @@ using Dapper;
 using DapperExtensions;
 using LicenseBase.Db;
 using LicenseBase.Db.Model;
-using LicenseLib;
 using Newtonsoft.Json;
 using OnlineBase;
 using SharedWorkspace.Models;

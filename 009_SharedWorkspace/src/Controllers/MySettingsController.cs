@@ -5,14 +5,11 @@ using Microsoft.AspNet.Identity;
 using Microsoft.AspNet.Identity.Owin;
 using LicenseBase.Db;
 using LicenseBase.Db.Action;
-using LicenseBase.Entities;
-using LicenseBase.Logging;
 using OnlineBase.Resources.Language;
 using LicenseBase.Security;
 using PelviLin.CronJob;
 using Microsoft.Owin.Security;
 using SharedWorkspace.Resources.Language;
-using SharedWorkspace.Workspace;
 using SharedWorkspace.Migration;
 using SharedWorkspace.Models;
 

@@ -5,20 +5,15 @@ using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using Dapper;
-using LicenseBase.Action;
 using LicenseBase.Db.Action;
-using LicenseBase.Db.Extensions;
 using LicenseBase.Db.Model;
-using LicenseBase.Lang;
 using PelviLin.CronJob;
 using Pelvilin.AltaLin;
 using Newtonsoft.Json;
 using OnlineBase;
 using SharedWorkspace.Models;
 using StorageBase.Db.Action;
-using StorageBase.Db.Extensions;
 using StorageBase.Db.Model;
-using TransactionScope = LicenseBase.Db.Extensions.TransactionScope;
 
 namespace SharedWorkspace.Controllers
 {

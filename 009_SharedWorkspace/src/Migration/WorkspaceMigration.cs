@@ -211,7 +211,7 @@ namespace SharedWorkspace.Migration
                                 else
                                 {
                                     //MindMap: inspext content and use the right parser (V1 or V2-flate)
-                                    action.CreatePartsMvdxStream(stream, ConvertToFlatXml.MindViewConvertMode.Flate);
+                                    action.CreatePartsMvdxStream(stream, ConvertToFlatXml.MindViewConvertMode.convertversion6AndNewer);
                                 }
                             }
                         }

@@ -92,7 +92,7 @@ namespace DapperExtensions.Mapper
 				var map = new PropertyMap(pi);
 				if (!hasKey && string.Equals(pi.Name, "Id", StringComparison.OrdinalIgnoreCase))
 				{
-					var t = pi.PropertyType;
+					var t = Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType;
 					map.Key(t == typeof(Guid) ? KeyType.Guid : (t == typeof(int) || t == typeof(long) || t == typeof(short)) ? KeyType.Identity : KeyType.Assigned);
 					hasKey = true;
 				}

@@ -12,6 +12,7 @@ namespace LicenseBase.Db.Model
         RecentTemplates = 6,
         HasShownFreemiumSplash = 7,
         DefaultLayout = 8,
+        RuntimeSetting = 9,
         EnableMySettings = 110,
         EnablePasswordChange = 111,
         EnableExternalLogins = 112,

@@ -1,0 +1,1 @@
+<%@ Application Inherits="SharedWorkspace.SharedWorspaceApplication" Language="C#" %>

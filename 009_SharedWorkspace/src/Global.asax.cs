@@ -1,0 +1,70 @@
+// The site's start (Global.asax), missing from the first commit and written for this project: it creates
+// the parts' classes and sets them going.
+using System;
+using System.IO;
+using System.Security.Claims;
+using System.Web;
+using System.Web.Configuration;
+using System.Web.Helpers;
+using System.Web.Http;
+using System.Web.Mvc;
+using System.Web.Routing;
+using OnlineBase;
+using OnlineBase.Converter;
+using Pelvilin.AltaLin;
+using SharedWorkspace.App_Start;
+using SharedWorkspace.Auth;
+
+namespace SharedWorkspace
+{
+    public class SharedWorspaceApplication : HttpApplication
+    {
+        static DateTime LastStart;
+
+        // The update tool (012) sets this appSetting in web.config: present and not empty = maintenance.
+        public static string MaintenanceMessage { get { return WebConfigurationManager.AppSettings["MaintenanceMessage"]; } }
+
+        public static bool IsMaintenanceMode() { return !string.IsNullOrEmpty(MaintenanceMessage); }
+
+        public static DateTime GetLastApplicationStartTime() { return LastStart; }
+
+        protected void Application_Start()
+        {
+            LastStart = DateTime.Now;
+            Directory.CreateDirectory(Server.MapPath("~/App_Data/mail"));
+
+            Log.ConnectionString = Settings.GetConnectionString("ElmahConnectionString");
+            Log.ServerName = Environment.MachineName;
+            LogType level;
+            if (Enum.TryParse(ALTALIXBase.ALTALIXSettings.GetLogLevel(), true, out level)) Log.LogLevel = level;
+            ServerStat.Instance.SetServerName(Environment.MachineName);
+            ServerStat.Instance.Initialize(new ServerStatHandler());
+
+            AuthHolder.Instance = new AuthHolder { UserAuth = new SWUserAuth(), Applications = new SWApplications(), RefreshTokens = new SWRefreshTokens(), SingleUseTokens = new SWSingleUseTokens() };
+            AntiForgeryConfig.UniqueClaimTypeIdentifier = ClaimTypes.NameIdentifier;
+            LicenseBase.Security.ADConfig.Initialize(Server.MapPath("~/App_Data/ADConfig.xml"));
+            LicenseBase.Db.Action.UserAction.OnEnableFiles += StorageBase.Db.Action.FileAction.EnableFilesForUser;
+
+            LicenseBase.JsonConverterSetup.RegisterConverters(JsonConverterFactory.Instance);
+            StorageBase.JsonConverterSetup.RegisterConverters(JsonConverterFactory.Instance);
+            WorkServer.JsonConverterSetup.RegisterConverters(JsonConverterFactory.Instance);
+
+            var routes = RouteTable.Routes;
+            routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
+            // ToolsApiController (004) is an MVC controller: its route goes before the Web API routes.
+            routes.MapRoute("ToolsMvc", "api/tools/{action}", new { controller = "ToolsApi" });
+            GlobalConfiguration.Configure(config =>
+            {
+                LicenseBase.WebApiConfig.Register(config);
+                StorageBase.WebApiConfig.Register(config);
+                config.Filters.Add(new ExceptionHandlingAttribute());
+            });
+            WorkServer.WebApiConfig.Register(routes);
+            routes.MapRoute("Ark", "ark/{*arg}", new { controller = "Ark", action = "Index" });
+            routes.MapRoute("Default", "{controller}/{action}/{id}", new { controller = "Home", action = "Index", id = UrlParameter.Optional });
+
+            new LicenseBase.CronJob.CronJobManager().InitializeAutoTick(ALTALIXBase.ALTALIXSettings.GetPublicUrl() + "CronJob/Tick", 5);
+            CronJobSetup.Setup();
+        }
+    }
+}

@@ -7,7 +7,7 @@ namespace SqlServerStandIn;
 sealed class Engine : IDisposable
 {
     readonly SqliteConnection db;
-    int tranCount; long desc; bool nocount, started; // started: the SQLite transaction has begun (at the first write)
+    int tranCount; long desc, schema = -1; bool nocount; // schema: the schema_version the undo triggers were made for
     byte[] Desc => BitConverter.GetBytes(desc);
     Dictionary<string, object> vars; // the running statement's parameters and DECLAREd variables (_VAR, _SETVAR)
 
@@ -15,7 +15,8 @@ sealed class Engine : IDisposable
     {
         db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, DefaultTimeout = 15, Pooling = false }.ToString());
         db.Open();
-        Sql("PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON; PRAGMA busy_timeout=15000;");
+        Sql("PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON; PRAGMA busy_timeout=15000; CREATE TEMP TABLE _undo (sql TEXT);");
+        db.CreateFunction("_TRAN", () => tranCount > 0);
         db.CreateCollation("NOCASE", (x, y) => string.Compare(x, y, StringComparison.OrdinalIgnoreCase)); // case-insensitive beyond ASCII, as SQL Server's *_CI_* collations
         db.CreateFunction("GETDATE", () => Col.DateText(DateTime.Now));
         db.CreateFunction("SYSDATETIME", () => Col.DateText(DateTime.Now));
@@ -32,7 +33,11 @@ sealed class Engine : IDisposable
         db.CreateFunction("DATEDIFF", (string unit, object a, object b) => Null(a) || Null(b) ? null : (object)DateDiff(Unit(unit), Col.Date(a), Col.Date(b)), true);
     }
 
-    public void Dispose() => db.Dispose();
+    public void Dispose()
+    {
+        try { Reset(true); } catch (Exception e) { Console.Error.WriteLine(e); } // a closed connection rolls back
+        db.Dispose();
+    }
 
     // A declared column type ("nvarchar(50)", "decimal(18,2)", "INTEGER" for an IDENTITY) as INFORMATION_SCHEMA.COLUMNS gives it:
     // 0 DATA_TYPE, 1 CHARACTER_MAXIMUM_LENGTH (-1 for max), 2 NUMERIC_PRECISION, 3 NUMERIC_SCALE.
@@ -87,32 +92,73 @@ sealed class Engine : IDisposable
         return c;
     }
 
-    // Transactions: BEGIN/COMMIT/ROLLBACK TRAN and the TDS transaction-manager requests. As READ COMMITTED, reads
-    // before the first write see the last committed data; the first write (or UPDLOCK read) takes SQLite's write
-    // lock (BEGIN IMMEDIATE, waiting out other writers) until the end of the transaction.
-    public void Begin(TdsOut o) { if (tranCount++ == 0) { desc++; o.Env(8, Desc, []); } }
-    void End(string sql) { if (started) Sql(sql); started = false; }
+    // Transactions: BEGIN/COMMIT/ROLLBACK TRAN and the TDS transaction-manager requests. Each statement runs on its own
+    // (SQLite autocommit), so SQLite's file-wide write lock is held only while a statement runs and writers on other
+    // connections never wait for this transaction; they see its changes before the commit (as READ UNCOMMITTED).
+    // While the transaction is open, TEMP triggers of this connection log the statement that undoes each row change
+    // in temp._undo; COMMIT drops the log, ROLLBACK runs it newest first. DDL is not undone.
+    public void Begin(TdsOut o) { if (tranCount == 0) { Triggers(); desc++; o.Env(8, Desc, []); } tranCount++; }
     public void Commit(TdsOut o, bool all = false)
     {
         if (tranCount == 0) throw new SqlError(3902, "The COMMIT TRANSACTION request has no corresponding BEGIN TRANSACTION.");
         if (all) tranCount = 1;
-        if (--tranCount == 0) { End("COMMIT"); o.Env(9, [], Desc); }
+        if (--tranCount == 0) { Sql("DELETE FROM temp._undo"); o.Env(9, [], Desc); }
     }
     public void Rollback(TdsOut o)
     {
         if (tranCount == 0) throw new SqlError(3903, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
-        tranCount = 0; End("ROLLBACK"); o.Env(10, [], Desc);
-    }
-    // After an error: SQLite may have ended the transaction itself.
-    public void CheckLost(TdsOut o)
-    {
-        if (started && SQLitePCL.raw.sqlite3_get_autocommit(db.Handle) != 0) { tranCount = 0; started = false; o.Env(10, [], Desc); }
+        tranCount = 0; o.Env(10, [], Desc); Undo();
     }
     // sp_reset_connection on a pooled connection.
     public void Reset(bool rollback)
     {
         nocount = false;
-        if (rollback && tranCount > 0) { tranCount = 0; End("ROLLBACK"); }
+        if (rollback && tranCount > 0) { tranCount = 0; Undo(); }
+    }
+
+    void Undo() // with tranCount 0, so the triggers log nothing
+    {
+        var undo = new List<string>();
+        using (var c = db.CreateCommand())
+        {
+            c.CommandText = "SELECT sql FROM temp._undo ORDER BY rowid DESC";
+            using var r = c.ExecuteReader(); while (r.Read()) undo.Add(r.GetString(0));
+        }
+        if (undo.Count == 0) return;
+        Sql("BEGIN IMMEDIATE");
+        try { foreach (var u in undo) Sql(u); Sql("COMMIT"); }
+        catch { Sql("ROLLBACK"); throw; }
+        finally { Sql("DELETE FROM temp._undo"); }
+    }
+
+    // The undo triggers of every table (sqlite_sequence left out: identity values are not given back, as on SQL Server),
+    // made again when the schema has changed.
+    void Triggers()
+    {
+        using var c = db.CreateCommand();
+        c.CommandText = "PRAGMA schema_version";
+        long v = (long)c.ExecuteScalar(); if (v == schema) return;
+        static string Q(string n) => "\"" + n.Replace("\"", "\"\"") + "\"";
+        static string L(string s) => "'" + s.Replace("'", "''") + "'";
+        var sql = new System.Text.StringBuilder();
+        c.CommandText = "SELECT name FROM temp.sqlite_master WHERE type = 'trigger'";
+        using (var r = c.ExecuteReader()) while (r.Read()) sql.Append($"DROP TRIGGER temp.{Q(r.GetString(0))}; ");
+        c.CommandText = "SELECT m.name, p.name FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND m.name NOT LIKE 'sqlite%' ORDER BY m.name, p.cid";
+        var tables = new List<(string t, string c)>();
+        using (var r = c.ExecuteReader()) while (r.Read()) tables.Add((r.GetString(0), r.GetString(1)));
+        foreach (var g in tables.GroupBy(x => x.t, x => Q(x.c)))
+        {
+            var (t, head) = (Q(g.Key), $"ON main.{Q(g.Key)} WHEN _TRAN() BEGIN INSERT INTO _undo VALUES (");
+            sql.Append($"CREATE TEMP TRIGGER {Q("_undo_i_" + g.Key)} AFTER INSERT {head}{L($"DELETE FROM {t} WHERE rowid = ")} || NEW.rowid); END; ");
+            sql.Append($"CREATE TEMP TRIGGER {Q("_undo_u_" + g.Key)} AFTER UPDATE {head}{L($"UPDATE {t} SET rowid = ")} || OLD.rowid");
+            foreach (var col in g) sql.Append($" || {L($", {col} = ")} || quote(OLD.{col})");
+            sql.Append(" || ' WHERE rowid = ' || NEW.rowid); END; ");
+            sql.Append($"CREATE TEMP TRIGGER {Q("_undo_d_" + g.Key)} AFTER DELETE {head}{L($"INSERT INTO {t} (rowid, {string.Join(", ", g)}) VALUES (")} || OLD.rowid");
+            foreach (var col in g) sql.Append($" || ', ' || quote(OLD.{col})");
+            sql.Append(" || ')'); END; ");
+        }
+        if (sql.Length > 0) Sql(sql.ToString());
+        schema = v;
     }
 
     public void Run(string sql, Dictionary<string, object> p, TdsOut o, bool proc)
@@ -161,7 +207,6 @@ sealed class Engine : IDisposable
         if (assign) t = Assign(t);
         var rw = new Rewriter(); var sql = rw.Statement(t);
         if (sql == null) return;
-        if (tranCount > 0 && !started && (v != "SELECT" || t.Any(x => x.Is("UPDLOCK") || x.Is("HOLDLOCK") || x.Is("XLOCK")))) { Sql("BEGIN IMMEDIATE"); started = true; }
         int cur = v switch { "SELECT" or "WITH" => 0xC1, "INSERT" => 0xC3, "DELETE" => 0xC4, "UPDATE" => 0xC5, _ => 0 };
         long count; vars = p;
         using var c = Command(sql, p);
@@ -173,6 +218,7 @@ sealed class Engine : IDisposable
             else { while (r.NextResult()) { } count = r.RecordsAffected; }
         }
         catch (SqliteException e) when (e.SqliteErrorCode == 1) { throw new SqlError(Map(e).Number, $"{e.Message} (as SQLite: {sql})"); }
+        if (tranCount > 0 && v is "CREATE" or "ALTER" or "DROP") Triggers();
         bool counted = cur != 0 && !nocount;
         o.Done(proc ? 0xFF : 0xFD, 0x01 | (counted ? 0x10 : 0), cur, counted ? Math.Max(count, 0) : 0);
     }

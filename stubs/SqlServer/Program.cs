@@ -98,7 +98,6 @@ sealed class Session(TcpClient client, string folder)
         {
             var err = e as SqlError ?? (e is SqliteException se ? Engine.Map(se) : new SqlError(50000, e.InnerException?.Message ?? e.Message));
             o.Error(err.Number, err.Class, err.Message);
-            db?.CheckLost(o);
             o.Done(done, 2, 0, 0);
         }
     }

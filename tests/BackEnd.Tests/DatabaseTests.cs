@@ -6,6 +6,9 @@ using System.Linq;
 using BackupLib;
 using Xunit;
 
+// The parts keep process-wide state (converter registry, mappers, singletons): one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BackEnd.Tests
 {
     /// <summary>The SQL Server stand-in that tests/run starts; null when it is not running.</summary>

@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text.RegularExpressions;
+using Dapper;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BackEnd.Tests
+{
+    /// <summary>The site that tests/run starts with run/start (SITE_URL), and its first admin.</summary>
+    public static class Site
+    {
+        public static readonly string Url = Environment.GetEnvironmentVariable("SITE_URL");
+        public static readonly string Email = Environment.GetEnvironmentVariable("SITE_ADMIN_EMAIL");
+        public static readonly string Password = Environment.GetEnvironmentVariable("SITE_ADMIN_PASSWORD");
+
+        public static HttpClient Client(CookieContainer cookies = null) =>
+            new HttpClient(new HttpClientHandler { CookieContainer = cookies ?? new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(Url) };
+
+        public static HttpResponseMessage Post(HttpClient client, string path, params string[] form)
+        {
+            var fields = new List<KeyValuePair<string, string>>();
+            for (int i = 0; i < form.Length; i += 2) fields.Add(new KeyValuePair<string, string>(form[i], form[i + 1]));
+            return client.PostAsync(path, new FormUrlEncodedContent(fields)).Result;
+        }
+
+        /// <summary>The anti-forgery token of a form page, read with the client's cookies.</summary>
+        public static string FormToken(HttpClient client, string path) =>
+            Regex.Match(client.GetStringAsync(path).Result, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]*)\"").Groups[1].Value;
+    }
+
+    public class SiteTests
+    {
+        static HttpResponseMessage PasswordGrant(string password) =>
+            Site.Post(Site.Client(), "/oauth", "grant_type", "password", "username", Site.Email, "password", password, "app_id", "SWWebsite");
+
+        [Fact]
+        public void FormLoginGivesTheCookieThatOpensTheHomePage()
+        {
+            if (Site.Url == null) return;
+            var client = Site.Client();
+            Assert.Equal(HttpStatusCode.Redirect, client.GetAsync("/Home/Index").Result.StatusCode);
+            var token = Site.FormToken(client, "/Account/Login");
+            var login = Site.Post(client, "/Account/Login", "__RequestVerificationToken", token, "UserName", Site.Email, "Password", Site.Password, "RememberMe", "false");
+            Assert.Equal(HttpStatusCode.Redirect, login.StatusCode);
+            Assert.Equal(HttpStatusCode.OK, client.GetAsync("/Home/Index").Result.StatusCode);
+        }
+
+        [Fact]
+        public void PasswordGrantGivesATokenThatCallsTheApi()
+        {
+            if (Site.Url == null) return;
+            var grant = JObject.Parse(PasswordGrant(Site.Password).Content.ReadAsStringAsync().Result);
+            Assert.NotNull((string)grant["refresh_token"]);
+            var client = Site.Client();
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)grant["access_token"]);
+            var own = client.PostAsync("/api/user/GetOwnInfo", new StringContent("")).Result;
+            Assert.Equal(HttpStatusCode.OK, own.StatusCode);
+            Assert.Contains(Site.Email, own.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void AWrongPasswordIsRefusedAndCounted()
+        {
+            if (Site.Url == null) return;
+            const string count = "SELECT ISNULL(SUM([Count]), 0) FROM [FailedLoginAttempts] WHERE [Email]=@email";
+            using (var db = new SqlConnection(StandIn.Connection))
+            {
+                int before = db.ExecuteScalar<int>(count, new { email = Site.Email });
+                Assert.Equal(HttpStatusCode.Unauthorized, PasswordGrant("not-the-password").StatusCode);
+                Assert.Equal(before + 1, db.ExecuteScalar<int>(count, new { email = Site.Email }));
+                PasswordGrant(Site.Password);
+            }
+        }
+
+        [Fact]
+        public void CronTickRunsTheDueJobs()
+        {
+            if (Site.Url == null) return;
+            var start = DateTime.UtcNow.AddSeconds(-1);
+            using (var db = new SqlConnection(StandIn.Connection))
+            {
+                // Due again: its last run is set back past its interval (a first tick makes the row).
+                db.Execute("UPDATE [CronJobRuns] SET [LastRun]=@old WHERE [Name]='CleanupRefreshTokens'", new { old = start.AddDays(-1) });
+                Assert.Equal(HttpStatusCode.OK, Site.Client().GetAsync("/CronJob/Tick").Result.StatusCode);
+                Assert.Contains("CleanupRefreshTokens", db.Query<string>("SELECT [Name] FROM [CronJobRuns] WHERE [LastRun] >= @start", new { start }));
+            }
+        }
+    }
+}

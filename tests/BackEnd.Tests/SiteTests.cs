@@ -17,6 +17,7 @@ namespace BackEnd.Tests
         public static readonly string Url = Environment.GetEnvironmentVariable("SITE_URL");
         public static readonly string Email = Environment.GetEnvironmentVariable("SITE_ADMIN_EMAIL");
         public static readonly string Password = Environment.GetEnvironmentVariable("SITE_ADMIN_PASSWORD");
+        public static readonly string Connection = Environment.GetEnvironmentVariable("SITE_CONNECTION");
 
         public static HttpClient Client(CookieContainer cookies = null) =>
             new HttpClient(new HttpClientHandler { CookieContainer = cookies ?? new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(Url) };
@@ -68,7 +69,7 @@ namespace BackEnd.Tests
         {
             if (Site.Url == null) return;
             const string count = "SELECT ISNULL(SUM([Count]), 0) FROM [FailedLoginAttempts] WHERE [Email]=@email";
-            using (var db = new SqlConnection(StandIn.Connection))
+            using (var db = new SqlConnection(Site.Connection))
             {
                 int before = db.ExecuteScalar<int>(count, new { email = Site.Email });
                 Assert.Equal(HttpStatusCode.Unauthorized, PasswordGrant("not-the-password").StatusCode);
@@ -82,7 +83,7 @@ namespace BackEnd.Tests
         {
             if (Site.Url == null) return;
             var start = DateTime.UtcNow.AddSeconds(-1);
-            using (var db = new SqlConnection(StandIn.Connection))
+            using (var db = new SqlConnection(Site.Connection))
             {
                 // Due again: its last run is set back past its interval (a first tick makes the row).
                 db.Execute("UPDATE [CronJobRuns] SET [LastRun]=@old WHERE [Name]='CleanupRefreshTokens'", new { old = start.AddDays(-1) });

@@ -29,25 +29,12 @@ using AppFunc = System.Func<System.Collections.Generic.IDictionary<string, objec
 
 namespace BackEnd.Tests
 {
-    // 007 against the SQL Server stand-in (SQLSTANDIN_CONNECTION, a database the DBUpdater scripts made):
-    // the work unit's database is a second one made from the work tables' script, its work storage a temp folder.
+    // 007 against the SQL Server stand-in (SQLSTANDIN_CONNECTION, a database the DBUpdater scripts made, which
+    // also holds the work unit's tables); its work storage is a temp folder.
     public class WorkServerTests
     {
         static readonly string Sql = Environment.GetEnvironmentVariable("SQLSTANDIN_CONNECTION");
         static readonly string Azurite = Environment.GetEnvironmentVariable("AZURITE_CONNECTION");
-        static readonly Lazy<string> WorkDb = new Lazy<string>(() =>
-        {
-            var cs = new SqlConnectionStringBuilder(Sql) { InitialCatalog = "w" + Guid.NewGuid().ToString("N") }.ConnectionString;
-            var root = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(root.FullName, "010_DBUpdater"))) root = root.Parent;
-            using (var db = new SqlConnection(cs))
-            {
-                db.Open();
-                SqlExecutor.SqlExecutor.ExecuteSQLFileSimple(db, Path.Combine(root.FullName, "010_DBUpdater", "Scripts", "8450-.sql"));
-            }
-            return cs;
-        });
-
         static bool Setup()
         {
             if (Sql == null)
@@ -70,7 +57,7 @@ namespace BackEnd.Tests
                 });
                 db.Execute("UPDATE [Storages] SET [DataCenter]=@dc, [Con1]=@con WHERE [WorkStorage]=1",
                     new { dc = (int)EDatacenter.LocalHD, con = Path.Combine(Path.GetTempPath(), "workserver-tests") });
-                db.Execute("UPDATE [WorkUnits] SET [WorkDBConnection]=@db", new { db = WorkDb.Value });
+                db.Execute("UPDATE [WorkUnits] SET [WorkDBConnection]=@db", new { db = Sql });
             }
             StorageCache.Instance.Clear();
             WorkUnitCache.Instance.Clear();

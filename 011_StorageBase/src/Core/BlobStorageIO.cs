@@ -89,9 +89,7 @@ namespace StorageBase.Core {
     /// <param name="containername">The containername.</param>
     public bool DeleteContainer(string containername) {
       var container = this.client.GetContainerReference(containername);
-      // The returned task is not awaited, so true comes back before the delete has finished and
-      // any failure in it goes unobserved.
-      container.DeleteIfExistsAsync();
+      container.DeleteIfExists();
       return true;
     }
 

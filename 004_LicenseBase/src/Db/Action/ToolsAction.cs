@@ -21,7 +21,7 @@ namespace LicenseBase.Db.Action
         /// </summary>
         public static Guid HandleCreateFromTools(CreateAccountModel model)
         {
-            if (model.LicenseKey == null || model.LicenseKey.Length > 0)
+            if (model.LicenseKey == null || model.LicenseKey.Length == 0)
             {
                 model.LicenseKey = MWLicense.GenerateLicense((int)model.Application, (int)model.Count);
             }

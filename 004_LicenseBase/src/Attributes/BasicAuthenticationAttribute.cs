@@ -61,7 +61,9 @@ namespace LicenseBase.Attributes
             filterContext.HttpContext.Response.AddHeader("WWW-Authenticate", String.Format("Basic realm=\"{0}\"", BasicRealm ?? "Ryadel"));
             // Marks the request as AJAX, and with SuppressFormsAuthenticationRedirect the 401 is
             // returned as is instead of turned into a login redirect.
-            filterContext.HttpContext.Request.Headers.Add("X-Requested-With", "XMLHttpRequest");
+            try { // read-only under Mono's host: the response then asks the cookie provider for no redirect
+                filterContext.HttpContext.Request.Headers.Add("X-Requested-With", "XMLHttpRequest");
+            } catch (PlatformNotSupportedException) { filterContext.HttpContext.Response.Headers.Add("NoRedirect", "1"); }
             filterContext.HttpContext.Response.SuppressFormsAuthenticationRedirect = true;
             filterContext.Result = new HttpUnauthorizedResult();
         }

@@ -19,12 +19,12 @@ namespace LicenseBase.Controllers
 
             if (ALTALIXSettings.IsProductionServer())
             {
-                return new Gar("https://abonnement.gar.education.fr/",
+                return new Gar(OnlineBase.Settings.GetSetting("GarUrl") ?? "https://abonnement.gar.education.fr/",
                               Certificates.MW_Gar_Cert_Production, "YOUR_CERTIFICATE_PASSWORD", "YOUR_GAR_RESOURCE_ID");
             }
             else
             {
-                return new Gar("https://abonnement.partenaire.test-gar.education.fr/",
+                return new Gar(OnlineBase.Settings.GetSetting("GarUrl") ?? "https://abonnement.partenaire.test-gar.education.fr/",
                                 Certificates.MW_Gar_Cert_Debug, "YOUR_TEST_CERTIFICATE_PASSWORD", "YOUR_GAR_TEST_RESOURCE_ID");
             }
         }

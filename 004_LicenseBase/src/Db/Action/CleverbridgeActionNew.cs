@@ -780,6 +780,7 @@ using CleverbridgeXMLHandler.XmlParser;
 
             private static string GetFromCleverbridge(string url)
             {
+                url = url.Replace("https://rest.cleverbridge.com/", Settings.GetSetting("CleverbridgeRestUrl") ?? "https://rest.cleverbridge.com/");
                 // This sets the process-wide protocol to TLS 1.2 only, which affects every later
                 // request made through ServicePointManager.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -812,6 +813,7 @@ using CleverbridgeXMLHandler.XmlParser;
 
             private static string PostToCleverbridge(string url, string json)
             {
+                url = url.Replace("https://rest.cleverbridge.com/", Settings.GetSetting("CleverbridgeRestUrl") ?? "https://rest.cleverbridge.com/");
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);

@@ -18,9 +18,9 @@ namespace LicenseBase.Db.Action
 			// The production check picks both the service address and the certificate, so test and
 			// production credentials never mix.
 			if (ALTALIXSettings.IsProductionServer())
-				return new Gar("https://abonnement.gar.education.fr/", Resources.GAR.Certificates.MW_Gar_Cert_Production, "YOUR_CERTIFICATE_PASSWORD", "YOUR_GAR_RESOURCE_ID");
+				return new Gar(Settings.GetSetting("GarUrl") ?? "https://abonnement.gar.education.fr/", Resources.GAR.Certificates.MW_Gar_Cert_Production, "YOUR_CERTIFICATE_PASSWORD", "YOUR_GAR_RESOURCE_ID");
 			else
-				return new Gar("https://abonnement.partenaire.test-gar.education.fr/", Resources.GAR.Certificates.MW_Gar_Cert_Debug, "YOUR_TEST_CERTIFICATE_PASSWORD", "YOUR_GAR_TEST_RESOURCE_ID");
+				return new Gar(Settings.GetSetting("GarUrl") ?? "https://abonnement.partenaire.test-gar.education.fr/", Resources.GAR.Certificates.MW_Gar_Cert_Debug, "YOUR_TEST_CERTIFICATE_PASSWORD", "YOUR_GAR_TEST_RESOURCE_ID");
 		}
 
 		public bool CreateAccount(string schoolId, DateTime startDate, DateTime endDate)

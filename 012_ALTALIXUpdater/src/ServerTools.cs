@@ -34,6 +34,7 @@ namespace ALTALIXUpdater
                     webrequest.UserAgent = "Updater";
                     webrequest.Method = "POST";
                     webrequest.ContentLength = 0;
+                    webrequest.Timeout = 10000; // a request that reaches the site while it restarts may get no answer
 
                     HttpWebResponse httpresponse = (HttpWebResponse)webrequest.GetResponse();
                     using (Stream responseStream = httpresponse.GetResponseStream())
@@ -93,6 +94,7 @@ namespace ALTALIXUpdater
                 webrequest.UserAgent = "Updater";
                 webrequest.Method = "POST";
                 webrequest.ContentLength = 0;
+                webrequest.Timeout = 10000; // the answer may never come when the site goes down first
 
                 HttpWebResponse httpresponse = (HttpWebResponse)webrequest.GetResponse();
                 using (Stream responseStream = httpresponse.GetResponseStream())

@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using System.Xml;
 
 namespace ALTALIXUpdater
@@ -59,9 +60,13 @@ namespace ALTALIXUpdater
             node.SetAttribute(valueattribute, value);
         }
 
+        /// <summary>
+        /// Writes UTF-8 without a byte order mark, so that an unchanged file keeps its bytes.
+        /// </summary>
         public void Save()
         {
-            doc.Save(path);
+            using (var writer = new XmlTextWriter(path, new UTF8Encoding(false)))
+                doc.Save(writer);
         }
     }
 }

@@ -95,6 +95,7 @@ namespace SharedWorkspace.Controllers
             return new EmptyResult();
         }
 
+        [AllowAnonymous]
         public ActionResult StopServer()
         {
             if (!SecurityCheck(Request))
@@ -136,6 +137,7 @@ namespace SharedWorkspace.Controllers
             return false;
         }
 
+        [AllowAnonymous]
         public ActionResult LastStartTime()
         {
             DateTime Start = SharedWorspaceApplication.GetLastApplicationStartTime();

@@ -45,7 +45,7 @@ namespace BackEnd.Tests
             public void ClearDocumentUsers(Guid docid) { }
         }
 
-        static bool Setup()
+        internal static bool Setup()
         {
             if (Sql == null)
                 return false;

@@ -34,27 +34,17 @@ namespace BackEnd.Tests
     public class WorkServerTests
     {
         static readonly string Sql = Environment.GetEnvironmentVariable("SQLSTANDIN_CONNECTION");
-        static readonly string Azurite = Environment.GetEnvironmentVariable("AZURITE_CONNECTION");
         static bool Setup()
         {
-            if (Sql == null)
+            // 011's set-up (converters, connections, file storage), then as the site starts: 007's
+            // WebApiConfig (mapper, work server), its converters, the work storage and work unit.
+            if (!StorageBaseTests.Setup())
                 return false;
-            // As the site starts: 007's WebApiConfig (mapper, work server), the converters, the connections.
             WorkServer.WebApiConfig.Register(RouteTable.Routes);
-            if (!JsonConverterFactory.Instance.ContainsConverterForType(typeof(DbUser)))
-                LicenseBase.JsonConverterSetup.RegisterConverters(JsonConverterFactory.Instance);
-            if (!JsonConverterFactory.Instance.ContainsConverterForType(typeof(StorageBase.Db.Model.File)))
-                StorageBase.JsonConverterSetup.RegisterConverters(JsonConverterFactory.Instance);
             if (!JsonConverterFactory.Instance.ContainsConverterForType(typeof(WorkServer.Db.Model.Document)))
                 WorkServer.JsonConverterSetup.RegisterConverters(JsonConverterFactory.Instance);
-            LicenseContext.ConnectionStringName = StorageContext.ConnectionStringName = StorageLockContext.ConnectionStringName = Sql;
             using (var db = new SqlConnection(Sql))
             {
-                db.Execute("UPDATE [Storages] SET [DataCenter]=@dc, [Con1]=@con WHERE [WorkStorage]=0", new
-                {
-                    dc = (int)(Azurite != null ? EDatacenter.EuropeWest : EDatacenter.LocalHD),
-                    con = Azurite ?? Path.Combine(Path.GetTempPath(), "storagebase-tests")
-                });
                 db.Execute("UPDATE [Storages] SET [DataCenter]=@dc, [Con1]=@con WHERE [WorkStorage]=1",
                     new { dc = (int)EDatacenter.LocalHD, con = Path.Combine(Path.GetTempPath(), "workserver-tests") });
                 db.Execute("UPDATE [WorkUnits] SET [WorkDBConnection]=@db", new { db = Sql });

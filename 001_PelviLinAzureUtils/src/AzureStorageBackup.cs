@@ -146,6 +146,8 @@ namespace PelviLin.AzureUtils
                 // here.
                 if (!sourceblobs.Any(x => ((CloudBlockBlob)x).Name == destblob.Name) && !destblob.Metadata.ContainsKey("deleted"))
                 {
+                    // The marker moves LastModified, so the last version stays restorable as a snapshot.
+                    destblob.CreateSnapshot();
                     destblob.Metadata.Add("deleted", DateTime.UtcNow.ToString(DateFmt));
                     destblob.SetMetadata();
                 }

@@ -1,10 +1,15 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
 using CleverbridgeXMLHandler.Models.Purchase;
 using CleverbridgeXMLHandler.XmlParser;
+using Microsoft.WindowsAzure.Storage;
+using PelviLin.AzureUtils;
 using PelviLin.LicenseLib;
 using Xunit;
 
@@ -83,6 +88,57 @@ namespace BackEnd.Tests
         {
             Assert.True(XMLParser.IsIgnoredType(Notification("OnlinePaymentDeclined")));
             Assert.False(XMLParser.IsIgnoredType(Notification("PaidOrderNotification")));
+        }
+    }
+
+    // 001 between two accounts of an Azurite of its own, as in the README's example.
+    public class AzureUtilsTests
+    {
+        static CloudStorageAccount Account(string name, string key) =>
+            CloudStorageAccount.Parse($"DefaultEndpointsProtocol=http;AccountName={name};AccountKey={key};BlobEndpoint=http://127.0.0.1:10011/{name};");
+
+        static string Read(string file) => System.IO.File.Exists(file) ? System.IO.File.ReadAllText(file) : null;
+
+        [Fact]
+        public void RestorePointsGiveEachVersionAndDeletedBlobsBeforeTheirDeletion()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            var start = new ProcessStartInfo("azurite-blob", $"--blobHost 127.0.0.1 --blobPort 10011 --location {folder}/azurite --skipApiVersionCheck --disableTelemetry") { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["AZURITE_ACCOUNTS"] = "live:bGl2ZWtleQ==;backup:YmFja3Vwa2V5";
+            Process azurite;
+            try { azurite = Process.Start(start); }
+            catch (System.ComponentModel.Win32Exception) { return; } // no Azurite here
+            try
+            {
+                for (int i = 0; i < 100; i++)
+                    try { new TcpClient("127.0.0.1", 10011).Close(); break; } catch (SocketException) { System.Threading.Thread.Sleep(200); }
+                CloudStorageAccount live = Account("live", "bGl2ZWtleQ=="), backup = Account("backup", "YmFja3Vwa2V5");
+                var docs = live.CreateCloudBlobClient().GetContainerReference("docs");
+                docs.CreateIfNotExists();
+                docs.GetBlockBlobReference("a.txt").UploadText("first");
+                docs.GetBlockBlobReference("b.txt").UploadText("kept until deleted");
+                new AzureStorageBackup().Backup(live, backup, TimeSpan.FromDays(30));
+                System.Threading.Thread.Sleep(1500);
+                var between = DateTime.UtcNow;
+                System.Threading.Thread.Sleep(1500);
+                docs.GetBlockBlobReference("a.txt").UploadText("second");
+                docs.GetBlockBlobReference("b.txt").Delete();
+                new AzureStorageBackup().Backup(live, backup, TimeSpan.FromDays(30));
+
+                var restore = new AzureStorageRestore(backup);
+                var points = restore.GetRestorePoints(TimeSpan.FromSeconds(1));
+                restore.RestoreToFolder(folder + "/before", points.Last(p => p < between));
+                restore.RestoreToFolder(folder + "/after", points.Last());
+                Assert.Equal("first", Read(folder + "/before/docs/a.txt"));
+                Assert.Equal("kept until deleted", Read(folder + "/before/docs/b.txt"));
+                Assert.Equal("second", Read(folder + "/after/docs/a.txt"));
+                Assert.Null(Read(folder + "/after/docs/b.txt"));
+            }
+            finally
+            {
+                azurite.Kill();
+                Directory.Delete(folder, true);
+            }
         }
     }
 }

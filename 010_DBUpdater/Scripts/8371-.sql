@@ -51,3 +51,38 @@ INSERT INTO [ApplicationProperties] ([Id], [Type], [Value], [ApplicationId]) VAL
 GO
 INSERT INTO [ApplicationProperties] ([Id], [Type], [Value], [ApplicationId]) VALUES ('7a1c0001-0000-4000-8000-000000000017', 3, '30', -2)
 GO
+-- One row per setting (SettingsType); LicenseContext.GetUserSettings merges the user's value, the
+-- customer's and the default by FetchType: 0 Max (an accepted EULA stays accepted), 1 Min (a customer that
+-- turns a feature off turns it off for its users), 3 Hierarchy (the user's own value first, then the customer's, then the default).
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (0, 'HideMapOverlay', 3, '0')
+GO
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (1, 'HideFileOverlay', 3, '0')
+GO
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (2, 'DefaultMapStyle', 3, NULL)
+GO
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (3, 'AcceptedALTALIXEula', 0, '0')
+GO
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (4, 'AcceptedMVOEula', 0, '0')
+GO
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (5, 'RecentFiles', 3, NULL)
+GO
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (6, 'RecentTemplates', 3, NULL)
+GO
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (7, 'HasShownFreemiumSplash', 0, '0')
+GO
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (8, 'DefaultLayout', 3, NULL)
+GO
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (9, 'RuntimeSetting', 3, NULL)
+GO
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (110, 'EnableMySettings', 1, '1')
+GO
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (111, 'EnablePasswordChange', 1, '1')
+GO
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (112, 'EnableExternalLogins', 1, '1')
+GO
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (113, 'EnableExternalResources', 1, '1')
+GO
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (114, 'EnablePublicMaps', 1, '1')
+GO
+INSERT INTO [UserSettingTypes] ([Id], [Name], [FetchType], [DefaultValue]) VALUES (115, 'NewUser', 3, '0')
+GO

@@ -77,8 +77,8 @@ string Billing(string path, System.Collections.Specialized.NameValueCollection q
             bool reinstate = path.EndsWith("reinstatesubscriptionitems");
             var running = request["Items"].AsArray().Select(n => (int)n).ToList();
             foreach (var i in items)
-                if (running.Contains((int)i["RunningNo"])) i["IsCurrent"] = reinstate;
-            sub["Subscriptionstatus"] = items.Any(i => (bool)i["IsCurrent"]) ? 1 : 3;
+                if (running.Contains((int)i["RunningNo"])) i["Deactivated"] = !reinstate; // a deactivated item stays current
+            sub["Subscriptionstatus"] = items.Any(i => !((bool?)i["Deactivated"] ?? false)) ? 1 : 3;
             break;
         case "/subscription/updatenextbillingdate":
         case "/subscription/alignsubscriptions":

@@ -5,6 +5,7 @@ using LicenseBase;
 using LicenseBase.CronJob;
 using LicenseBase.Db;
 using LicenseBase.Db.Action;
+using LicenseBase.Db.Model;
 using OnlineBase.Converter;
 using Xunit;
 
@@ -71,6 +72,28 @@ namespace BackEnd.Tests
             Assert.False(ann.HasAccessToSW());
             Assert.True(bob.HasAccessToSW());
             Assert.Equal(1, new LicenseAction(license.Id).GetUserCount());
+        }
+
+        [Fact]
+        public void SettingsMergeUserCustomerAndDefaultByTheirFetchType()
+        {
+            if (!Setup()) return;
+            var customer = CustomerAction.CreateCustomer("Customer " + Guid.NewGuid());
+            LicenseAction.CreateLicense("key", 10, 5, DateTime.Now.AddDays(30), customer.Id);
+            var ann = new UserAction(UserAction.CreateUser(NewEmail(), "Secret-1", "Ann", true, customer.Id, true, false, "en").UserId);
+            var customerAction = new CustomerAction(customer.Id);
+            customerAction.SetSetting(SettingsType.EnablePublicMaps, "0");
+            ann.SetSetting(SettingsType.EnablePublicMaps, "1");
+            customerAction.SetSetting(SettingsType.RuntimeSetting, "outline");
+            ann.SetSetting(SettingsType.RuntimeSetting, "mindmap");
+            ann.AcceptMVOEULA();
+
+            var settings = LicenseContext.Current.GetUserSettings(ann.Id).ToDictionary(s => s.Type, s => s.Value);
+            Assert.Equal("0", settings[SettingsType.EnablePublicMaps]);   // Min: the customer's off wins
+            Assert.Equal("1", settings[SettingsType.EnablePasswordChange]); // the default
+            Assert.Equal("mindmap", settings[SettingsType.RuntimeSetting]); // Hierarchy: the user's own first
+            Assert.Equal("1", settings[SettingsType.AcceptedMVOEula]);    // Max
+            Assert.True(ann.HasAcceptedMVOEULA());
         }
 
         class CountingJob : PelviLin.CronJob.CronJob

@@ -92,7 +92,7 @@ namespace LicenseBase.Controllers
         {
             loginInfo.Purpose = loginInfo.Purpose.ToLower();
             loginInfo.SchoolId = loginInfo.SchoolId.ToUpper();
-            if (LicenseContext.Current.GetSSOLogin(loginInfo.SchoolId, loginInfo.Purpose) != null)
+            if (LicenseContext.Current.GetSSOLogin(loginInfo.Purpose, loginInfo.SchoolId) != null)
                 return UpdateSSOCustomer(loginInfo);
 
             loginInfo.CreateDate = loginInfo.CreateDate.ToUniversalTime();

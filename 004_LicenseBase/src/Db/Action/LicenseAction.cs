@@ -30,7 +30,7 @@ namespace LicenseBase.Db.Action
             {
                 if (this._License == null)
                 {
-                    this._License = new LicenseLazyLoaded(LicenseBase.Db.LicenseContext.Current.GetLicenseById(License_Id));
+                    this._License = LicenseBase.Db.LicenseContext.Current.GetLicenseById(License_Id) is License l ? new LicenseLazyLoaded(l) : null;
                 }
                 return this._License;
             }

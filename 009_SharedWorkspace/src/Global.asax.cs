@@ -3,6 +3,7 @@
 using System;
 using System.IO;
 using System.Security.Claims;
+using System.Threading;
 using System.Web;
 using System.Web.Configuration;
 using System.Web.Helpers;
@@ -65,6 +66,34 @@ namespace SharedWorkspace
 
             new LicenseBase.CronJob.CronJobManager().InitializeAutoTick(ALTALIXBase.ALTALIXSettings.GetPublicUrl() + "CronJob/Tick", 5);
             CronJobSetup.Setup();
+        }
+
+        // Mono's ASP.NET does not give HttpContext.Current back to the code after an await in an action,
+        // as ASP.NET's synchronization context does. An AsyncLocal flows there: each time the request's
+        // work changes context it sets HttpContext.Current again, and takes a new box so that a change
+        // between two contexts of the same request is seen too. The request's end empties its holder.
+        sealed class RequestHolder { public HttpContext Context; }
+        sealed class Box { public RequestHolder Holder; }
+
+        static readonly AsyncLocal<Box> RequestContext = new AsyncLocal<Box>(change =>
+        {
+            var holder = change.CurrentValue?.Holder;
+            if (!change.ThreadContextChanged || holder?.Context == null) return;
+            HttpContext.Current = holder.Context;
+            RequestContext.Value = new Box { Holder = holder };
+        });
+
+        protected void Application_PreRequestHandlerExecute()
+        {
+            var holder = new RequestHolder { Context = Context };
+            Context.Items[typeof(RequestHolder)] = holder;
+            RequestContext.Value = new Box { Holder = holder };
+        }
+
+        protected void Application_EndRequest()
+        {
+            var holder = Context.Items[typeof(RequestHolder)] as RequestHolder;
+            if (holder != null) holder.Context = null;
         }
     }
 }

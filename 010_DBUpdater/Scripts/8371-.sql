@@ -3,6 +3,8 @@
 -- application, and the application properties: MindViewOnline (6) / SharedWorkspace (4) mark the
 -- applications that give access (UserAction.HasAccessToMVO/HasAccessToSW); StorageSpace (0, MB),
 -- MaxFileCount (1), and for the demos UserCount (5) and Duration (3, days) are defaults chosen here.
+-- A user's StorageSpace is summed over its licences and taken times 1024 * 1024 in int (011), so the sizes
+-- stay small enough that a licence and a demo together fit below 2048 MB.
 INSERT INTO [Applications] ([Id], [Name], [Handle]) VALUES (-3, 'MVO_Freeview', 0)
 GO
 INSERT INTO [Applications] ([Id], [Name], [Handle]) VALUES (-2, 'MWODemo', 0)
@@ -27,13 +29,13 @@ INSERT INTO [ApplicationProperties] ([Id], [Type], [Value], [ApplicationId]) VAL
 GO
 INSERT INTO [ApplicationProperties] ([Id], [Type], [Value], [ApplicationId]) VALUES ('7a1c0001-0000-4000-8000-000000000005', 6, '1', -3)
 GO
-INSERT INTO [ApplicationProperties] ([Id], [Type], [Value], [ApplicationId]) VALUES ('7a1c0001-0000-4000-8000-000000000006', 0, '10240', 10)
+INSERT INTO [ApplicationProperties] ([Id], [Type], [Value], [ApplicationId]) VALUES ('7a1c0001-0000-4000-8000-000000000006', 0, '1000', 10)
 GO
-INSERT INTO [ApplicationProperties] ([Id], [Type], [Value], [ApplicationId]) VALUES ('7a1c0001-0000-4000-8000-000000000007', 0, '10240', 25)
+INSERT INTO [ApplicationProperties] ([Id], [Type], [Value], [ApplicationId]) VALUES ('7a1c0001-0000-4000-8000-000000000007', 0, '1000', 25)
 GO
-INSERT INTO [ApplicationProperties] ([Id], [Type], [Value], [ApplicationId]) VALUES ('7a1c0001-0000-4000-8000-000000000008', 0, '1024', -1)
+INSERT INTO [ApplicationProperties] ([Id], [Type], [Value], [ApplicationId]) VALUES ('7a1c0001-0000-4000-8000-000000000008', 0, '500', -1)
 GO
-INSERT INTO [ApplicationProperties] ([Id], [Type], [Value], [ApplicationId]) VALUES ('7a1c0001-0000-4000-8000-000000000009', 0, '1024', -2)
+INSERT INTO [ApplicationProperties] ([Id], [Type], [Value], [ApplicationId]) VALUES ('7a1c0001-0000-4000-8000-000000000009', 0, '500', -2)
 GO
 INSERT INTO [ApplicationProperties] ([Id], [Type], [Value], [ApplicationId]) VALUES ('7a1c0001-0000-4000-8000-000000000010', 1, '10000', 10)
 GO

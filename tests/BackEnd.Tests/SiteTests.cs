@@ -79,6 +79,23 @@ namespace BackEnd.Tests
         }
 
         [Fact]
+        public void ErrorReportsWithMarkupAndUnhandledErrorsAreStoredInElmah()
+        {
+            if (Site.Url == null) return;
+            const string rows = "SELECT COUNT(*) FROM [ELMAH_Error] WHERE [Message] LIKE @message";
+            var report = "Unexpected token <b> " + Guid.NewGuid();
+            using (var db = new SqlConnection(Site.Connection))
+            {
+                Assert.Equal(HttpStatusCode.OK, Site.Post(Site.Client(), "/Error/LogALTALIXJavaScriptError", "message", report, "stacktrace", "at f").StatusCode);
+                Assert.Equal(1, db.ExecuteScalar<int>(rows, new { message = report }));
+                // A required parameter left out: the action's binding throws and nothing handles it.
+                int before = db.ExecuteScalar<int>(rows, new { message = "%parameter 'folderid'%" });
+                Assert.Equal(HttpStatusCode.InternalServerError, Site.Client().GetAsync("/Action/FolderList").Result.StatusCode);
+                Assert.Equal(before + 1, db.ExecuteScalar<int>(rows, new { message = "%parameter 'folderid'%" }));
+            }
+        }
+
+        [Fact]
         public void CronTickRunsTheDueJobs()
         {
             if (Site.Url == null) return;

@@ -1,5 +1,6 @@
-// A stand-in for the Elmah package (ErrorSignal, ErrorLog, Error, SqlErrorLog), written for this project:
-// only the members the project calls. SqlErrorLog stores each error as a row of the ELMAH_Error table.
+// A stand-in for the Elmah package (ErrorSignal, ErrorLog, Error, SqlErrorLog, ErrorLogModule), written for this
+// project: only the members the project calls. SqlErrorLog stores each error as a row of the ELMAH_Error table;
+// ErrorLogModule (registered in the site's Web.config) stores each unhandled error of a request there too.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -131,6 +132,8 @@ namespace Elmah
 		{
 			try
 			{
+				// ErrorLogModule leaves out an unhandled error that was raised already, itself or as an inner exception.
+				for (var x = e; m_context != null && x != null; x = x.InnerException) m_context.Items[x] = true;
 				ErrorLog.GetDefault(m_context).Log(new Error(e, m_context));
 			}
 			catch (Exception logFailure)
@@ -138,5 +141,23 @@ namespace Elmah
 				Trace.WriteLine("Elmah: could not log " + e.GetType().Name + ": " + logFailure.Message);
 			}
 		}
+	}
+
+	/// <summary>Stores each unhandled error of a request in the default log, unless the code raised it already.</summary>
+	public class ErrorLogModule : IHttpModule
+	{
+		public void Init(HttpApplication application)
+		{
+			application.Error += (sender, args) =>
+			{
+				var context = ((HttpApplication)sender).Context;
+				var error = context.Server.GetLastError();
+				for (var e = error; e != null; e = e.InnerException)
+					if (context.Items.Contains(e)) return;
+				if (error != null) ErrorSignal.FromCurrentContext().Raise(error);
+			};
+		}
+
+		public void Dispose() { }
 	}
 }

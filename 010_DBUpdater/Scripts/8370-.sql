@@ -8,8 +8,7 @@ CREATE TABLE [Customers] (
     [Active] BIT NOT NULL DEFAULT 1,
     [CreateDate] DATETIME NOT NULL,
     [Purpose] NVARCHAR(100) NULL,
-    [Notified] INT NOT NULL DEFAULT 0,
-    [ApplicationId] INT NULL
+    [Notified] INT NOT NULL DEFAULT 0
 )
 GO
 CREATE TABLE [Users] (
@@ -64,6 +63,7 @@ CREATE TABLE [Coupons] (
     [Code] NVARCHAR(100) NOT NULL
 )
 GO
+-- CustomerAction.Terminate deletes the customer row only: its licences and the rows on them go with it.
 CREATE TABLE [Licenses] (
     [Id] UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
     [ApplicationId] INT NOT NULL,
@@ -72,28 +72,28 @@ CREATE TABLE [Licenses] (
     [ExpireDate] DATETIME NULL,
     [Active] BIT NOT NULL DEFAULT 1,
     [AutoAssign] BIT NOT NULL DEFAULT 1,
-    [Customer_Id] UNIQUEIDENTIFIER NOT NULL,
+    [Customer_Id] UNIQUEIDENTIFIER NOT NULL REFERENCES [Customers] ([Id]) ON DELETE CASCADE,
     [OfficePurchase] BIT NOT NULL DEFAULT 0
 )
 GO
 CREATE TABLE [UserLicenses] (
     [Id] UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
     [User_Id] UNIQUEIDENTIFIER NOT NULL,
-    [License_Id] UNIQUEIDENTIFIER NOT NULL
+    [License_Id] UNIQUEIDENTIFIER NOT NULL REFERENCES [Licenses] ([Id]) ON DELETE CASCADE
 )
 GO
 CREATE TABLE [LicenseProperties] (
     [Id] UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
     [Type] INT NOT NULL,
     [Value] NVARCHAR(MAX) NULL,
-    [License_Id] UNIQUEIDENTIFIER NOT NULL
+    [License_Id] UNIQUEIDENTIFIER NOT NULL REFERENCES [Licenses] ([Id]) ON DELETE CASCADE
 )
 GO
 CREATE TABLE [UserLicenseProperties] (
     [Id] UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
     [Type] INT NOT NULL,
     [Value] NVARCHAR(MAX) NULL,
-    [UserLicense_Id] UNIQUEIDENTIFIER NOT NULL
+    [UserLicense_Id] UNIQUEIDENTIFIER NOT NULL REFERENCES [UserLicenses] ([Id]) ON DELETE CASCADE
 )
 GO
 CREATE TABLE [PendingLicenseChanges] (
@@ -102,7 +102,7 @@ CREATE TABLE [PendingLicenseChanges] (
 GO
 CREATE TABLE [Payments] (
     [Id] UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
-    [License_Id] UNIQUEIDENTIFIER NULL,
+    [License_Id] UNIQUEIDENTIFIER NULL REFERENCES [Licenses] ([Id]) ON DELETE CASCADE,
     [Date] DATETIME NOT NULL,
     [PdfUrl] NVARCHAR(1000) NULL,
     [Amount] NVARCHAR(50) NULL,

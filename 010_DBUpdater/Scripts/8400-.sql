@@ -46,10 +46,11 @@ CREATE TABLE [Parts] (
     [PartType] INT NOT NULL DEFAULT 0
 )
 GO
+-- FolderAction and FileAction delete the folder or file row only: its share rows go with it.
 CREATE TABLE [Accessdescriptors] (
     [Id] UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
-    [Workspace_Id] UNIQUEIDENTIFIER NULL,
-    [File_Id] UNIQUEIDENTIFIER NULL,
+    [Workspace_Id] UNIQUEIDENTIFIER NULL REFERENCES [Folders] ([Id]) ON DELETE CASCADE,
+    [File_Id] UNIQUEIDENTIFIER NULL REFERENCES [Files] ([Id]) ON DELETE CASCADE,
     [User_Id] UNIQUEIDENTIFIER NULL,
     [Group_Id] UNIQUEIDENTIFIER NULL,
     [Access] INT NOT NULL

@@ -210,6 +210,9 @@ sealed class Engine : IDisposable
         int cur = v switch { "SELECT" or "WITH" => 0xC1, "INSERT" => 0xC3, "DELETE" => 0xC4, "UPDATE" => 0xC5, _ => 0 };
         long count; vars = p;
         using var c = Command(sql, p);
+        // DROP TABLE as after dropping every foreign key (SQLite cannot drop one): neither checked nor cascaded.
+        bool drop = v == "DROP" && t[1].Is("TABLE");
+        if (drop) Sql("PRAGMA foreign_keys=OFF");
         try
         {
             using var r = c.ExecuteReader();
@@ -218,6 +221,7 @@ sealed class Engine : IDisposable
             else { while (r.NextResult()) { } count = r.RecordsAffected; }
         }
         catch (SqliteException e) when (e.SqliteErrorCode == 1) { throw new SqlError(Map(e).Number, $"{e.Message} (as SQLite: {sql})"); }
+        finally { if (drop) Sql("PRAGMA foreign_keys=ON"); }
         if (tranCount > 0 && v is "CREATE" or "ALTER" or "DROP") Triggers();
         bool counted = cur != 0 && !nocount;
         o.Done(proc ? 0xFF : 0xFD, 0x01 | (counted ? 0x10 : 0), cur, counted ? Math.Max(count, 0) : 0);

@@ -158,7 +158,7 @@ sealed class Rewriter
             "FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND m.name NOT LIKE 'sqlite%') ",
         ["TABLES"] = "(SELECT DB_NAME() AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name COLLATE NOCASE AS TABLE_NAME, CASE type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE " +
             "FROM sqlite_master WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite%') ",
-        // Primary keys only (the schema scripts declare no foreign keys); SQLite keeps no constraint name, so it is PK_<table>.
+        // Primary keys only (no foreign key can be dropped here: a DROP TABLE ignores them, see Engine); SQLite keeps no constraint name, so it is PK_<table>.
         ["TABLE_CONSTRAINTS"] = "(SELECT DISTINCT DB_NAME() AS CONSTRAINT_CATALOG, 'dbo' AS CONSTRAINT_SCHEMA, 'PK_' || m.name COLLATE NOCASE AS CONSTRAINT_NAME, DB_NAME() AS TABLE_CATALOG, " +
             "'dbo' AS TABLE_SCHEMA, m.name COLLATE NOCASE AS TABLE_NAME, 'PRIMARY KEY' AS CONSTRAINT_TYPE FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND p.pk > 0) ",
         ["KEY_COLUMN_USAGE"] = "(SELECT DB_NAME() AS CONSTRAINT_CATALOG, 'dbo' AS CONSTRAINT_SCHEMA, 'PK_' || m.name COLLATE NOCASE AS CONSTRAINT_NAME, DB_NAME() AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, " +
@@ -173,6 +173,10 @@ sealed class Rewriter
         {
             int inc = t.FindIndex(x => x.Is("INCLUDE"));
             if (inc > 0) t = [.. t[..inc], .. t[(Match(t, inc + 1) + 1)..]];
+            // A unique index holds one NULL per key on SQL Server, any number on SQLite: each key column becomes
+            // IFNULL(column, X'') (a value no text or number equals), compared case-insensitively as the columns.
+            int a = t.FindIndex(x => x.IsOp("(")), b = Match(t, a);
+            if (v1 == "UNIQUE") return Emit(t, 0, a) + "(" + string.Join(", ", Split(t, a + 1, b).Select(r => $"ifnull({Render(t[r.a])}, X'') COLLATE NOCASE {Emit(t, r.a + 1, r.b)}")) + ") " + Emit(t, b + 1, t.Count);
             return Emit(t, 0, t.Count);
         }
         if (v == "ALTER" && v1 == "TABLE") return AlterTable(t);

@@ -1,11 +1,13 @@
 using System;
 using System.Linq;
+using System.Threading;
 using DapperExtensions.Mapper;
 using LicenseBase;
 using LicenseBase.CronJob;
 using LicenseBase.Db;
 using LicenseBase.Db.Action;
 using OnlineBase.Converter;
+using OnlineBase.Models;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -71,6 +73,17 @@ namespace BackEnd.Tests
             Assert.False(ann.HasAccessToSW());
             Assert.True(bob.HasAccessToSW());
             Assert.Equal(1, new LicenseAction(license.Id).GetUserCount());
+        }
+
+        [Fact]
+        public void BelbeRelListsTheBelbeRelCustomersMadeAfterTheGivenOne()
+        {
+            if (!Setup()) return;
+            var reference = CustomerAction.CreateCustomer("Customer " + Guid.NewGuid());
+            Thread.Sleep(10); // a later CreateDate, past datetime's 1/300 s
+            var newer = CustomerAction.CreateCustomer("Customer " + Guid.NewGuid(), "belberel");
+            LicenseAction.CreateLicense("key", (int)Applications.MV, 5, DateTime.Now.AddDays(30), newer.Id);
+            Assert.Contains(ToolsAction.GetUpdatedBelbeRel(reference.Id), c => c.Id == newer.Id);
         }
 
         class CountingJob : PelviLin.CronJob.CronJob

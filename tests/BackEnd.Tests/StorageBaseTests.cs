@@ -94,6 +94,22 @@ namespace BackEnd.Tests
             return read.ToArray();
         }
 
+        // Sharing writes the link of its invitation mail from the request's address, so it runs in one.
+        static void Share(Action<List<JSONAccessDescriptor>, bool, string> setSharing, DbUser with)
+        {
+            HttpContextFactory.SetCurrentContext(new HttpContextWrapper(new HttpContext(new HttpRequest("", "http://localhost/sharedworkspace/", ""), new HttpResponse(TextWriter.Null))));
+            try
+            {
+                setSharing(new List<JSONAccessDescriptor> { new JSONAccessDescriptor { UserId = with.Id, Access = AccessType.Read } }, true, "en");
+            }
+            finally
+            {
+                StorageContext.ResetConnection();
+                LicenseContext.ResetConnection();
+                HttpContextFactory.SetCurrentContext(null);
+            }
+        }
+
         [Fact]
         public void StoredFileReadsBackAndIsFoundInItsFolder()
         {
@@ -143,18 +159,7 @@ namespace BackEnd.Tests
             using (new UserLogin.Scope(owner))
             {
                 file = Store(owner, "plan.txt", null, new byte[] { 1, 2, 3 });
-                // Sharing writes the link of its invitation mail from the request's address, so it runs in one.
-                HttpContextFactory.SetCurrentContext(new HttpContextWrapper(new HttpContext(new HttpRequest("", "http://localhost/sharedworkspace/", ""), new HttpResponse(TextWriter.Null))));
-                try
-                {
-                    new FileSharingAction(file.Id).SetSharing(new List<JSONAccessDescriptor> { new JSONAccessDescriptor { UserId = other.Id, Access = AccessType.Read } }, true, "en");
-                }
-                finally
-                {
-                    StorageContext.ResetConnection();
-                    LicenseContext.ResetConnection();
-                    HttpContextFactory.SetCurrentContext(null);
-                }
+                Share(new FileSharingAction(file.Id).SetSharing, other);
             }
 
             using (new UserLogin.Scope(other))
@@ -166,6 +171,34 @@ namespace BackEnd.Tests
                 new FileSharingAction(file.Id).RemoveUserAccess(other.Id);
             using (new UserLogin.Scope(other))
                 Assert.Throws<DBAccess.ViewNotAllowed>(() => Read(file.Id));
+        }
+
+        [Fact]
+        public void DeletingASharedFolderTakesItsSharesWithIt()
+        {
+            if (!Setup()) return;
+            var customer = NewCustomer();
+            var owner = NewUser(customer);
+            var other = NewUser(customer);
+            using (new UserLogin.Scope(owner))
+            {
+                var folder = FolderAction.CreateNewFolder("Shared", null);
+                Share(new FolderSharingAction(folder.Id).SetSharing, other);
+                Assert.Single(StorageContext.Current.GetSharedWithUserOnly(other.Id));
+                new FolderAction(folder.Id).Delete();
+                Assert.Empty(StorageContext.Current.GetSharedWithUserOnly(other.Id));
+            }
+        }
+
+        [Fact]
+        public void ASecondFolderOfTheSameNameAtTheRootIsRefused()
+        {
+            if (!Setup()) return;
+            using (new UserLogin.Scope(NewUser(NewCustomer())))
+            {
+                FolderAction.CreateNewFolder("Docs", null);
+                Assert.Equal(2601, Assert.Throws<SqlException>(() => FolderAction.CreateNewFolder("Docs", null)).Number);
+            }
         }
 
         [Fact]

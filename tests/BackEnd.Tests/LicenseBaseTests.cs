@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using DapperExtensions.Mapper;
 using LicenseBase;
 using LicenseBase.CronJob;
@@ -7,6 +8,7 @@ using LicenseBase.Db;
 using LicenseBase.Db.Action;
 using LicenseBase.Db.Model;
 using OnlineBase.Converter;
+using OnlineBase.Models;
 using Xunit;
 
 namespace BackEnd.Tests
@@ -94,6 +96,17 @@ namespace BackEnd.Tests
             Assert.Equal("mindmap", settings[SettingsType.RuntimeSetting]); // Hierarchy: the user's own first
             Assert.Equal("1", settings[SettingsType.AcceptedMVOEula]);    // Max
             Assert.True(ann.HasAcceptedMVOEULA());
+        }
+
+        [Fact]
+        public void BelbeRelListsTheBelbeRelCustomersMadeAfterTheGivenOne()
+        {
+            if (!Setup()) return;
+            var reference = CustomerAction.CreateCustomer("Customer " + Guid.NewGuid());
+            Thread.Sleep(10); // a later CreateDate, past datetime's 1/300 s
+            var newer = CustomerAction.CreateCustomer("Customer " + Guid.NewGuid(), "belberel");
+            LicenseAction.CreateLicense("key", (int)Applications.MV, 5, DateTime.Now.AddDays(30), newer.Id);
+            Assert.Contains(ToolsAction.GetUpdatedBelbeRel(reference.Id), c => c.Id == newer.Id);
         }
 
         class CountingJob : PelviLin.CronJob.CronJob

@@ -6,15 +6,19 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Security.Claims;
+using System.Text;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
+using System.Xml.Linq;
 using Dapper;
 using DapperExtensions.Mapper;
+using ICSharpCode.SharpZipLib.Zip;
 using LicenseBase.Db;
 using LicenseBase.Db.Action;
 using LicenseBase.Db.Model;
 using LicenseBase.Security;
+using Newtonsoft.Json.Linq;
 using OnlineBase;
 using OnlineBase.Converter;
 using OnlineBase.Security;
@@ -196,6 +200,79 @@ namespace BackEnd.Tests
             };
             request.SetConfiguration(new HttpConfiguration());
             return new FileApiController { Request = request }.Put(null, size);
+        }
+    }
+
+    // 011's download and public maps through the site that tests/run starts (SITE_URL), as its admin.
+    public class FileApiTests
+    {
+        // A map with lists two levels deep, an element outside a list and an attachment that a branch names.
+        const string Map = @"<MWDocument3><document build=""6.1""><branch.list><branch text=""A"" file=""attachments\notes.txt""><branch.list>" +
+            @"<branch text=""A1""/><branch text=""A2""/></branch.list><note text=""n""/></branch><branch text=""B""/></branch.list></document></MWDocument3>";
+
+        static HttpClient Admin()
+        {
+            var grant = Site.Post(Site.Client(), "/oauth", "grant_type", "password", "username", Site.Email, "password", Site.Password, "app_id", "SWWebsite");
+            var client = Site.Client();
+            client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", (string)JObject.Parse(grant.Content.ReadAsStringAsync().Result)["access_token"]);
+            return client;
+        }
+
+        // The map zipped as an .mvdx, uploaded with FileApi.Put; the stored file's id.
+        static string Upload(HttpClient client)
+        {
+            var mvdx = new MemoryStream();
+            using (var zip = new ZipOutputStream(mvdx))
+                foreach (var part in new[] { ("MindViewData", Map), ("attachments/notes.txt", "hello") })
+                {
+                    zip.PutNextEntry(new ZipEntry(part.Item1));
+                    var bytes = Encoding.UTF8.GetBytes(part.Item2);
+                    zip.Write(bytes, 0, bytes.Length);
+                }
+            var upload = client.PostAsync("/api/file/Put?folderId=", new MultipartFormDataContent { { new ByteArrayContent(mvdx.ToArray()), "file", "map-" + Guid.NewGuid() + ".mvdx" } }).Result;
+            Assert.Equal(HttpStatusCode.OK, upload.StatusCode);
+            return (string)JObject.Parse(upload.Content.ReadAsStringAsync().Result)["Id"];
+        }
+
+        static XDocument MindViewData(HttpClient client, string path)
+        {
+            using (var zip = new ZipInputStream(new MemoryStream(client.GetByteArrayAsync(path).Result)))
+                for (var entry = zip.GetNextEntry(); entry != null; entry = zip.GetNextEntry())
+                    if (entry.Name == "MindViewData") return XDocument.Load(zip);
+            return null;
+        }
+
+        // The element nesting: names, texts and order.
+        static string Shape(XElement e) => e.Name + "[" + (string)e.Attribute("text") + "](" + string.Concat(e.Elements().Select(Shape)) + ")";
+
+        [Fact]
+        public void DownloadGivesTheUploadedHierarchyAndTheExportLinksItsAttachment()
+        {
+            if (Site.Url == null) return;
+            var client = Admin();
+            var id = Upload(client);
+            Assert.Equal(Shape(XElement.Parse(Map)), Shape(MindViewData(client, "/api/file/Get?Id=" + id).Root));
+            var export = MindViewData(client, "/api/file/Get?Id=" + id + "&savemode=SaveMode_BeautifiedForExport");
+            Assert.Equal(Shape(XElement.Parse(Map)), Shape(export.Root));
+            Assert.Equal("hello", client.GetStringAsync((string)export.Descendants("branch").First().Attribute("file")).Result);
+        }
+
+        [Fact]
+        public void APublishedMapIsOnThePublicMapsServiceUntilDeleted()
+        {
+            if (Site.Url == null) return;
+            var client = Admin();
+            var id = Upload(client);
+            Func<string, HttpResponseMessage> publish = name => client.PostAsync("/api/file/Publish",
+                new StringContent(new JObject { ["FileId"] = id, ["Pub_Map_File_Name"] = name, ["Language"] = "en" }.ToString(), Encoding.UTF8, "application/json")).Result;
+            Assert.Equal("illegalchar", publish("a/b").Headers.GetValues("errorcode").Single());
+            var map = JObject.Parse(publish("Public plan").Content.ReadAsStringAsync().Result);
+            // The map as the service keeps it, at the address it gave.
+            var kept = JObject.Parse(new HttpClient().GetStringAsync((string)map["MapUrl"]).Result);
+            Assert.Equal(new[] { (string)map["Container_Id"], id }, new[] { (string)kept["Container_Id"], (string)kept["MindView_File_Id"] });
+            var delete = client.PostAsync("/api/file/DeletePublicMaps", new StringContent("[" + map["Id"] + "]", Encoding.UTF8, "application/json")).Result;
+            Assert.Equal(HttpStatusCode.OK, delete.StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, new HttpClient().GetAsync((string)map["MapUrl"]).Result.StatusCode);
         }
     }
 }

@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Dapper;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -90,6 +93,36 @@ namespace BackEnd.Tests
                 Assert.Equal(HttpStatusCode.OK, Site.Client().GetAsync("/CronJob/Tick").Result.StatusCode);
                 Assert.Contains("CleanupRefreshTokens", db.Query<string>("SELECT [Name] FROM [CronJobRuns] WHERE [LastRun] >= @start", new { start }));
             }
+        }
+
+        [Fact]
+        public void TransferCopiesTheUsersFoldersAndFilesFromTheOldServer()
+        {
+            if (Site.Url == null) return;
+            // A user of the old server's stand-in (its users' folder is WORKSPACEV1_DATA): a subfolder with a text file.
+            string old = Environment.GetEnvironmentVariable("WORKSPACEV1_DATA"), email = "old-" + Guid.NewGuid().ToString("N") + "@example.com";
+            Directory.CreateDirectory(Path.Combine(old, email, "Sub"));
+            File.WriteAllText(Path.Combine(old, email + ".password"), "Old-12345");
+            File.WriteAllText(Path.Combine(old, email, "Sub", "notes.txt"), "notes from the old server");
+
+            var client = Site.Client();
+            Site.Post(client, "/Account/Login", "__RequestVerificationToken", Site.FormToken(client, "/Account/Login"), "UserName", Site.Email, "Password", Site.Password, "RememberMe", "false");
+            string Transfer(string password) => Site.Post(client, "/MySettings/Transfer", "__RequestVerificationToken", Site.FormToken(client, "/MySettings/Transfer"),
+                "Email", email, "Password", password).Content.ReadAsStringAsync().Result;
+            Assert.Contains("Wrong email or password", Transfer("wrong"));
+            Assert.Contains("display-label\">Files", Transfer("Old-12345")); // the Migrating page
+
+            // The copy runs in the background; its folder gets the transfer's name when it is done.
+            JToken folder = null;
+            for (int i = 0; folder == null && i < 60; i++)
+            {
+                Thread.Sleep(500);
+                folder = JObject.Parse(client.GetStringAsync("/api/folder/Get?depth=3").Result)["ChildFolders"].FirstOrDefault(f => (string)f["Name"] == "Transfer from Shared Workspace");
+            }
+            Assert.NotNull(folder);
+            var file = folder["ChildFolders"].Single(f => (string)f["Name"] == "Sub")["ChildFiles"].Single();
+            Assert.Equal("notes.txt", (string)file["Name"]);
+            Assert.Equal("notes from the old server", client.GetStringAsync("/api/file/GetPart?Id=" + file["Id"] + "&Part=notes.txt").Result);
         }
     }
 }

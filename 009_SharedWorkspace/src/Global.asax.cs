@@ -68,26 +68,40 @@ namespace SharedWorkspace
             CronJobSetup.Setup();
         }
 
-        // Mono's ASP.NET does not give HttpContext.Current back to the code after an await in an action,
-        // as ASP.NET's synchronization context does. An AsyncLocal flows there: each time the request's
-        // work changes context it sets HttpContext.Current again, and takes a new box so that a change
-        // between two contexts of the same request is seen too. The request's end empties its holder.
+        // Mono's ASP.NET has no synchronization context for a request, as ASP.NET's that gives HttpContext.Current
+        // back to the code after an await in an action. This one runs that code on a clean pool thread, under a
+        // new instance so that the next await's code is not run inline, and the request's AsyncLocal, which
+        // flows there, puts HttpContext.Current back when the code's context comes in. The request's end
+        // empties its holder.
         sealed class RequestHolder { public HttpContext Context; }
-        sealed class Box { public RequestHolder Holder; }
 
-        static readonly AsyncLocal<Box> RequestContext = new AsyncLocal<Box>(change =>
+        static readonly AsyncLocal<RequestHolder> RequestContext = new AsyncLocal<RequestHolder>(change =>
         {
-            var holder = change.CurrentValue?.Holder;
-            if (!change.ThreadContextChanged || holder?.Context == null) return;
-            HttpContext.Current = holder.Context;
-            RequestContext.Value = new Box { Holder = holder };
+            if (change.ThreadContextChanged && change.CurrentValue?.Context != null)
+                HttpContext.Current = change.CurrentValue.Context;
         });
+
+        sealed class RequestSynchronizationContext : SynchronizationContext
+        {
+            public override SynchronizationContext CreateCopy() { return new RequestSynchronizationContext(); }
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                ThreadPool.UnsafeQueueUserWorkItem(_ =>
+                {
+                    SetSynchronizationContext(CreateCopy());
+                    try { callback(state); }
+                    finally { SetSynchronizationContext(null); }
+                }, null);
+            }
+        }
 
         protected void Application_PreRequestHandlerExecute()
         {
             var holder = new RequestHolder { Context = Context };
             Context.Items[typeof(RequestHolder)] = holder;
-            RequestContext.Value = new Box { Holder = holder };
+            RequestContext.Value = holder;
+            SynchronizationContext.SetSynchronizationContext(new RequestSynchronizationContext());
         }
 
         protected void Application_EndRequest()

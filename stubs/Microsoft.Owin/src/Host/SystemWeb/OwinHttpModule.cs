@@ -52,8 +52,14 @@ namespace Microsoft.Owin.Host.SystemWeb
         static void SendingHeaders(HttpContext context)
         {
             var environment = context.Items[EnvironmentKey] as SystemWebEnvironment;
-            if (environment != null)
-                environment.FireSendingHeaders();
+            if (environment == null)
+                return;
+            // At the pipeline's end this may be a thread without the request's context, which the
+            // callbacks read.
+            var current = HttpContext.Current;
+            HttpContext.Current = context;
+            try { environment.FireSendingHeaders(); }
+            finally { HttpContext.Current = current; }
         }
 
         static IAsyncResult BeginPipeline(object sender, EventArgs e, AsyncCallback callback, object state)

@@ -1,12 +1,14 @@
 // Stand-in for the Microsoft.Owin.Host.SystemWeb package (Katana), written for this project: the OWIN
 // environment dictionary of one ASP.NET request. The response status, reason phrase and user are read
 // from and written to the HttpContext itself, so what ASP.NET sets later is seen too; the user flows
-// into HttpContext.User and Thread.CurrentPrincipal. The request headers are a copy (ASP.NET's are
-// read-only here); the response headers are HttpResponse's own.
+// into HttpContext.User and Thread.CurrentPrincipal. The request headers are a copy, taken again before
+// the OnSendingHeaders callbacks; the response headers are HttpResponse's own.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Linq;
+using System.Reflection;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
@@ -31,8 +33,10 @@ namespace Microsoft.Owin.Host.SystemWeb
             string pathBase = (request.ApplicationPath ?? "/").TrimEnd('/');
             string path = request.Path.StartsWith(pathBase, StringComparison.OrdinalIgnoreCase) ? request.Path.Substring(pathBase.Length) : request.Path;
             var headers = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
-            foreach (string key in request.Headers)
-                headers[key] = request.Headers.GetValues(key);
+            CopyHeaders(headers);
+            // Katana's host runs in IIS's integrated pipeline, where code may add request headers; Mono's
+            // are read-only once read, as in the classic pipeline, until this opens them.
+            typeof(NameObjectCollectionBase).GetProperty("IsReadOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(request.Headers, false);
 
             _items["owin.Version"] = "1.0";
             _items["owin.CallCancelled"] = CancellationToken.None;
@@ -55,12 +59,20 @@ namespace Microsoft.Owin.Host.SystemWeb
             _items["System.Web.HttpContextBase"] = new HttpContextWrapper(context);
         }
 
-        // Runs the OnSendingHeaders callbacks once, the last registered first.
+        void CopyHeaders(IDictionary<string, string[]> headers)
+        {
+            foreach (string key in _context.Request.Headers)
+                headers[key] = _context.Request.Headers.GetValues(key);
+        }
+
+        // Runs the OnSendingHeaders callbacks once, the last registered first, on the request headers as
+        // they are by then (the application may have added some).
         public void FireSendingHeaders()
         {
             if (_headersSent)
                 return;
             _headersSent = true;
+            CopyHeaders((IDictionary<string, string[]>)_items["owin.RequestHeaders"]);
             for (int i = _onSendingHeaders.Count - 1; i >= 0; i--)
                 _onSendingHeaders[i].Key(_onSendingHeaders[i].Value);
         }

@@ -18,7 +18,7 @@ namespace BackEnd.Tests
         static readonly string Billing = Environment.GetEnvironmentVariable("CLEVERBRIDGE_URL");
 
         /// <summary>The first group of pattern in a mail to this address (quoted-printable soft breaks joined).</summary>
-        static string FromMail(string to, string pattern)
+        internal static string FromMail(string to, string pattern)
         {
             foreach (var file in Directory.GetFiles(MailFolder, "*.eml"))
             {
@@ -70,6 +70,18 @@ namespace BackEnd.Tests
                 Assert.Equal(customer, db.ExecuteScalar<Guid>("SELECT [Customer_Id] FROM [Users] WHERE [Email]=@email", new { email }));
                 Assert.Equal(HttpStatusCode.OK, Grant(email, "Buyer-12345").StatusCode);
             }
+        }
+
+        [Fact]
+        public void ACsvImportMakesEachUserAndMailsThemTheLinkToSetTheirPassword()
+        {
+            if (Site.Url == null) return;
+            string ann = "ann-" + Guid.NewGuid().ToString("N") + "@example.com", bob = "bob-" + Guid.NewGuid().ToString("N") + "@example.com";
+            var csv = new StringContent("Name;Email\nAnn;" + ann + "\nBob;" + bob + "\n");
+            var import = FileApiTests.Admin().PostAsync("/api/group/Import", new MultipartFormDataContent { { csv, "file", "users.csv" } }).Result;
+            Assert.Equal(HttpStatusCode.OK, import.StatusCode);
+            foreach (var email in new[] { ann, bob })
+                Assert.NotNull(FromMail(email, "(" + Regex.Escape(Site.Url) + "/account/ResetPassword\\?guid=[0-9a-f-]{36})"));
         }
 
         [Fact]

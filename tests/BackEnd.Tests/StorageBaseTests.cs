@@ -243,7 +243,7 @@ namespace BackEnd.Tests
         const string Map = @"<MWDocument3><document build=""6.1""><branch.list><branch text=""A"" file=""attachments\notes.txt""><branch.list>" +
             @"<branch text=""A1""/><branch text=""A2""/></branch.list><note text=""n""/></branch><branch text=""B""/></branch.list></document></MWDocument3>";
 
-        static HttpClient Admin()
+        internal static HttpClient Admin()
         {
             var grant = Site.Post(Site.Client(), "/oauth", "grant_type", "password", "username", Site.Email, "password", Site.Password, "app_id", "SWWebsite");
             var client = Site.Client();
@@ -252,7 +252,7 @@ namespace BackEnd.Tests
         }
 
         // The map zipped as an .mvdx, uploaded with FileApi.Put; the stored file's id.
-        static string Upload(HttpClient client)
+        internal static string Upload(HttpClient client)
         {
             var mvdx = new MemoryStream();
             using (var zip = new ZipOutputStream(mvdx))
@@ -277,6 +277,21 @@ namespace BackEnd.Tests
 
         // The element nesting: names, texts and order.
         static string Shape(XElement e) => e.Name + "[" + (string)e.Attribute("text") + "](" + string.Concat(e.Elements().Select(Shape)) + ")";
+
+        [Fact]
+        public void UploadsAreStoredWithinTheLicencesSpaceAndReadBack()
+        {
+            if (Site.Url == null) return;
+            var client = Admin();
+            Func<string, HttpResponseMessage> put = query => client.PostAsync("/api/file/Put?folderId=" + query,
+                new MultipartFormDataContent { { new StringContent("plain text"), "file", "note-" + Guid.NewGuid() + ".txt" } }).Result;
+            var file = JObject.Parse(put("").Content.ReadAsStringAsync().Result);
+            Assert.Equal("plain text", client.GetStringAsync("/api/file/GetPart?Id=" + file["Id"] + "&Part=" + file["Name"]).Result);
+            Assert.Equal("hello", client.GetStringAsync("/api/file/GetPart?Id=" + Upload(client) + "&Part=attachments%5Cnotes.txt").Result);
+            var space = JArray.Parse(client.GetStringAsync("/api/file/GetSpace").Result);
+            Assert.True((long)space[0] > (long)space[1] && (long)space[1] > 0);
+            Assert.Equal(HttpStatusCode.Forbidden, put("&size=" + ((long)space[0] - (long)space[1] + 1)).StatusCode);
+        }
 
         [Fact]
         public void DownloadGivesTheUploadedHierarchyAndTheExportLinksItsAttachment()
@@ -306,6 +321,51 @@ namespace BackEnd.Tests
             var delete = client.PostAsync("/api/file/DeletePublicMaps", new StringContent("[" + map["Id"] + "]", Encoding.UTF8, "application/json")).Result;
             Assert.Equal(HttpStatusCode.OK, delete.StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, new HttpClient().GetAsync((string)map["MapUrl"]).Result.StatusCode);
+        }
+
+        // The desktop client: .NET's handler sends the credentials only when a 401 challenge asks for Basic.
+        static HttpClient Desktop()
+        {
+            var desktop = new HttpClient(new HttpClientHandler { Credentials = new NetworkCredential(Site.Email, Site.Password) }) { BaseAddress = new Uri(Site.Url) };
+            desktop.DefaultRequestHeaders.UserAgent.ParseAdd("MindView/7.0");
+            return desktop;
+        }
+
+        [Fact]
+        public void TheDesktopClientReadsAPartAndItsChangesWithBasicCredentialsGivenAfterTheChallenge()
+        {
+            if (Site.Url == null) return;
+            var id = Upload(Admin());
+            var desktop = Desktop();
+            Assert.Contains("attachments\\notes.txt", desktop.GetStringAsync("/Action?action=documentopen&docid=" + id).Result);
+            Assert.Equal("hello", desktop.GetStringAsync("/Action?action=documentpart&docid=" + id + "&partname=attachments%5Cnotes.txt").Result);
+            var notify = new HttpRequestMessage(HttpMethod.Get, "/Action?action=documentnotify&docid=" + id);
+            notify.Headers.Add("Revision", "0");
+            Assert.Contains("<users>", desktop.SendAsync(notify).Result.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public void ADocumentClosedByItsLastUserIsSavedAndClosedAfterTheDelay()
+        {
+            if (Site.Url == null) return;
+            var admin = Admin();
+            var id = Upload(admin);
+            var desktop = Desktop();
+            desktop.GetStringAsync("/Action?action=documentopen&docid=" + id).Wait();
+            var notify = new HttpRequestMessage(HttpMethod.Get, "/Action?action=documentnotify&docid=" + id);
+            notify.Headers.Add("Revision", "0");
+            desktop.SendAsync(notify).Wait(); // the client's long poll makes its presence
+            var put = new HttpRequestMessage(HttpMethod.Put, "/Action?action=documentpart&docid=" + id + "&partname=attachments%5Cnotes.txt") { Content = new StringContent("changed") };
+            put.Headers.Add("Revision", "1");
+            Assert.Equal(HttpStatusCode.OK, desktop.SendAsync(put).Result.StatusCode);
+            desktop.GetStringAsync("/Action?action=documentclose&docid=" + id).Wait();
+            // The close runs in the background once the user's presence and the document's time-out are past
+            // (reading the file before would save the work copy and keep it open).
+            using (var db = new SqlConnection(Site.Connection))
+                Assert.True(Enumerable.Range(0, 60).Any(_ => { System.Threading.Thread.Sleep(2000);
+                    return db.ExecuteScalar<int>("SELECT COUNT(*) FROM [OpenDocuments] WHERE [File_Id]=@id", new { id = Guid.Parse(id) }) == 0
+                        && db.ExecuteScalar<int>("SELECT COUNT(*) FROM [Documents] WHERE [Id]=@id", new { id = Guid.Parse(id) }) == 0; }));
+            Assert.Equal("changed", admin.GetStringAsync("/api/file/GetPart?Id=" + id + "&Part=attachments%5Cnotes.txt").Result);
         }
     }
 }

@@ -244,17 +244,18 @@ namespace Microsoft.AspNet.SignalR
                 var until = DateTime.UtcNow.AddSeconds(PollSeconds);
                 while (true)
                 {
-                    Task wait;
+                    Task wait; TimeSpan left;
                     lock (conn)
                     {
                         conn.Messages.RemoveAll(m => m.Key <= cursor);
-                        if (conn.Messages.Count > 0 || DateTime.UtcNow >= until || cancel.IsCancellationRequested || !connections.ContainsKey(conn.Id))
+                        left = until - DateTime.UtcNow; // once, so that the wait below is never negative
+                        if (conn.Messages.Count > 0 || left <= TimeSpan.Zero || cancel.IsCancellationRequested || !connections.ContainsKey(conn.Id))
                             return new { C = (conn.Messages.Count > 0 ? conn.Messages.Last().Key : Math.Max(cursor, conn.Sequence)).ToString(),
                                 M = conn.Messages.Select(m => new JRaw(m.Value)).ToList() };
                         if (conn.Signal.Task.IsCompleted) conn.Signal = new TaskCompletionSource<bool>();
                         wait = conn.Signal.Task;
                     }
-                    await Task.WhenAny(wait, Task.Delay(until - DateTime.UtcNow, cancel));
+                    await Task.WhenAny(wait, Task.Delay(left, cancel));
                 }
             }
             finally

@@ -46,16 +46,6 @@ CREATE TABLE [Parts] (
     [PartType] INT NOT NULL DEFAULT 0
 )
 GO
--- FolderAction and FileAction delete the folder or file row only: its share rows go with it.
-CREATE TABLE [Accessdescriptors] (
-    [Id] UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
-    [Workspace_Id] UNIQUEIDENTIFIER NULL REFERENCES [Folders] ([Id]) ON DELETE CASCADE,
-    [File_Id] UNIQUEIDENTIFIER NULL REFERENCES [Files] ([Id]) ON DELETE CASCADE,
-    [User_Id] UNIQUEIDENTIFIER NULL,
-    [Group_Id] UNIQUEIDENTIFIER NULL,
-    [Access] INT NOT NULL
-)
-GO
 CREATE TABLE [Groups] (
     [Id] UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
     [Name] NVARCHAR(400) NOT NULL,
@@ -64,8 +54,19 @@ CREATE TABLE [Groups] (
 GO
 CREATE UNIQUE INDEX [IX_Groups_Name] ON [Groups] ([Customer_Id], [Name])
 GO
+-- FolderAction, FileAction and GroupAction delete the folder, file or group row only: its share rows go with it.
+CREATE TABLE [Accessdescriptors] (
+    [Id] UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
+    [Workspace_Id] UNIQUEIDENTIFIER NULL REFERENCES [Folders] ([Id]) ON DELETE CASCADE,
+    [File_Id] UNIQUEIDENTIFIER NULL REFERENCES [Files] ([Id]) ON DELETE CASCADE,
+    [User_Id] UNIQUEIDENTIFIER NULL,
+    [Group_Id] UNIQUEIDENTIFIER NULL REFERENCES [Groups] ([Id]) ON DELETE CASCADE,
+    [Access] INT NOT NULL
+)
+GO
+-- A group's memberships go with it, as StorageContext.DeleteGroupsByCustomer does by hand.
 CREATE TABLE [GroupUsers] (
-    [Group_Id] UNIQUEIDENTIFIER NOT NULL,
+    [Group_Id] UNIQUEIDENTIFIER NOT NULL REFERENCES [Groups] ([Id]) ON DELETE CASCADE,
     [User_Id] UNIQUEIDENTIFIER NOT NULL,
     PRIMARY KEY ([Group_Id], [User_Id])
 )

@@ -30,6 +30,9 @@ sealed class Engine : IDisposable
         db.CreateFunction("_TYPE", (string decl, long part) => TypePart(decl, part));
         db.CreateFunction("_VAR", (string name) => vars.GetValueOrDefault(name));
         db.CreateFunction("_SETVAR", (string name, object v) => vars[name] = v);
+        // The n-th key column of a unique index, made on IFNULL(column, X'') (Rewriter.Statement), as sys.index_columns gives it.
+        db.CreateFunction("_INDEXCOL", (string sql, long n) => sql == null ? null : System.Text.RegularExpressions.Regex.Matches(sql, "ifnull\\((.*?), X''\\)")
+            .Cast<System.Text.RegularExpressions.Match>().ElementAtOrDefault((int)n)?.Groups[1].Value.Trim().Trim('"').Replace("\"\"", "\""));
         db.CreateFunction("DATEDIFF", (string unit, object a, object b) => Null(a) || Null(b) ? null : (object)DateDiff(Unit(unit), Col.Date(a), Col.Date(b)), true);
     }
 

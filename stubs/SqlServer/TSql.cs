@@ -162,7 +162,19 @@ sealed class Rewriter
         ["TABLE_CONSTRAINTS"] = "(SELECT DISTINCT DB_NAME() AS CONSTRAINT_CATALOG, 'dbo' AS CONSTRAINT_SCHEMA, 'PK_' || m.name COLLATE NOCASE AS CONSTRAINT_NAME, DB_NAME() AS TABLE_CATALOG, " +
             "'dbo' AS TABLE_SCHEMA, m.name COLLATE NOCASE AS TABLE_NAME, 'PRIMARY KEY' AS CONSTRAINT_TYPE FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND p.pk > 0) ",
         ["KEY_COLUMN_USAGE"] = "(SELECT DB_NAME() AS CONSTRAINT_CATALOG, 'dbo' AS CONSTRAINT_SCHEMA, 'PK_' || m.name COLLATE NOCASE AS CONSTRAINT_NAME, DB_NAME() AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, " +
-            "m.name COLLATE NOCASE AS TABLE_NAME, p.name COLLATE NOCASE AS COLUMN_NAME, p.pk AS ORDINAL_POSITION FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND p.pk > 0) ",
+            "m.name COLLATE NOCASE AS TABLE_NAME, p.name COLLATE NOCASE AS COLUMN_NAME, p.pk AS ORDINAL_POSITION FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.type = 'table' AND p.pk > 0 " +
+            // and the columns of each foreign key, named FK_<table>_<SQLite's id of the key>
+            "UNION ALL SELECT DB_NAME(), 'dbo', 'FK_' || m.name || '_' || f.id, DB_NAME(), 'dbo', m.name, f.\"from\", f.seq + 1 FROM sqlite_master m, pragma_foreign_key_list(m.name) f WHERE m.type = 'table') ",
+        // Each foreign key and the primary key it references, with its ON DELETE rule.
+        ["REFERENTIAL_CONSTRAINTS"] = "(SELECT DISTINCT DB_NAME() AS CONSTRAINT_CATALOG, 'dbo' AS CONSTRAINT_SCHEMA, 'FK_' || m.name || '_' || f.id COLLATE NOCASE AS CONSTRAINT_NAME, DB_NAME() AS UNIQUE_CONSTRAINT_CATALOG, " +
+            "'dbo' AS UNIQUE_CONSTRAINT_SCHEMA, 'PK_' || f.\"table\" COLLATE NOCASE AS UNIQUE_CONSTRAINT_NAME, 'SIMPLE' AS MATCH_OPTION, f.on_update AS UPDATE_RULE, f.on_delete AS DELETE_RULE " +
+            "FROM sqlite_master m, pragma_foreign_key_list(m.name) f WHERE m.type = 'table') ",
+        // The catalog views of indexes: object_id is the table's rowid in sqlite_master (OBJECT_ID), index_id its place in the table's index list.
+        ["sys.indexes"] = "(SELECT m.rowid AS object_id, i.seq + 1 AS index_id, i.name COLLATE NOCASE AS name, i.\"unique\" AS is_unique, i.origin = 'pk' AS is_primary_key, i.origin = 'u' AS is_unique_constraint " +
+            "FROM sqlite_master m, pragma_index_list(m.name) i WHERE m.type = 'table') ",
+        // A key column of a unique index is an expression here (see Statement): _INDEXCOL reads its column from the index's SQL.
+        ["sys.index_columns"] = "(SELECT m.rowid AS object_id, i.seq + 1 AS index_id, c.seqno + 1 AS key_ordinal, (SELECT p.cid + 1 FROM pragma_table_info(m.name) p WHERE p.name = " +
+            "ifnull(c.name, _INDEXCOL((SELECT sql FROM sqlite_master WHERE name = i.name), c.seqno)) COLLATE NOCASE) AS column_id FROM sqlite_master m, pragma_index_list(m.name) i, pragma_index_info(i.name) c WHERE m.type = 'table') ",
     };
 
     public string Statement(List<Tok> t)
@@ -334,7 +346,7 @@ sealed class Rewriter
                 if (u is "ON" or "TEXTIMAGE_ON" && i + 1 < b && t[i + 1].IsName("PRIMARY")) { i++; continue; }
                 if (u == "TOP" && (prev.Is("SELECT") || prev.Is("DISTINCT"))) { (limit, i) = Top(t, i); itemStart = start; continue; }
                 if (u == "COLLATE" && i + 1 < b) { sb.Append(t[++i].S.Contains("_CS", StringComparison.OrdinalIgnoreCase) ? "COLLATE BINARY " : "COLLATE NOCASE "); continue; }
-                if (u == "INFORMATION_SCHEMA" && i + 2 < b && t[i + 1].IsOp(".") && Views.TryGetValue(t[i + 2].S, out var view)) { sb.Append(view); i += 2; continue; }
+                if (u is "INFORMATION_SCHEMA" or "SYS" && i + 2 < b && t[i + 1].IsOp(".") && Views.TryGetValue((u == "SYS" ? "sys." : "") + t[i + 2].S, out var view)) { sb.Append(view); i += 2; continue; }
                 if (u == "CURRENT_TIMESTAMP") { sb.Append("(GETDATE()) "); continue; }
                 if (paren && u is not ("UNION" or "ALL" or "EXCEPT" or "INTERSECT")) { i = Func(t, i, b, sb, top && start && !star ? item : -1); continue; }
                 if (top && u == "SELECT" && !selSeen) { selSeen = true; item = 0; itemStart = true; }
@@ -374,6 +386,7 @@ sealed class Rewriter
             case "COLUMNPROPERTY": // IsIdentity: the column an IDENTITY became, INTEGER PRIMARY KEY AUTOINCREMENT (Column)
                 sb.Append($"(SELECT CASE WHEN {A(2)} = 'IsIdentity' COLLATE NOCASE THEN p.pk = 1 AND p.type = 'INTEGER' AND m.sql LIKE '%AUTOINCREMENT%' END " +
                           $"FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.rowid = {A(0)} AND p.name = {A(1)} COLLATE NOCASE) "); break;
+            case "COL_NAME": sb.Append($"(SELECT p.name FROM sqlite_master m, pragma_table_info(m.name) p WHERE m.rowid = {A(0)} AND p.cid + 1 = {A(1)}) "); break;
             case "GETDATE" or "GETUTCDATE" or "SYSDATETIME" or "SYSUTCDATETIME":
                 // datetime + n adds days
                 if (j + 2 < b && (t[j + 1].IsOp("+") || t[j + 1].IsOp("-")))

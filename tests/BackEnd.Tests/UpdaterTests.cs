@@ -47,7 +47,10 @@ namespace BackEnd.Tests
                 return;
             var db = NewDatabase();
             Run(db, "CREATE TABLE [Items] ([Id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY, [Name] NVARCHAR(50) NULL)");
+            Run(db, "CREATE UNIQUE INDEX [IX_Items_Name] ON [Items] ([Name])");
+            Run(db, "CREATE TABLE [Notes] ([Id] INT NOT NULL PRIMARY KEY, [Item_Id] INT NOT NULL REFERENCES [Items] ([Id]) ON DELETE CASCADE)");
             Run(db, "INSERT INTO [Items] ([Name]) VALUES (N'kept')");
+            Run(db, "INSERT INTO [Notes] ([Id], [Item_Id]) VALUES (1, 1)");
             var zip = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
             var backup = new Backup { DBConnectionString = db };
             var progress = new Progress();
@@ -56,6 +59,11 @@ namespace BackEnd.Tests
             Run(db, "DELETE FROM [Items]");
             Assert.True(backup.DoRestore(zip, progress), progress.Failed);
             Assert.Equal("kept", Run(db, "SELECT [Name] FROM [Items] WHERE [Id] = 1"));
+            Assert.Equal(1, Run(db, "SELECT [Item_Id] FROM [Notes]"));
+            // The index and the foreign key came back with the rows.
+            Assert.Equal(2601, Assert.Throws<SqlException>(() => Run(db, "INSERT INTO [Items] ([Name]) VALUES (N'kept')")).Number);
+            Run(db, "DELETE FROM [Items]");
+            Assert.Equal(0, Run(db, "SELECT COUNT(*) FROM [Notes]"));
             File.Delete(zip);
         }
 

@@ -1,10 +1,11 @@
 // Stand-in for SQL Server's sqlpackage, written for this project with only what 014_BackupLib passes:
 // "/a:Export /scs:<connection> /tf:<file>" writes every table of the database (a CREATE TABLE
-// statement built from INFORMATION_SCHEMA: column types, lengths, nullability, defaults, identity
-// and the primary key, and its rows) to the
-// file; "/a:Import /tcs:<connection> /sf:<file>" creates those tables in an empty database and fills
-// them. The file is a DataSet in XML, not a real bacpac. Exit code 0 on success, 1 with the message
-// on standard error otherwise.
+// statement built from INFORMATION_SCHEMA: column types, lengths, nullability, defaults, identity,
+// the primary key and the foreign keys with their ON DELETE rules; its unique indexes from the
+// catalog views; and its rows) to the file, a referenced table before the tables that reference it;
+// "/a:Import /tcs:<connection> /sf:<file>" creates those tables in an empty database in that order,
+// fills them and then makes their unique indexes. The file is a DataSet in XML, not a real bacpac.
+// Exit code 0 on success, 1 with the message on standard error otherwise.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -43,6 +44,9 @@ namespace SqlPackage
             tables.Columns.Add("name");
             tables.Columns.Add("sql");
             tables.Columns.Add("identity", typeof(bool));
+            tables.Columns.Add("indexes");
+            var rowsOf = new Dictionary<string, object[]>();
+            var references = new Dictionary<string, List<string>>();
             using (var conn = new SqlConnection(connectionstring))
             {
                 conn.Open();
@@ -66,10 +70,33 @@ namespace SqlPackage
                         (key.Count == 1 && key[0] == (string)c["COLUMN_NAME"] ? " PRIMARY KEY" : "")).ToList();
                     if (key.Count > 1)
                         defs.Add("PRIMARY KEY (" + string.Join(", ", key.Select(Quote)) + ")");
-                    tables.Rows.Add(name, "CREATE TABLE " + Quote(name) + " (" + string.Join(", ", defs) + ")", columns.Any(Identity));
+                    // Each foreign key: its columns, the table and key columns it references, and its ON DELETE rule.
+                    var foreign = Query(conn, "SELECT r.CONSTRAINT_NAME, f.COLUMN_NAME, p.TABLE_NAME, p.COLUMN_NAME, r.DELETE_RULE FROM INFORMATION_SCHEMA.REFERENTIAL_CONSTRAINTS r " +
+                        "JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE f ON f.CONSTRAINT_NAME = r.CONSTRAINT_NAME " +
+                        "JOIN INFORMATION_SCHEMA.KEY_COLUMN_USAGE p ON p.CONSTRAINT_NAME = r.UNIQUE_CONSTRAINT_NAME AND p.ORDINAL_POSITION = f.ORDINAL_POSITION " +
+                        "WHERE f.TABLE_NAME = @t ORDER BY r.CONSTRAINT_NAME, f.ORDINAL_POSITION", name).Rows.Cast<DataRow>().GroupBy(r => (string)r[0]).ToList();
+                    defs.AddRange(foreign.Select(k => "FOREIGN KEY (" + string.Join(", ", k.Select(r => Quote(r[1]))) + ") REFERENCES " + Quote(k.First()[2]) +
+                        " (" + string.Join(", ", k.Select(r => Quote(r[3]))) + ") ON DELETE " + k.First()[4]));
+                    references[name] = foreign.Select(k => (string)k.First()[2]).ToList();
+                    var unique = Query(conn, "SELECT i.name, COL_NAME(c.object_id, c.column_id) FROM sys.indexes i JOIN sys.index_columns c ON c.object_id = i.object_id AND c.index_id = i.index_id " +
+                        "WHERE i.object_id = OBJECT_ID(@t) AND i.is_unique = 1 AND i.is_primary_key = 0 AND i.is_unique_constraint = 0 AND c.key_ordinal > 0 ORDER BY i.name, c.key_ordinal", name)
+                        .Rows.Cast<DataRow>().GroupBy(r => (string)r[0]);
+                    rowsOf[name] = new object[] { name, "CREATE TABLE " + Quote(name) + " (" + string.Join(", ", defs) + ")", columns.Any(Identity),
+                        string.Concat(unique.Select(i => "CREATE UNIQUE INDEX " + Quote(i.Key) + " ON " + Quote(name) + " (" + string.Join(", ", i.Select(r => Quote(r[1]))) + ");")) };
                     data.Tables.Add(rows);
                 }
             }
+            // A referenced table goes first, so that the import finds each row's reference in place.
+            var done = new HashSet<string>();
+            void Add(string name)
+            {
+                if (!done.Add(name)) return;
+                foreach (var parent in references[name].Where(references.ContainsKey))
+                    Add(parent);
+                tables.Rows.Add(rowsOf[name]);
+            }
+            foreach (var name in rowsOf.Keys.ToList())
+                Add(name);
             data.WriteXml(file, XmlWriteMode.WriteSchema);
         }
 
@@ -101,6 +128,8 @@ namespace SqlPackage
                     }
                     if ((bool)t["identity"])
                         Execute(conn, "SET IDENTITY_INSERT " + Quote(name) + " OFF");
+                    if (t["indexes"] is string indexes && indexes.Length > 0)
+                        Execute(conn, indexes);
                 }
             }
         }

@@ -43,8 +43,20 @@ namespace SharedWorkspace
 
             AuthHolder.Instance = new AuthHolder { UserAuth = new SWUserAuth(), Applications = new SWApplications(), RefreshTokens = new SWRefreshTokens(), SingleUseTokens = new SWSingleUseTokens() };
             AntiForgeryConfig.UniqueClaimTypeIdentifier = ClaimTypes.NameIdentifier;
+            GlobalFilters.Filters.Add(new RouteSpelling());
             LicenseBase.Security.ADConfig.Initialize(Server.MapPath("~/App_Data/ADConfig.xml"));
             LicenseBase.Db.Action.UserAction.OnEnableFiles += StorageBase.Db.Action.FileAction.EnableFilesForUser;
+            LicenseBase.Db.Action.UserAction.OnDelete += userid =>
+            {
+                StorageBase.Db.Action.FileAction.DeleteByUser(userid);
+                StorageBase.Db.Action.FileAction.RemoveUsersShares(userid);
+                StorageBase.Db.Action.GroupAction.RemoveUserFromAllGroups(userid);
+            };
+            LicenseBase.Db.Action.CustomerAction.OnTerminate += customerid =>
+            {
+                StorageBase.Db.Action.GroupAction.DeleteGroupsForCustomer(customerid);
+                return true;
+            };
 
             LicenseBase.JsonConverterSetup.RegisterConverters(JsonConverterFactory.Instance);
             StorageBase.JsonConverterSetup.RegisterConverters(JsonConverterFactory.Instance);
@@ -68,16 +80,32 @@ namespace SharedWorkspace
             CronJobSetup.Setup();
         }
 
+        // IIS finds an action's view whatever the case of the URL that named its controller and action (the mails'
+        // links say /account/ResetPassword); Mono's file system does not. The route values get the spelling of the
+        // controller and action they resolved to, so that the view is looked for in its own folder and name.
+        sealed class RouteSpelling : ActionFilterAttribute
+        {
+            public override void OnActionExecuting(ActionExecutingContext context)
+            {
+                context.RouteData.Values["controller"] = context.ActionDescriptor.ControllerDescriptor.ControllerName;
+                context.RouteData.Values["action"] = context.ActionDescriptor.ActionName;
+            }
+        }
+
         // Mono's ASP.NET has no synchronization context for a request, as ASP.NET's that gives HttpContext.Current
         // back to the code after an await in an action. This one runs that code on a clean pool thread, under a
         // new instance so that the next await's code is not run inline, and the request's AsyncLocal, which
         // flows there, puts HttpContext.Current back when the code's context comes in. The request's end
-        // empties its holder.
+        // empties its holder. Only the thread that runs such code (Continuing) gets it: a thread, timer or
+        // task that the code starts runs without HttpContext, as on IIS, and so with a database connection
+        // of its own rather than the request's.
         sealed class RequestHolder { public HttpContext Context; }
+
+        [ThreadStatic] static bool Continuing;
 
         static readonly AsyncLocal<RequestHolder> RequestContext = new AsyncLocal<RequestHolder>(change =>
         {
-            if (change.ThreadContextChanged && change.CurrentValue?.Context != null)
+            if (change.ThreadContextChanged && Continuing && change.CurrentValue?.Context != null)
                 HttpContext.Current = change.CurrentValue.Context;
         });
 
@@ -90,8 +118,9 @@ namespace SharedWorkspace
                 ThreadPool.UnsafeQueueUserWorkItem(_ =>
                 {
                     SetSynchronizationContext(CreateCopy());
+                    Continuing = true;
                     try { callback(state); }
-                    finally { SetSynchronizationContext(null); }
+                    finally { Continuing = false; HttpContext.Current = null; SetSynchronizationContext(null); }
                 }, null);
             }
         }

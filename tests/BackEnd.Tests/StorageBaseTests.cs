@@ -72,8 +72,8 @@ namespace BackEnd.Tests
             return true;
         }
 
-        static DbUser NewUser(Guid customer) =>
-            UserAction.Get(UserAction.CreateUser("u" + Guid.NewGuid().ToString("N") + "@example.com", "Secret-1", "User", true, customer, false, false, "en").UserId);
+        static DbUser NewUser(Guid customer, bool admin = false) =>
+            UserAction.Get(UserAction.CreateUser("u" + Guid.NewGuid().ToString("N") + "@example.com", "Secret-1", "User", true, customer, admin, false, "en").UserId);
 
         static Guid NewCustomer() => CustomerAction.CreateCustomer("Customer " + Guid.NewGuid()).Id;
 
@@ -178,11 +178,11 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void DeletingASharedFolderTakesItsSharesWithIt()
+        public void DeletingASharedFolderOrAGroupTakesItsSharesWithIt()
         {
             if (!Setup()) return;
             var customer = NewCustomer();
-            var owner = NewUser(customer);
+            var owner = NewUser(customer, true);
             var other = NewUser(customer);
             using (new UserLogin.Scope(owner))
             {
@@ -191,6 +191,16 @@ namespace BackEnd.Tests
                 Assert.Single(StorageContext.Current.GetSharedWithUserOnly(other.Id));
                 new FolderAction(folder.Id).Delete();
                 Assert.Empty(StorageContext.Current.GetSharedWithUserOnly(other.Id));
+
+                // A group's memberships and the shares made with it go with the group.
+                var group = new GroupAction(GroupAction.CreateNewGroup("Team").Id);
+                group.AddUsers(new[] { other.Id });
+                new FolderSharingAction(FolderAction.CreateNewFolder("Team", null).Id).SetGroupAccess(group.Group.Id, AccessType.Read);
+                Assert.Single(StorageContext.Current.GetSharedWithUserOnly(other.Id));
+                group.Delete();
+                Assert.Empty(StorageContext.Current.GetSharedWithUserOnly(other.Id));
+                Assert.Empty(StorageContext.Current.GetAccessDescriptorsForGroup(group.Group.Id));
+                Assert.Empty(StorageContext.Current.GetGroupUserIds(group.Group.Id));
             }
         }
 
@@ -243,9 +253,11 @@ namespace BackEnd.Tests
         const string Map = @"<MWDocument3><document build=""6.1""><branch.list><branch text=""A"" file=""attachments\notes.txt""><branch.list>" +
             @"<branch text=""A1""/><branch text=""A2""/></branch.list><note text=""n""/></branch><branch text=""B""/></branch.list></document></MWDocument3>";
 
-        internal static HttpClient Admin()
+        internal static HttpClient Admin() => Bearer(Site.Email, Site.Password);
+
+        static HttpClient Bearer(string email, string password)
         {
-            var grant = Site.Post(Site.Client(), "/oauth", "grant_type", "password", "username", Site.Email, "password", Site.Password, "app_id", "SWWebsite");
+            var grant = Site.Post(Site.Client(), "/oauth", "grant_type", "password", "username", email, "password", password, "app_id", "SWWebsite");
             var client = Site.Client();
             client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", (string)JObject.Parse(grant.Content.ReadAsStringAsync().Result)["access_token"]);
             return client;
@@ -324,9 +336,9 @@ namespace BackEnd.Tests
         }
 
         // The desktop client: .NET's handler sends the credentials only when a 401 challenge asks for Basic.
-        static HttpClient Desktop()
+        static HttpClient Desktop(string email = null, string password = null)
         {
-            var desktop = new HttpClient(new HttpClientHandler { Credentials = new NetworkCredential(Site.Email, Site.Password) }) { BaseAddress = new Uri(Site.Url) };
+            var desktop = new HttpClient(new HttpClientHandler { Credentials = new NetworkCredential(email ?? Site.Email, password ?? Site.Password) }) { BaseAddress = new Uri(Site.Url) };
             desktop.DefaultRequestHeaders.UserAgent.ParseAdd("MindView/7.0");
             return desktop;
         }
@@ -342,6 +354,50 @@ namespace BackEnd.Tests
             var notify = new HttpRequestMessage(HttpMethod.Get, "/Action?action=documentnotify&docid=" + id);
             notify.Headers.Add("Revision", "0");
             Assert.Contains("<users>", desktop.SendAsync(notify).Result.Content.ReadAsStringAsync().Result);
+        }
+
+        static JToken Post(HttpClient client, string path, JToken body) =>
+            JToken.Parse(client.PostAsync(path, new StringContent(body.ToString(), Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result);
+
+        [Fact]
+        public void DeletingAUserTakesTheirFilesSharesAndMembershipsButNotWhileTheirDocumentIsOpen()
+        {
+            if (Site.Url == null) return;
+            var admin = Admin();
+            string email = "leaver-" + Guid.NewGuid().ToString("N") + "@example.com", password = "Leaver-12345";
+            var userid = (string)Post(admin, "/api/user/Create", new JObject { ["Email"] = email, ["Name"] = "Leaver", ["HasALTALIXAccess"] = true })["UserId"];
+            var form = Site.Client();
+            var link = MailTests.FromMail(email, "(" + System.Text.RegularExpressions.Regex.Escape(Site.Url) + "/account/ResetPassword\\?guid=[0-9a-f-]{36})");
+            Site.Post(form, "/Account/ResetPassword", "__RequestVerificationToken", Site.FormToken(form, link), "Id", link.Substring(link.Length - 36), "NewPassword", password, "ConfirmPassword", password);
+            // The user shares a map with the admin; the admin shares a folder with the user and makes them a group member.
+            var id = Upload(Bearer(email, password));
+            Post(Bearer(email, password), "/api/file/SetSharing?Id=" + id, new JArray { new JObject { ["UserId"] = Post(admin, "/api/user/GetOwnInfo", "")["UserId"], ["Access"] = 1 } });
+            var folder = (string)Post(admin, "/api/folder/Create", new JObject { ["Name"] = "For " + email })["Id"];
+            Post(admin, "/api/folder/SetSharing?Id=" + folder, new JArray { new JObject { ["UserId"] = userid, ["Access"] = 2 } });
+            Post(admin, "/api/group/AddUsers", new JObject { ["Id"] = Post(admin, "/api/group/Create", new JObject { ["Name"] = email })["Id"], ["UserIds"] = new JArray { userid } });
+            Func<int> rows = () => new SqlConnection(Site.Connection).ExecuteScalar<int>("SELECT (SELECT COUNT(*) FROM [Users] WHERE [Id]=@u) + (SELECT COUNT(*) FROM [Files] WHERE [User_Id]=@u) + " +
+                "(SELECT COUNT(*) FROM [Folders] WHERE [User_Id]=@u) + (SELECT COUNT(*) FROM [Accessdescriptors] WHERE [User_Id]=@u OR [File_Id]=@f) + (SELECT COUNT(*) FROM [GroupUsers] WHERE [User_Id]=@u)",
+                new { u = Guid.Parse(userid), f = Guid.Parse(id) });
+            Assert.Equal(5, rows());
+
+            // While the desktop client has the map open (its long poll makes its presence), the user stays.
+            var desktop = Desktop(email, password);
+            desktop.GetStringAsync("/Action?action=documentopen&docid=" + id).Wait();
+            var notify = new HttpRequestMessage(HttpMethod.Get, "/Action?action=documentnotify&docid=" + id);
+            notify.Headers.Add("Revision", "0");
+            desktop.SendAsync(notify).Wait();
+            var refused = admin.GetAsync("/api/user/Delete?userid=" + userid).Result;
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Contains("Cannot delete user because of open files", refused.Content.ReadAsStringAsync().Result);
+            Assert.Equal(5, rows());
+
+            desktop.GetStringAsync("/Action?action=documentclose&docid=" + id).Wait();
+            Assert.Equal("\"ok\"", admin.GetStringAsync("/api/user/Delete?userid=" + userid).Result);
+            Assert.Equal(0, rows());
+            var shared = admin.PostAsync("/api/folder/GetSharedWithMe?depth=1", null).Result;
+            Assert.Equal(HttpStatusCode.OK, shared.StatusCode);
+            Assert.DoesNotContain(id, shared.Content.ReadAsStringAsync().Result);
+            Assert.DoesNotContain(userid, admin.PostAsync("/api/folder/GetUsersWithAccess?Id=" + folder, null).Result.Content.ReadAsStringAsync().Result);
         }
 
         [Fact]

@@ -49,6 +49,12 @@ namespace LicenseBase.Db.Action
         /// </summary>
         public static event Action<Guid> OnEnableFiles;
 
+        /// <summary>
+        /// Storage subscribes here to delete a user's files, folders, shares and group memberships before
+        /// the user goes; it throws, and so keeps the user, while one of the files is open.
+        /// </summary>
+        public static event Action<Guid> OnDelete;
+
         private readonly Guid _id;
         private DbUser _user;
 
@@ -454,12 +460,13 @@ namespace LicenseBase.Db.Action
         }
 
         /// <summary>
-        /// The user and their licence seats, invites and external logins are removed; with sendmail
-        /// the user is told.
+        /// The user's storage (OnDelete), then the user and their licence seats, invites and external
+        /// logins are removed; with sendmail the user is told.
         /// </summary>
         public void Delete(bool sendmail)
         {
             var user = User;
+            OnDelete?.Invoke(Id);
             LicenseContext.Current.DeleteUserLicenses(Id);
             LicenseContext.Current.DeleteAllUsersInvites(Id);
             foreach (var login in LicenseContext.Current.GetExternalLoginsByUser(Id))

@@ -55,8 +55,9 @@ namespace ALTALIXUpdater
 
                     return true;
                 }
-                catch (WebException)
+                catch (WebException ex)
                 {
+                    ex.Response?.Close(); // else it holds one of the two connections to the site
                     System.Threading.Thread.Sleep(30000);
                     continue;
                 }

@@ -50,6 +50,8 @@ namespace ALTALIXUpdater
                 catch (Exception ex)
                 {
                     lastex = ex;
+                    // An error answer (the site restarting) holds one of the two connections to the site until closed.
+                    (ex as WebException)?.Response?.Close();
                     System.Threading.Thread.Sleep(2000);
                     continue;
                 }
@@ -103,6 +105,7 @@ namespace ALTALIXUpdater
                     sr.ReadToEnd();
                 }
             }
+            catch (WebException ex) { ex.Response?.Close(); }
             catch (Exception) { }
         }
 

@@ -102,6 +102,8 @@ namespace PelviLin.CronJob
 						// We got a winner
 						OnException (new HangingJob (job.Name), ExceptionContext.JobRun, job);
 						Db.RemoveCronJobRunning (running.Id);
+						if (Db.CreateCronJobRunning (lastrun.Id.Value) == null)
+							return;
 					} else
 						return;
 

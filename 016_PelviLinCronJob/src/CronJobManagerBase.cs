@@ -104,8 +104,10 @@ namespace PelviLin.CronJob
                     if (running.Running < DateTime.UtcNow - hangingtimeout)
                     {
                         OnException(new HangingJob(job.Name), ExceptionContext.JobRun,job);
-                        // The stale lock is dropped and this call goes on to run the job itself.
+                        // The stale lock is dropped and taken again, so this call runs the job itself.
                         Db.RemoveCronJobRunning(running.Id); //we continue after this
+                        if (Db.CreateCronJobRunning(lastrun.Id.Value) == null)
+                            return;
                     }
                     else return;
                 }

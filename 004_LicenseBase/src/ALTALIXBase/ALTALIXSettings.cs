@@ -102,10 +102,10 @@ namespace ALTALIXBase
         {
             if (cache_publicdomain == null)
             {
-                // GetPublicUrl never returns null, so an empty string only comes back when the
-                // setting itself is empty. In that case nothing is cached and the check runs again
+                // GetPublicUrl never returns null, and an empty setting comes back as a bare slash.
+                // In that case nothing is cached and the check runs again
                 // on every call.
-                if (GetPublicUrl() == "")
+                if (GetPublicUrl() == "/")
                     return "";
                 Uri uri = new Uri(GetPublicUrl());
                 // The host is stored lowercased so comparisons against it do not depend on case.

@@ -219,6 +219,7 @@ namespace LicenseBase.Controllers
                     HttpContext.Current.Response.AppendHeader("errorcode", "wrongpassword");
                     return BadRequest();
                 }
+                return BadRequest();
             }
 			return Ok();
 		}
@@ -284,6 +285,8 @@ namespace LicenseBase.Controllers
         public IHttpActionResult SendResetPasswordEmailFromUserAdmin(Guid userid, bool sendtoself, bool mvo)
         {
             UserAction ua = new UserAction(userid);
+            if (UserLogin.CurrentUser.DbUser.Admin == false || ua.User.Customer_Id != UserLogin.CurrentUser.DbUser.Customer_Id)
+                throw new UnauthorizedAccessException("Only admin");
             Guid id = ua.CreatePasswordReset();
 
             string url;

@@ -379,6 +379,10 @@ namespace BackEnd.Tests
                 "(SELECT COUNT(*) FROM [Folders] WHERE [User_Id]=@u) + (SELECT COUNT(*) FROM [Accessdescriptors] WHERE [User_Id]=@u OR [File_Id]=@f) + (SELECT COUNT(*) FROM [GroupUsers] WHERE [User_Id]=@u)",
                 new { u = Guid.Parse(userid), f = Guid.Parse(id) });
             Assert.Equal(5, rows());
+            // A user who is no admin deletes nobody.
+            var other = (string)Post(admin, "/api/user/Create", new JObject { ["Email"] = "other-" + email, ["Name"] = "Other" })["UserId"];
+            Assert.NotEqual(HttpStatusCode.OK, Bearer(email, password).GetAsync("/api/user/Delete?userid=" + other).Result.StatusCode);
+            Assert.Equal(1, new SqlConnection(Site.Connection).ExecuteScalar<int>("SELECT COUNT(*) FROM [Users] WHERE [Id]=@other", new { other = Guid.Parse(other) }));
 
             // While the desktop client has the map open (its long poll makes its presence), the user stays.
             var desktop = Desktop(email, password);

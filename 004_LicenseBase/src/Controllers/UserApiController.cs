@@ -129,6 +129,10 @@ namespace LicenseBase.Controllers {
         public IHttpActionResult Delete(Guid userid, bool mvo = false) {
             try {
                 var a = new UserAction(userid);
+                var caller = UserLogin.CurrentUser.DbUser;
+                if (!caller.Admin || a.User.Customer_Id != caller.Customer_Id) {
+                    return Unauthorized();
+                }
                 a.Delete(false);
                 if(a.User.Email != null) {
                     MailAction.SendUserDeletedNotification(a.User.Email, a.User.Name, new CustomerAction(a.User.Customer_Id).Customer.Name, a.User.Language, mvo ? Applications.MindViewOnline : Applications.LicensePortal);
@@ -306,6 +310,9 @@ namespace LicenseBase.Controllers {
 
         [HttpPost]
         public IHttpActionResult BulkDeleteUsers(List<Guid> userids) {
+            if (!UserLogin.CurrentUser.DbUser.Admin) {
+                return Unauthorized();
+            }
             var response = new CustomerAction(UserLogin.CurrentUser.DbUser.Customer_Id).BulkDeleteUsers(userids);
             return Ok(response);
         }

@@ -39,6 +39,9 @@ namespace LicenseBase.Db.Action
 
 		public JSONMergeInformation GetMergeInfo()
 		{
+			if (Invite == null)
+				throw new InviteDoesNotExist();
+
 			var inviterca = new CustomerAction(Invite.Customer_Id);
 			var invitedca = new CustomerAction(new UserAction(Invite.User_Id).User.Customer_Id);
 			return new JSONMergeInformation { InvitedCustomerName = invitedca.Customer.Name, InviterCustomerName = inviterca.Customer.Name, UserCount = invitedca.GetUserCount() };

@@ -195,7 +195,7 @@ namespace LicenseBase.GAR
         public string GetSubscription(string customerId)
         {
             string xml = "<?xml version=\"1.0\" encoding =\"UTF-8\" standalone =\"yes\"?>\r\n";
-            xml += "< filtres xmlns=xml\"http://www.atosworldline.com/wsabonnement/v1.0/\">\r\n";
+            xml += "<filtres xmlns=\"http://www.atosworldline.com/wsabonnement/v1.0/\">\r\n";
             xml += "<filtre>\r\n";
             xml += "<filtreNom>publicCible</filtreNom>\r\n";
             xml += "<filtreValeur>ELEVE</filtreValeur>\r\n";
@@ -215,6 +215,7 @@ namespace LicenseBase.GAR
             xml += "\r\n";
             xml += "\r\n";
             xml += " </filtre>\r\n";
+            xml += "</filtres>\r\n";
 
             GarWebClient webClient = CreateGarWebClient();
             webClient.Headers.Add("Content-type", "application/xml");

@@ -74,13 +74,13 @@ namespace LicenseBase.GAR.Model
 
         public static string GetAsXml(List<School> schools)
         {
-            // The root is overridden so a List<School> serializes as listEtablissement, as Schools
-            // expects.
-            XmlSerializer serializer = new XmlSerializer(schools.GetType(),new XmlRootAttribute("listEtablissement"));
+            // The list is wrapped in Schools so it serializes as listEtablissement with etablissement
+            // items, as Schools expects.
+            XmlSerializer serializer = new XmlSerializer(typeof(Schools),new XmlRootAttribute("listEtablissement"));
             using (MemoryStream stream1 = new MemoryStream())
             using (StreamWriter writer = new StreamWriter(stream1, Encoding.UTF8))
             {
-                serializer.Serialize(writer, schools);
+                serializer.Serialize(writer, new Schools { Items = schools });
                 return Encoding.UTF8.GetString(stream1.ToArray());
             }
         }

@@ -102,7 +102,7 @@ namespace LicenseBase.GAR.Model
             // Strips a leading BOM so the XmlSerializer reads the string starting at the root
             // element.
             var utf8Preamble = System.Text.Encoding.UTF8.GetString(System.Text.Encoding.UTF8.GetPreamble()); // "\uFEFF"
-            if (xml.StartsWith(utf8Preamble))
+            if (xml.StartsWith(utf8Preamble, StringComparison.Ordinal))
                 xml = xml.Remove(0, utf8Preamble.Length);
             using (StringReader stringReader = new StringReader(xml))
             {

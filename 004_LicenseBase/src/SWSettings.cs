@@ -40,7 +40,7 @@ namespace LicenseBase
 
                 // Outside a web request, such as a test run, this falls back to a folder three
                 // levels above the working directory.
-                string folder = System.Web.HttpContext.Current.Server.MapPath("~");
+                string folder = System.Web.HttpContext.Current != null ? System.Web.HttpContext.Current.Server.MapPath("~") : null;
                 if (folder == null)
                 {
                     

@@ -107,11 +107,11 @@ namespace LicenseBase.Security
                             bool admin = false;
                             using (var gp = GroupPrincipal.FindByIdentity(pc, Config.ADGroup))
                             {
-                                isMember = IsMemberOfGroup(pc, gp, aduser);
+                                isMember = gp != null && IsMemberOfGroup(pc, gp, aduser);
                             }
                             using (var agp = GroupPrincipal.FindByIdentity(pc, Config.ADAdminGroup))
                             {
-                                admin = IsMemberOfGroup(pc, agp, aduser);
+                                admin = agp != null && IsMemberOfGroup(pc, agp, aduser);
                             }
                             // Being in the admin group grants membership even when the user is not
                             // in the ordinary group.

@@ -109,9 +109,6 @@ namespace LicenseBase.Security
                     enc = Convert.ToBase64String(msEncrypt.ToArray()); //Return data as base 64
                 }
             }
-            catch (Exception)
-            {
-            }
             finally
             {
                 if (aes != null)

@@ -18,7 +18,7 @@ namespace LicenseBase.Security
             bool write = false;
             bool updateowner = false;
 
-            DbUser curruser = UserLogin.CurrentUser.DbUser;
+            DbUser curruser = UserLogin.CurrentUser?.DbUser;
             if (curruser == null)
             {
                 return new DBAccess(true, false, false, false);

@@ -110,6 +110,10 @@ namespace BackEnd.Tests
                 var changes = DocumentPresenceAction.Open(docid, true).GetChanges(revision, Guid.Empty);
                 Assert.Equal(revision + 1, changes.Revision);
                 Assert.Contains("OId=\"b\"", changes.PartsXml.Single());
+
+                // A cut-off change body is refused, not taken as an empty post.
+                var cut = ChangeXml(2);
+                Assert.ThrowsAny<System.Xml.XmlException>(() => da.PostXMLChanges(new MemoryStream(Encoding.UTF8.GetBytes(cut.Substring(0, cut.Length / 2)))));
             }
         }
 

@@ -882,18 +882,21 @@ namespace WorkServer.Db.Action
 			CheckSecurity(AccessType.Update);
 
 			XmlDocument xdoc = new XmlDocument();
+			MemoryStream body = new MemoryStream();
 			try
 			{
+				stream.CopyTo(body);
+				body.Position = 0;
 				xdoc.XmlResolver = null;
-				xdoc.Load(stream);
+				xdoc.Load(body);
 			}
 			catch (XmlException e)
 			{
 				Log.Debug("PostXmlChanges (1), " + e.Message, Document);
 
-				// An empty body reports a missing root element; this is treated as a no-op post
-				// rather than an error.
-				if (e.HResult == XmlExceptionRootElementMissing)
+				// A blank body reports a missing root element; this is treated as a no-op post
+				// rather than an error. Any other parse error is rethrown.
+				if (e.HResult == XmlExceptionRootElementMissing && string.IsNullOrWhiteSpace(System.Text.Encoding.UTF8.GetString(body.ToArray()).Trim('\uFEFF')))
 					return GetJsonDocument();		// Empty post file - just return
 
 				throw;

@@ -52,13 +52,17 @@ namespace StorageBase.Db.Action
 		/// </summary>
 		public bool CopyAndConvertXmlStream(System.IO.Stream instream, System.IO.Stream outstream, MindViewConvertMode mode=MindViewConvertMode.noaction)
 		{
+			var body = new System.IO.MemoryStream();
 			try
 			{
-				xml.Load(instream);
+				instream.CopyTo(body);
+				body.Position = 0;
+				xml.Load(body);
 			}
 			catch(System.Xml.XmlException ex)
 			{
-				if(ex.HResult==XmlExceptionRootElementMissing) {
+				// Every XmlException has this HResult, so only a blank input counts as a missing root.
+				if(ex.HResult==XmlExceptionRootElementMissing && string.IsNullOrWhiteSpace(System.Text.Encoding.UTF8.GetString(body.ToArray()).Trim('\uFEFF'))) {
 					return false; // root element missing
 				}
 				throw;

@@ -355,21 +355,23 @@ namespace WorkServer.Db.Action
                   {
                   if (nodes.ContainsKey(id))
                     {
-                      documentelement.RemoveChild(nodes[id]);
+                      nodes[id].ParentNode.RemoveChild(nodes[id]);
                      nodes.Remove(id);
                     }
 
                   XmlDocumentFragment frag = part.CreateDocumentFragment();
                   frag.InnerXml = data;
-                  XmlNode xmlnode = documentelement.AppendChild(frag);
-                  nodes.Add(id, xmlnode);
+                  XmlNode xmlnode = frag.FirstChild;
+                  documentelement.AppendChild(frag);
+                  if (xmlnode != null)
+                    nodes.Add(id, xmlnode);
                   break;
                   }
                 case "delete":
                   {
                   if (nodes.ContainsKey(id))
                     {
-                    documentelement.RemoveChild(nodes[id]);
+                    nodes[id].ParentNode.RemoveChild(nodes[id]);
                     nodes.Remove(id);
                     }
                   break;
@@ -540,6 +542,8 @@ namespace WorkServer.Db.Action
 
     public JSONDocumentRevision PutPartXml(Stream input)
       {
+      this.CheckSecurity(AccessType.Write);
+
       if (this.Part.PartType != StorageBase.Db.Model.PartType.xml)
         throw new HttpException((int)HttpStatusCode.Conflict, "Document part not xml");
 

@@ -54,6 +54,7 @@ namespace WorkServer.Db.Action
             throw new AlreaddyConnectWithOtherClient();
           }
         connection.TimeOut = DateTime.UtcNow + DocumentPresenceAction.PresenseTimeout;
+        connection.ConnectionId = connectionid;
         if (connection.Server != DocumentAction.ServerId)
           connection.Server = DocumentAction.ServerId;
         DapperExtensions.DapperExtensions.Update(WorkServerContext.Current.Connection, connection, null, null, false);

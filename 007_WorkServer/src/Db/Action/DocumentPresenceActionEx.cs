@@ -51,6 +51,7 @@ namespace WorkServer.Db.Action
                 }
                 // Every reconnect extends the timeout, so a live client keeps its claim.
                 p.TimeOut = DateTime.UtcNow + presenseTimeout;
+                p.ConnectionId = connectionid;
                 if (p.Server != DocumentAction.ServerId)
                 {
                     p.Server = DocumentAction.ServerId;

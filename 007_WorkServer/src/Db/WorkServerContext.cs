@@ -103,11 +103,11 @@ namespace WorkServer.Db
             return Current.Connection.Count<Presence>(Predicates.Field<Presence>(f => f.Document_Id, Operator.Eq, docid)) > 0;
         }
 
-        static readonly string SQLDeletePresence = "DELETE FROM Presences WHERE [Document_Id]=@DocId AND [UserId]=@UserId";
+        static readonly string SQLDeletePresence = "DELETE FROM Presences WHERE [Document_Id]=@DocId AND [UserId]=@UserId AND ([ConnectionId]=@ConnectionId OR (@ConnectionId IS NULL AND [ConnectionId] IS NULL))";
 
         public void DeletePresence(Presence presence)
         {
-            Current.Connection.Execute(SQLDeletePresence, new { DocId = presence.Document_Id, UserId = presence.UserId });
+            Current.Connection.Execute(SQLDeletePresence, new { DocId = presence.Document_Id, UserId = presence.UserId, ConnectionId = presence.ConnectionId });
         }
 
 		static readonly string SQLDocumentIncLogInOffRev = "UPDATE documents SET UserLoginOffRev=UserLoginOffRev+1 WHERE [Id]=@DocId";

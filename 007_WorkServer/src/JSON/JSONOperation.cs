@@ -55,7 +55,7 @@ namespace WorkServer.JSON
 			// Guid.Parse throws when the OId attribute is missing or malformed.
 			ElementId = Guid.Parse(reader.GetAttribute("OId"));
 
-			Data = reader.Value;
+			Data = reader.ReadElementContentAsString();
 		}
 
 		public void WriteXml(System.Xml.XmlWriter writer)

@@ -122,6 +122,7 @@ namespace OnlineBase
 
 		private static void CommitTimer_Elapsed(object sender, ElapsedEventArgs e)
 		{
+			lock (LogEntries)
 			try
 			{
 				lock (LogEntries)

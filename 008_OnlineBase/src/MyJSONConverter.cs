@@ -47,7 +47,7 @@ namespace OnlineBase
 				// The attribute is looked up on the same-named property of the base type.
 				PropertyInfo pi =value.GetType().BaseType.GetProperties().Where(p => p.Name == property.Name).FirstOrDefault();
 				
-				if (Attribute.IsDefined(pi, typeof (JsonIgnoreAttribute), false))
+				if (pi != null && Attribute.IsDefined(pi, typeof (JsonIgnoreAttribute), false))
 				{
 					writer.WritePropertyName(property.Name + "_ID");
 					property.GetValue(value, null);

@@ -44,7 +44,7 @@ namespace SharedWorkspace.Auth
             }
             catch (Exception ex)
             {
-                return "Wrong Input. "+ex.Message;
+                throw new CryptographicException("Wrong Input. " + ex.Message, ex);
             }
         }
 

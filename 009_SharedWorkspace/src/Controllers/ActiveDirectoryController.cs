@@ -73,6 +73,8 @@ namespace SharedWorkspace.Controllers
             return View("updated");
         }
 
+        [ValidateAntiForgeryToken]
+        [HttpPost]
         public ActionResult DeleteRemovedUsers(int users)
         {
             ADModel model = new ADModel();

@@ -223,6 +223,10 @@ namespace SharedWorkspace.Controllers
         public ActionResult ActivateCBPurchaseCallback(ExternalLoginProps props)
         {
             var info = HttpContext.GetOwinContext().Authentication.GetExternalLoginInfo();
+            if (info == null)
+            {
+                return Redirect(props.ReturnUrl + "?Error=UnknownUser");
+            }
 
             var user = UserLogin.GetUserByExternalLogin(info.Login.LoginProvider, info.Login.ProviderKey);
 

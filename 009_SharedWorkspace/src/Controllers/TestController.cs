@@ -33,6 +33,7 @@ namespace SharedWorkspace.Controllers
         //http://localhost/sharedworkspace/test/LockSpeedTest?count=1000
         public ActionResult LockSpeedTest(int count=1)
         {
+            if (!istest()) return Content("Not test");
             WorkServer.Db.WorkServerContext.ConnectionString = WorkServer.Db.Cache.WorkUnitCache.GetBestWorkUnit(ALTALIXSettings.GetDataCenter()).WorkDBConnection;
 
             CodeTimer codeTimer = new CodeTimer();
@@ -47,7 +48,7 @@ namespace SharedWorkspace.Controllers
             List<Int64> times = codeTimer.TimeList;
             result.Add("5 slowest times ms", times.OrderBy(t=>t).Reverse().Take(5));
             result.Add("times ms", times);
-            return Json(result, "application/json", JsonRequestBehavior.DenyGet);
+            return Json(result, "application/json", JsonRequestBehavior.AllowGet);
         }
 
         public string ShowSSOInfo(string purpose, string schoolId)

@@ -46,10 +46,11 @@ namespace DBUpdater
                 if (pair.Key > dbrevision && pair.Key <= revision)
                 {
                     progress.Log("Running script: " + pair.Value);
-                    // A failing script throws here before SetRevision, so the stored revision
-                    // stays at its old value.
+                    // A failing script throws here before its SetRevision, so the stored revision
+                    // stays at the last script that succeeded.
                     SqlExecutor.SqlExecutor.ExecuteSQLFileSimple(this.connection, pair.Value);
                     revision_done = pair.Key;
+                    SetRevision(revision_done);
                 }
             }
             

@@ -78,7 +78,7 @@ namespace BackEnd.Tests
             File.WriteAllText(Path.Combine(folder, "8361-.sql"), "INSERT INTO [NoSuchTable] VALUES (1)\nGO\n");
             using (var updater = new DBUpdater.DBUpdater(cs, folder))
                 Assert.ThrowsAny<Exception>(() => updater.DoUpdate(int.MaxValue, this));
-            Assert.Equal("8359", Scalar(cs, "SELECT value FROM settings WHERE setting_key='revision'"));
+            Assert.Equal("8360", Scalar(cs, "SELECT value FROM settings WHERE setting_key='revision'"));
         }
 
         [Fact]

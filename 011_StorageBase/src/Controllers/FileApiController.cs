@@ -13,6 +13,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
@@ -649,6 +650,10 @@ namespace StorageBase.Controllers
             {
                 return BadRequest();
             }
+            if (!IsPublicHost(uri))
+            {
+                return BadRequest();
+            }
             var filepath = uri.LocalPath;
             var fn = System.IO.Path.GetFileName(filepath);
             var inuserfolder = true;
@@ -665,7 +670,12 @@ namespace StorageBase.Controllers
                     filename = filename + ext;
             }
             JSONFile tempfile;
-            using (var response = WebRequest.Create(uri).GetResponse())
+            var response = GetPublicResponse(uri);
+            if (response == null)
+            {
+                return BadRequest();
+            }
+            using (response)
             {
 
                 using (Stream stream = response.GetResponseStream())
@@ -836,6 +846,67 @@ namespace StorageBase.Controllers
             var accessType = new FileAction(fileid).GetAccessForUser(LicenseBase.Db.Action.UserLogin.CurrentUser.Id);
             bool result = (accessType == AccessType.Read || accessType == AccessType.Write);
             return Ok(result);
+        }
+
+        /// <summary>
+        /// Redirects are followed one at a time, so each address they lead to is checked too; null
+        /// when one is not public.
+        /// </summary>
+        private static WebResponse GetPublicResponse(Uri uri)
+        {
+            for (int i = 0; i < 10 && IsPublicHost(uri); i++)
+            {
+                var request = (HttpWebRequest)WebRequest.Create(uri);
+                request.AllowAutoRedirect = false;
+                var response = (HttpWebResponse)request.GetResponse();
+                var location = response.Headers["Location"];
+                if ((int)response.StatusCode / 100 != 3 || location == null)
+                    return response;
+                response.Close();
+                uri = new Uri(uri, location);
+            }
+            return null;
+        }
+
+        private static bool IsPublicHost(Uri uri)
+        {
+            IPAddress[] addresses;
+            try
+            {
+                addresses = Dns.GetHostAddresses(uri.DnsSafeHost);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            if (addresses.Length == 0)
+                return false;
+            foreach (var ip in addresses)
+            {
+                var a = ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip;
+                if (IPAddress.IsLoopback(a) || a.IsIPv6LinkLocal || a.IsIPv6SiteLocal || a.IsIPv6Multicast)
+                    return false;
+                var b = a.GetAddressBytes();
+                if (a.AddressFamily == AddressFamily.InterNetwork)
+                {
+                    if (b[0] == 0 || b[0] == 10 || b[0] == 127 || b[0] >= 224 ||
+                        (b[0] == 169 && b[1] == 254) ||
+                        (b[0] == 172 && b[1] >= 16 && b[1] <= 31) ||
+                        (b[0] == 192 && b[1] == 168) ||
+                        (b[0] == 100 && b[1] >= 64 && b[1] <= 127))
+                        return false;
+                }
+                else if (a.AddressFamily == AddressFamily.InterNetworkV6)
+                {
+                    if (a.Equals(IPAddress.IPv6Any) || (b[0] & 0xfe) == 0xfc)
+                        return false;
+                }
+                else
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
         private HttpResponseMessage CreateError(HttpStatusCode code, string message)

@@ -153,7 +153,7 @@ namespace StorageBase.Db.Action
             }
 
             // if the cache didn't store, do it again
-            if (thisaccess == AccessType.None && !Hidden && !Disabled)
+            if (thisaccess == AccessType.None)
             {
                 thisaccess = Item.GetAccess();
                 if (thisaccess == AccessType.None)

@@ -26,6 +26,8 @@ namespace StorageBase.Db.Action
 {
 	public class FileIOAction : FileAction
 	{
+		private static XslCompiledTransform flat2hierarchyTransform;
+		private static readonly object flat2hierarchyLock = new object();
 		public FileIOAction(Guid id) :
 			base(id)
 		{
@@ -77,9 +79,15 @@ namespace StorageBase.Db.Action
 						if (savemode == MindViewSaveMode.SaveMode_Beautified || savemode == MindViewSaveMode.SaveMode_BeautifiedForExport) {
 							// The second argument enables embedded script in the stylesheet, which
 							// mvflat2hierarchy.xsl needs to load.
-							XsltSettings xsltsettings = new XsltSettings(false, true); // aktiviert <script>
-							trans = new XslCompiledTransform();
-							trans.Load(SWSettings.Instance.Root +  @"Transformations\mvflat2hierarchy.xsl", xsltsettings, new XmlUrlResolver());
+							lock (flat2hierarchyLock) {
+								if (flat2hierarchyTransform == null) {
+									XsltSettings xsltsettings = new XsltSettings(false, true); // aktiviert <script>
+									var loaded = new XslCompiledTransform();
+									loaded.Load(SWSettings.Instance.Root +  @"Transformations\mvflat2hierarchy.xsl", xsltsettings, new XmlUrlResolver());
+									flat2hierarchyTransform = loaded;
+								}
+								trans = flat2hierarchyTransform;
+							}
 						}
 						foreach(var part in parts) {
 							PartLazyLoaded partl = new PartLazyLoaded(part);

@@ -41,20 +41,24 @@ namespace StorageBase.Db.Action
 			
 		}
 		/// <summary>
-		/// For each item shared with the user, the shared flag is cleared; a workspace also has its
-		/// whole folder tree cleared, and then the user's access descriptors are deleted.
+		/// The user's access descriptors are deleted; then each item that was shared with the user and
+		/// has no access left has its shared flag cleared, a workspace with its whole folder tree.
 		/// </summary>
 		public static void DeleteAllSharingByUser(Guid userid)
 		{
-			foreach (var access in StorageContext.Current.GetSharedWithUser(userid)) {
+			var accesses = StorageContext.Current.GetSharedWithUser(userid).ToList();
+			StorageContext.Current.DeleteAccessDescriptorsForUser(userid);
+			foreach (var access in accesses) {
 				if (access.File_Id.HasValue) {
-					StorageContext.Current.FileUpdateShared(access.File_Id.Value, null);
+					if (!StorageContext.Current.GetAccessDescriptorsForFile(access.File_Id.Value).Any())
+						StorageContext.Current.FileUpdateShared(access.File_Id.Value, null);
 				} else if (access.Workspace_Id.HasValue) {
-					ClearSharingOnFolder(new FolderLazyLoaded(FolderAction.Get(access.Workspace_Id.Value)));
-					StorageContext.Current.FileUpdateShared(access.Workspace_Id.Value, null);
+					if (!new FolderSharingAction(access.Workspace_Id.Value).GetAccessDescriptors().Any()) {
+						ClearSharingOnFolder(new FolderLazyLoaded(FolderAction.Get(access.Workspace_Id.Value)));
+						StorageContext.Current.FileUpdateShared(access.Workspace_Id.Value, null);
+					}
 				}
 			}
-			StorageContext.Current.DeleteAccessDescriptorsForUser(userid);
 		}
 		/// <summary>
 		/// Recurses depth-first through subfolders, clearing the shared flag on every folder and

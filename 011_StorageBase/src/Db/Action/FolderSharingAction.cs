@@ -150,10 +150,10 @@ namespace StorageBase.Db.Action
             }
             foreach (Db.Model.Folder ff in f.ChildFolders)
             {
-                // These child folder changes are in memory only; Update is called only for files
-                // here.
+                // Child folders are detached and saved, then checked recursively.
                 ff.Workspace_Id = null;
                 ff.Shared = null;
+                StorageContext.Current.Connection.Update(ff, false);
                 new FolderSharingAction(ff).NoAccessCheck();
             }
         }

@@ -181,8 +181,10 @@ namespace StorageBase.Db.Action
                 names[i] = names[i].ToLower();
             }
 
-            // BinarySearch is only reliable when the list is sorted by the same comparer; the
-            // lowercased list is searched without being sorted here.
+            names.Sort();
+
+            // BinarySearch is only reliable when the list is sorted by the same comparer, so the
+            // lowercased list is sorted with the default comparer first.
             if (names.BinarySearch(name.ToLower()) < 0)
             {
                 return name;
@@ -222,9 +224,8 @@ namespace StorageBase.Db.Action
             // lines, with the header as 0.
             string[] lines = data.Split(new[] { "\r\n", "\n", Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
-            // Header cells drop empty entries, but data rows below keep them. A header with an
-            // empty cell before email or name therefore points at the wrong data column.
-            string[] columns = lines[0].Split(sIndex, StringSplitOptions.RemoveEmptyEntries);
+            // Header cells keep empty entries, like the data rows below, so column indexes match.
+            string[] columns = lines[0].Split(sIndex, StringSplitOptions.None);
 
             
             string lang = UserLogin.CurrentUser.DbUser.Language;

@@ -124,7 +124,7 @@ namespace StorageBase.Db.Action {
         task.Id = new Guid(branch.Attribute("id").Value);
         task.Name = branch.Attribute("name").Value;
         task.File_Id = file_id;
-        task.RootPath = branch.Attribute("rootpath").Value;
+        task.RootPath = (string)branch.Attribute("rootpath");
         task.IsActive = true;
 
         StorageContext.Current.Connection.Insert(task);
@@ -355,8 +355,10 @@ namespace StorageBase.Db.Action {
       for (int i = 0; i < taskuserlist.Count-1; i++) {
         users = users + taskuserlist[i].Email + "#" + taskuserlist[i].User_Id + ";";
       }
-      // A task without users makes Count-1 equal -1 here, which throws.
-      users = users + taskuserlist[taskuserlist.Count-1].Email + "#" + taskuserlist[taskuserlist.Count-1].User_Id;
+      // A task without users yields an empty string.
+      if (taskuserlist.Count > 0) {
+        users = users + taskuserlist[taskuserlist.Count-1].Email + "#" + taskuserlist[taskuserlist.Count-1].User_Id;
+      }
       return users;
     }
 

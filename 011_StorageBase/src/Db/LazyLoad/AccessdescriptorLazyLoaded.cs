@@ -132,9 +132,9 @@ namespace StorageBase.Db.LazyLoad
                 }
                 else
                 {
-                    // Only File_Id changes here, so the file cached earlier is still returned
-                    // afterwards.
+                    // Changing File_Id drops the cached file so the next read fetches the new one.
                     File_Id = (value as File).Id;
+                    _file = null;
                 }
             }
         }

@@ -14,6 +14,7 @@ namespace StorageBase.Db.LazyLoad
     {
         private DbUser _user;
         private AccessType? _access;
+        private Guid? _accessUserId;
 
         //
         // Summary:
@@ -76,14 +77,15 @@ namespace StorageBase.Db.LazyLoad
         /// <returns></returns>
         public AccessType GetAccess(Guid? userid = null)
         {
-            // Only the first call's user counts; later calls with another userid get the cached
-            // result.
-            if (!_access.HasValue)
+            // The result is cached for the last user asked; a call for another userid loads it
+            // again.
+            if (!userid.HasValue)
             {
-                if (!userid.HasValue)
-                {
-                    userid = UserLogin.CurrentUser.Id;
-                }
+                userid = UserLogin.CurrentUser.Id;
+            }
+            if (!_access.HasValue || _accessUserId != userid)
+            {
+                _accessUserId = userid;
                 // The owner always gets write access without a database lookup.
                 if (User_Id == userid) // the owner has write access
                 {

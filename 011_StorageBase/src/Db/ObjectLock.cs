@@ -192,7 +192,7 @@ namespace StorageBase.Db {
             } catch (Exception) { }
             T lo = GetLock();
             if (lo == null) return false;
-            return lo.LockOwner == owner;
+            return false;
         }
         /// <summary>
         /// unlocks file if owned - if the timeout is too short and the lock gets released the data might be lost

@@ -65,9 +65,11 @@ namespace ALTALIXUpdater
             // Wait up to ~200sec for the new server to respond...
             for (int i = 1; i < 20; i++)
             {
-                // If GetServerStartTime throws after its own four tries, the wait ends with that
-                // exception rather than counting as not yet started.
-                var newstart = GetServerStartTime();
+                // If GetServerStartTime throws after its own four tries, that counts as not yet
+                // started and the wait goes on.
+                DateTime newstart;
+                try { newstart = GetServerStartTime(); }
+                catch (Exception) { newstart = previousstart; }
                 // A start time later than the one read before the stop shows that a newly started
                 // server process is answering.
                 if (newstart > previousstart)

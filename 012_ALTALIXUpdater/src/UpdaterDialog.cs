@@ -133,7 +133,7 @@ namespace ALTALIXUpdater
             var t = new System.Threading.Thread(() =>
             {
                 updater.DoUpdate();
-                Close();
+                BeginInvoke(new Action(Close));
             });
             t.Start();
 

@@ -184,6 +184,10 @@ namespace SqlExecutor
                         {
                             go = "end";
                         }
+                        else if (go.Length == 0 && line.ToLower().StartsWith("else"))
+                        {
+                            go = "end";
+                        }
                         else if (go.Length > 0 && line.ToLower().StartsWith(go))
                         {
                             go = "";

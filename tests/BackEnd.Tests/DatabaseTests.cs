@@ -90,8 +90,11 @@ namespace BackEnd.Tests
             {
                 c.Open();
                 Assert.True(SqlExecutor.SqlExecutor.ExecuteSQLFileSimple(c, file));
+                // The statement splitter keeps an ELSE block whole up to its END.
+                File.WriteAllText(file, "IF 1=0\nBEGIN\nINSERT INTO [T] VALUES (100);\nEND\nELSE\nBEGIN\nINSERT INTO [T] VALUES (4);\nINSERT INTO [T] VALUES (8);\nEND\n");
+                Assert.True(SqlExecutor.SqlExecutor.ExecuteSQLFile(c, file));
             }
-            Assert.Equal(3, Convert.ToInt32(Scalar(cs, "SELECT SUM([N]) FROM [T]")));
+            Assert.Equal(15, Convert.ToInt32(Scalar(cs, "SELECT SUM([N]) FROM [T]")));
         }
     }
 }

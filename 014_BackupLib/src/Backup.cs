@@ -18,6 +18,7 @@ namespace BackupLib
         public bool DoBackup(string destinationfile, IProgress progress)
         {
             this.progress = progress;
+            bool zipping = false;
             try
             {
 
@@ -35,6 +36,7 @@ namespace BackupLib
                 progress.IncProgress();
                 progress.SetStatusText("Ziping backup");
                 progress.Log("Ziping files");
+                zipping = true;
                 ZipIt(destinationfile);
 
                 progress.IncProgress();
@@ -44,7 +46,8 @@ namespace BackupLib
             {
                 // A partial archive is removed on failure; any error from the delete is swallowed
                 // so the original exception is the one reported.
-                try { File.Delete(destinationfile); } catch { }
+                if (zipping)
+                    try { File.Delete(destinationfile); } catch { }
                 progress.Failure(exp.Message);
                 return false;
             }
@@ -169,10 +172,13 @@ namespace BackupLib
 
                     foreach (DataRow t in schemaTables.Rows)
                     {
+                        if ((string)t["TABLE_TYPE"] != "BASE TABLE")
+                            continue;
+                        var schemaname = (string)t["TABLE_SCHEMA"];
                         var tablename = (string)t["TABLE_NAME"];
                         // A closing bracket in a table name is doubled so the name stays inside
                         // the bracket quoting.
-                        var sql = string.Format("DROP TABLE [{0}]", tablename.Replace("]", "]]"));
+                        var sql = string.Format("DROP TABLE [{0}].[{1}]", schemaname.Replace("]", "]]"), tablename.Replace("]", "]]"));
                         SqlExecutor.SqlExecutor.ExecuteSqlCmd(conn, sql);
                     }
                 }

@@ -29,7 +29,14 @@ namespace Pelvilin.AltaLin
 
         public static bool IsCorsRequest(HttpRequest request)
         {
-            return request.Headers.Get("Origin") != null && request.Headers.Get("Host") != null && request.Headers.Get("Origin") != request.Headers.Get("Host");
+            var origin = request.Headers.Get("Origin");
+            var host = request.Headers.Get("Host");
+            if (origin == null || host == null)
+                return false;
+            var schemeEnd = origin.IndexOf("://", System.StringComparison.Ordinal);
+            if (schemeEnd >= 0)
+                origin = origin.Substring(schemeEnd + 3);
+            return !string.Equals(origin, host, System.StringComparison.OrdinalIgnoreCase);
         }
 
         public static bool IsCorsRequest(IOwinRequest request)

@@ -113,8 +113,12 @@ namespace Pelvilin.AltaLin.Providers
         /// <param name="context"></param>
         private void AddCorsHeaders(IOwinContext context)
         {
-            context.Response.Headers.Append("Access-Control-Allow-Origin", context.Request.Headers.Get("Origin"));
-            context.Response.Headers.Append("Access-Control-Allow-Credentials", "true");
+            string origin = context.Request.Headers.Get("Origin");
+            context.Response.Headers.Append("Access-Control-Allow-Origin", origin);
+            if (origin != null && string.Equals(origin, context.Request.Uri.GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase))
+            {
+                context.Response.Headers.Append("Access-Control-Allow-Credentials", "true");
+            }
         }
 
         /// <summary>

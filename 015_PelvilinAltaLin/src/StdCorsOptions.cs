@@ -23,7 +23,7 @@ namespace Pelvilin.AltaLin
                             AllowAnyHeader = true,
                             AllowAnyMethod = true,
                             AllowAnyOrigin = true,
-                            SupportsCredentials = true,
+                            SupportsCredentials = false,
                             PreflightMaxAge = 3600,
                         
                         }),

@@ -16,9 +16,11 @@ namespace BackEnd.Tests
             var tokens = new TorlaTor();
             string userId, appId;
 
-            Assert.True(tokens.AuthorizeSingleUseToken(tokens.CreateSingleUseToken("user-1", DateTime.UtcNow.AddSeconds(60), "app-1"), out userId, out appId));
+            var token = tokens.CreateSingleUseToken("user-1", DateTime.UtcNow.AddSeconds(60), "app-1");
+            Assert.True(tokens.AuthorizeSingleUseToken(token, out userId, out appId));
             Assert.Equal("user-1", userId);
             Assert.Equal("app-1", appId);
+            Assert.False(tokens.AuthorizeSingleUseToken(token, out userId, out appId));
 
             Assert.True(tokens.AuthorizeSingleUseToken(tokens.CreateSingleUseToken("user-2", DateTime.UtcNow.AddSeconds(60)), out userId, out appId));
             Assert.Null(appId);

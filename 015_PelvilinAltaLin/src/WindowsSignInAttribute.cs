@@ -18,7 +18,26 @@ namespace Pelvilin.AltaLin
     /// <value>
     /// The additional status.
     /// </value>
-    protected string AdditionalStatus { get; set; }
+    protected string AdditionalStatus
+    {
+      get
+      {
+        return HttpContext.Current == null ? null : HttpContext.Current.Items[AdditionalStatusKey] as string;
+      }
+
+      set
+      {
+        if (HttpContext.Current != null)
+        {
+          HttpContext.Current.Items[AdditionalStatusKey] = value;
+        }
+      }
+    }
+
+    /// <summary>
+    /// Key of the additional status in the items of the current request.
+    /// </summary>
+    private const string AdditionalStatusKey = "WindowsSignInAttribute.AdditionalStatus";
 
     /// <summary>
     /// Authorize windows signin.
@@ -134,8 +153,7 @@ namespace Pelvilin.AltaLin
         filterContext.HttpContext.Response.Headers.Add("AdditionalStatus", this.AdditionalStatus);
       }
 
-      // AdditionalStatus is an instance field, so it is cleared here to keep one request's message
-      // from showing up on another.
+      // AdditionalStatus is kept with the current request and is cleared here once it has been sent.
       this.AdditionalStatus = null;
 
       filterContext.HttpContext.Response.StatusCode = 401;

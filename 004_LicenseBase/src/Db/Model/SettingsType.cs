@@ -1,27 +1,23 @@
-using OnlineBase.Model;
-using OnlineBase.Models;
-using System;
-using System.ComponentModel.DataAnnotations.Schema;
+using System.Web;
 
 namespace LicenseBase.Db.Model
 {
-    /// <summary>
-    /// One setting value as returned by a query, stored as text whatever its type.
-    /// </summary>
-    public class UserSettingsResult
-    {
-        public SettingsType Type { get; set; }
-        public string Value { get; set; }
-    }
-
-    public class UserSettingType
-    {
-        /// <summary>
-        /// The setting type enum doubles as the row key.
-        /// </summary>
-        public SettingsType Id { get; set; }
-        public string Name { get; set; }
-        public MultiPropertyAction FetchType { get; set; }
-        public string DefaultValue { get; set; }
+    public enum SettingsType {
+        HideMapOverlay = 0,
+        HideFileOverlay = 1,
+        DefaultMapStyle = 2,
+        AcceptedALTALIXEula = 3,
+        AcceptedMVOEula = 4,
+        RecentFiles = 5,
+        RecentTemplates = 6,
+        HasShownFreemiumSplash = 7,
+        DefaultLayout = 8,
+        RuntimeSetting = 9,
+        EnableMySettings = 110,
+        EnablePasswordChange = 111,
+        EnableExternalLogins = 112,
+        EnableExternalResources = 113,
+        EnablePublicMaps = 114,
+        NewUser = 115
     }
 }

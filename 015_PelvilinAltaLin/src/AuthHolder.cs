@@ -39,7 +39,7 @@ namespace Pelvilin.AltaLin
         {
 
             CookieRefreshTime = TimeSpan.FromMinutes(5);
-            SingleUseTokens = new TorlaTor();
+            SingleUseTokens = new MachineKeySingleUseTokens();
             LoginPath = "/Account/Login";
             CookieName = "token";
             OAuthLoginPath = "/oauth";

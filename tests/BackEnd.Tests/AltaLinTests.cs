@@ -13,7 +13,7 @@ namespace BackEnd.Tests
         [Fact]
         public void SingleUseTokenIsAcceptedOnlyWithinItsLifetime()
         {
-            var tokens = new TorlaTor();
+            var tokens = new MachineKeySingleUseTokens();
             string userId, appId;
 
             var token = tokens.CreateSingleUseToken("user-1", DateTime.UtcNow.AddSeconds(60), "app-1");

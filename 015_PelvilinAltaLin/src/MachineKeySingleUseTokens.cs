@@ -7,7 +7,7 @@ using Pelvilin.AltaLin;
 
 namespace Pelvilin.AltaLin
 {
-    public class TorlaTor : SingleUseTokens
+    public class MachineKeySingleUseTokens : SingleUseTokens
     {
         static String Purpose = "4BF19771-640F-460D-B7B6-BA2E7481E741";
         static ConcurrentDictionary<string, DateTime> UsedTokens = new ConcurrentDictionary<string, DateTime>();

@@ -26,17 +26,17 @@ namespace SharedWorkspace
             {
                 //1. get all SelfTestDBModel subclasses
                 IEnumerable<Type> classesInheritedFromSelfTestDBModel = LoadableTypes(assem).Where(type => typeof(SelfTestDBModel).IsAssignableFrom(type));
-                // Copy so leaf-only filtering can remove entries while the original sequence is
-                // still enumerated.
+                // Copy so the filtering can remove entries while the original sequence is still
+                // enumerated.
                 List<Type> result = classesInheritedFromSelfTestDBModel.ToList();
 
-                //remove any superclasses from this list
+                //remove any subclasses from this list
                 foreach (var cla in classesInheritedFromSelfTestDBModel)
                 {
                     foreach (var cla2 in classesInheritedFromSelfTestDBModel)
                     {
-                        // A type that some other listed type derives from is a base class, so it
-                        // is dropped and only the most derived models are checked.
+                        // A type that derives from another listed type is dropped, so only the base
+                        // models, which have the mappers, are checked.
                         if (cla2 != cla && cla2.IsAssignableFrom(cla))
                         {
                             result.Remove(cla);
@@ -90,7 +90,7 @@ namespace SharedWorkspace
                     }
                 }
             }
-            // Reached only when every leaf model in all three assemblies has a mapper and all its
+            // Reached only when every base model in all three assemblies has a mapper and all its
             // columns.
             return "OK";
         }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Text;
 using System.Web.Security;
 
@@ -10,7 +9,6 @@ namespace Pelvilin.AltaLin
     public class MachineKeySingleUseTokens : SingleUseTokens
     {
         static String Purpose = "4BF19771-640F-460D-B7B6-BA2E7481E741";
-        static ConcurrentDictionary<string, DateTime> UsedTokens = new ConcurrentDictionary<string, DateTime>();
 
         public override bool AuthorizeSingleUseToken(string token, out string userId, out string appId)
         {
@@ -41,16 +39,8 @@ namespace Pelvilin.AltaLin
                 if (expireDate < DateTime.UtcNow)
                     return false;
 
-                //drop records of tokens that have already expired
-                foreach (var used in UsedTokens)
-                {
-                    DateTime removed;
-                    if (used.Value < DateTime.UtcNow)
-                        UsedTokens.TryRemove(used.Key, out removed);
-                }
-
                 //each token may only be accepted once
-                return UsedTokens.TryAdd(values[3], expireDate);
+                return MarkUsed(values[3], expireDate);
 
 
             }

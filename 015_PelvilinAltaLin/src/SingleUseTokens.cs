@@ -1,12 +1,30 @@
 namespace Pelvilin.AltaLin
 {
   using System;
+  using System.Collections.Concurrent;
 
   /// <summary>
   /// Defines methods for creating and authorizing single use links
   /// </summary>
   public abstract class SingleUseTokens
   {
+    private static ConcurrentDictionary<string, DateTime> UsedTokens = new ConcurrentDictionary<string, DateTime>();
+
+    /// <summary>
+    /// Records a token as used; false when it was used before. Records of expired tokens are dropped.
+    /// </summary>
+    protected static bool MarkUsed(string tokenId, DateTime expireDate)
+    {
+      foreach (var used in UsedTokens)
+      {
+        DateTime removed;
+        if (used.Value < DateTime.UtcNow)
+          UsedTokens.TryRemove(used.Key, out removed);
+      }
+
+      return UsedTokens.TryAdd(tokenId, expireDate);
+    }
+
     /// <summary>
     /// Creates a single use token. This should be different thafrom the one send back from the DLL
     /// </summary>

@@ -1,6 +1,5 @@
 using Pelvilin.AltaLin;
 using System;
-using System.Collections.Concurrent;
 using System.Text;
 using System.Web.Security;
 
@@ -9,7 +8,6 @@ namespace SharedWorkspace.Auth
     public class SWSingleUseTokens : SingleUseTokens
     {
         private static string Purpose = "4BF19771-640F-460D-B7B6-BA2E7481E741";
-        private static ConcurrentDictionary<string, DateTime> UsedTokens = new ConcurrentDictionary<string, DateTime>();
 
         public SWSingleUseTokens()
         {
@@ -60,13 +58,8 @@ namespace SharedWorkspace.Auth
 
                 if (expireDate < DateTime.UtcNow) return false;
 
-                // Records of tokens that have expired are dropped; each token is accepted only once.
-                foreach (var used in UsedTokens)
-                {
-                    DateTime removed;
-                    if (used.Value < DateTime.UtcNow) UsedTokens.TryRemove(used.Key, out removed);
-                }
-                return UsedTokens.TryAdd(vales[3], expireDate);
+                // Each token is accepted only once.
+                return MarkUsed(vales[3], expireDate);
             }
             catch
             {

@@ -896,7 +896,7 @@ namespace WorkServer.Db.Action
 
 				// A blank body reports a missing root element; this is treated as a no-op post
 				// rather than an error. Any other parse error is rethrown.
-				if (e.HResult == XmlExceptionRootElementMissing && string.IsNullOrWhiteSpace(System.Text.Encoding.UTF8.GetString(body.ToArray()).Trim('\uFEFF')))
+				if (e.HResult == XmlExceptionRootElementMissing && ConvertToFlatXml.IsBlank(body))
 					return GetJsonDocument();		// Empty post file - just return
 
 				throw;

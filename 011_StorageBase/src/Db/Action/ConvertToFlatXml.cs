@@ -47,6 +47,14 @@ namespace StorageBase.Db.Action
 		}
 
 		/// <summary>
+		/// True when the input read holds nothing but white space and a byte order mark.
+		/// </summary>
+		public static bool IsBlank(System.IO.MemoryStream body)
+		{
+			return string.IsNullOrWhiteSpace(System.Text.Encoding.UTF8.GetString(body.ToArray()).Trim('\uFEFF'));
+		}
+
+		/// <summary>
 		/// Returns false only when the input has no root element, so empty entries are skipped; any
 		/// other XML error is rethrown.
 		/// </summary>
@@ -62,7 +70,7 @@ namespace StorageBase.Db.Action
 			catch(System.Xml.XmlException ex)
 			{
 				// Every XmlException has this HResult, so only a blank input counts as a missing root.
-				if(ex.HResult==XmlExceptionRootElementMissing && string.IsNullOrWhiteSpace(System.Text.Encoding.UTF8.GetString(body.ToArray()).Trim('\uFEFF'))) {
+				if(ex.HResult==XmlExceptionRootElementMissing && IsBlank(body)) {
 					return false; // root element missing
 				}
 				throw;

@@ -650,10 +650,6 @@ namespace StorageBase.Controllers
             {
                 return BadRequest();
             }
-            if (!IsPublicHost(uri))
-            {
-                return BadRequest();
-            }
             var filepath = uri.LocalPath;
             var fn = System.IO.Path.GetFileName(filepath);
             var inuserfolder = true;

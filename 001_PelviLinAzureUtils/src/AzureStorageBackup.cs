@@ -104,11 +104,16 @@ namespace PelviLin.AzureUtils
                 var destblob = (CloudBlockBlob)destblobs.FirstOrDefault(x => ((CloudBlockBlob)x).Name == sourceblob.Name);
                 if (destblob != null)
                 {
+                    // A blob that is back in the source is no longer marked deleted.
+                    if (destblob.Metadata.Remove("deleted"))
+                    {
+                        destblob.SetMetadata();
+                    }
                     string sourcemd5 = sourceblob.Properties.ContentMD5;
                     string destmd5 = destblob.Properties.ContentMD5;
-                    // Equal MD5s skip the blob. Two blobs without a stored MD5 both read as null
-                    // and are also treated as unchanged.
-                    if (sourcemd5 == destmd5)
+                    // Equal MD5s skip the blob. Two blobs without a stored MD5 both read as null;
+                    // they are unchanged while the source was last modified before its copy.
+                    if (sourcemd5 == destmd5 && (sourcemd5 != null || sourceblob.Properties.LastModified < destblob.Properties.LastModified))
                     {
                         continue;
                     }
@@ -170,6 +175,11 @@ namespace PelviLin.AzureUtils
                 foreach (var blob in blobs)
                 {
                     var block = blob as CloudBlockBlob;
+                    // A blob uploaded directly, never copied, has no copy state.
+                    if (block.CopyState == null)
+                    {
+                        continue;
+                    }
                     if (block.CopyState.Status == CopyStatus.Failed || block.CopyState.Status == CopyStatus.Aborted)
                     {
                         monitoring = true;

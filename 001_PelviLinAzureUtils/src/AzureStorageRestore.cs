@@ -1,4 +1,5 @@
 using Microsoft.WindowsAzure.Storage;
+using Microsoft.WindowsAzure.Storage.Auth;
 using Microsoft.WindowsAzure.Storage.Blob;
 using System;
 using System.Linq;
@@ -91,7 +92,8 @@ namespace PelviLin.AzureUtils
                 destcontainer.CreateIfNotExists();
 
                 var destblob = destcontainer.GetBlockBlobReference(blob.Name);
-                destblob.StartCopy(new Uri(blob.Uri + token));
+                // A snapshot is copied from its snapshot-qualified address, with the SAS added to its query.
+                destblob.StartCopy(new StorageCredentials(token).TransformUri(blob.SnapshotQualifiedUri));
             }, time);
             var containers = destclient.ListContainers();
             foreach (var container in containers)
@@ -217,8 +219,8 @@ namespace PelviLin.AzureUtils
                 }
             }
             // The listing uses the name as a prefix, so it also returns other blobs whose names
-            // start with it; those are sorted in with the snapshots.
-            var blobstack = container.ListBlobs(blob.Name, true, BlobListingDetails.Metadata | BlobListingDetails.Snapshots).ToList();
+            // start with it; only the blob itself and its snapshots are kept.
+            var blobstack = container.ListBlobs(blob.Name, true, BlobListingDetails.Metadata | BlobListingDetails.Snapshots).Where(x => ((CloudBlockBlob)x).Name == blob.Name).ToList();
             blobstack.Sort(CompareBlobLastModifiedTime);
             int i = 0;
             for (; i < blobstack.Count; i++)

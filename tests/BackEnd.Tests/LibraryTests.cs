@@ -99,6 +99,13 @@ namespace BackEnd.Tests
 
         static string Read(string file) => System.IO.File.Exists(file) ? System.IO.File.ReadAllText(file) : null;
 
+        // A block upload (Put Block List) leaves the blob without a stored MD5.
+        static void UploadBlocks(Microsoft.WindowsAzure.Storage.Blob.CloudBlockBlob blob, string text)
+        {
+            blob.PutBlock("MDAwMQ==", new MemoryStream(Encoding.UTF8.GetBytes(text)), null);
+            blob.PutBlockList(new[] { "MDAwMQ==" });
+        }
+
         [Fact]
         public void RestorePointsGiveEachVersionAndDeletedBlobsBeforeTheirDeletion()
         {
@@ -117,22 +124,38 @@ namespace BackEnd.Tests
                 docs.CreateIfNotExists();
                 docs.GetBlockBlobReference("a.txt").UploadText("first");
                 docs.GetBlockBlobReference("b.txt").UploadText("kept until deleted");
+                UploadBlocks(docs.GetBlockBlobReference("c.txt"), "one");
                 new AzureStorageBackup().Backup(live, backup, TimeSpan.FromDays(30));
                 System.Threading.Thread.Sleep(1500);
                 var between = DateTime.UtcNow;
                 System.Threading.Thread.Sleep(1500);
                 docs.GetBlockBlobReference("a.txt").UploadText("second");
                 docs.GetBlockBlobReference("b.txt").Delete();
+                UploadBlocks(docs.GetBlockBlobReference("c.txt"), "two");
                 new AzureStorageBackup().Backup(live, backup, TimeSpan.FromDays(30));
 
                 var restore = new AzureStorageRestore(backup);
                 var points = restore.GetRestorePoints(TimeSpan.FromSeconds(1));
                 restore.RestoreToFolder(folder + "/before", points.Last(p => p < between));
-                restore.RestoreToFolder(folder + "/after", points.Last());
+                restore.RestoreToFolder(folder + "/deleted", points.Last());
+                // b.txt comes back as it was; a.txt.old is a newer blob whose name starts with a.txt.
+                docs.GetBlockBlobReference("b.txt").UploadText("kept until deleted");
+                docs.GetBlockBlobReference("a.txt.old").UploadText("old");
+                new AzureStorageBackup().Backup(live, backup, TimeSpan.FromDays(30));
+                restore.RestoreToFolder(folder + "/after", restore.GetRestorePoints(TimeSpan.FromSeconds(1)).Last());
                 Assert.Equal("first", Read(folder + "/before/docs/a.txt"));
                 Assert.Equal("kept until deleted", Read(folder + "/before/docs/b.txt"));
+                Assert.Equal("one", Read(folder + "/before/docs/c.txt"));
+                Assert.Equal("second", Read(folder + "/deleted/docs/a.txt"));
+                Assert.Null(Read(folder + "/deleted/docs/b.txt"));
+                Assert.Equal("two", Read(folder + "/deleted/docs/c.txt"));
                 Assert.Equal("second", Read(folder + "/after/docs/a.txt"));
-                Assert.Null(Read(folder + "/after/docs/b.txt"));
+                Assert.Equal("old", Read(folder + "/after/docs/a.txt.old"));
+                Assert.Equal("kept until deleted", Read(folder + "/after/docs/b.txt"));
+
+                // Back into the live account, whose blobs were uploaded there, not copied: a.txt from its snapshot.
+                restore.RestoreToStorage(live, points.Last(p => p < between));
+                Assert.Equal("first", docs.GetBlockBlobReference("a.txt").DownloadText());
             }
             finally
             {
